@@ -67,6 +67,7 @@ namespace RenlaTo
         public long VerifiedMediaLength;
         public long VerifiedMediaTicks;
         public string VerifiedToolsSig;
+        public string ServerHost;
 
         public LauncherPrefs()
         {
@@ -77,6 +78,7 @@ namespace RenlaTo
             this.VerifiedMediaLength = 0L;
             this.VerifiedMediaTicks = 0L;
             this.VerifiedToolsSig = "";
+            this.ServerHost = TelemetryService.ServerHost;
         }
 
         public static string GetIniPath(string baseDir)
@@ -138,6 +140,10 @@ namespace RenlaTo
                     {
                         prefs.VerifiedToolsSig = val;
                     }
+                    else if (key == "ServerHost")
+                    {
+                        if (val.Length > 0) prefs.ServerHost = val;
+                    }
                 }
             }
             catch { }
@@ -164,6 +170,7 @@ namespace RenlaTo
                 sb.AppendLine("VerifiedMediaLength=" + this.VerifiedMediaLength.ToString(CultureInfo.InvariantCulture));
                 sb.AppendLine("VerifiedMediaTicks=" + this.VerifiedMediaTicks.ToString(CultureInfo.InvariantCulture));
                 sb.AppendLine("VerifiedToolsSig=" + (this.VerifiedToolsSig ?? ""));
+                sb.AppendLine("ServerHost=" + (this.ServerHost ?? ""));
                 File.WriteAllText(GetIniPath(baseDir), sb.ToString(), Encoding.UTF8);
             }
             catch { }
@@ -400,12 +407,13 @@ namespace RenlaTo
         //   GET /api/world-info  -> owner_guild/tax_ratio, unique/killer/time
         //   GET /api/site-config -> announcement
         // Ping: sunucu IP'si üzerinden gateway portuna TCP bağlantı süresi ölçülür.
-        public const string ServerHost = "203.0.113.10";
+        // Taken from the ServerHost key of renlato.ini by the window (LauncherPrefs.ServerHost).
+        public static string ServerHost = "203.0.113.10";
         public const int GatewayPort = 15779;
         public const string ClientVersion = "1.80.14";
-        public const string WebBaseUrl = "http://" + ServerHost;
-        public const string WebRegisterUrl = WebBaseUrl + "/#kayit";
-        public const string WebRankUrl = WebBaseUrl + "/#siralama";
+        public static string WebBaseUrl { get { return "http://" + ServerHost; } }
+        public static string WebRegisterUrl { get { return WebBaseUrl + "/#kayit"; } }
+        public static string WebRankUrl { get { return WebBaseUrl + "/#siralama"; } }
 
         /// <summary>
         /// Returns the body as UTF-8 text, or null on any failure; this includes timeouts and

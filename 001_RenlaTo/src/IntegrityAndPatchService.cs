@@ -101,9 +101,12 @@ namespace RenlaTo
                 ProcessStartInfo psi = new ProcessStartInfo { FileName = exe, Arguments = arguments, WorkingDirectory = baseDir, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 using (Process p = Process.Start(psi))
                 {
-                    string o = p.StandardOutput.ReadToEnd();
+                    // Both pipes are read in the background, so the timeout applies and a tool
+                    // that fills the stderr pipe cannot block.
+                    System.Threading.Tasks.Task<string> o = p.StandardOutput.ReadToEndAsync();
+                    p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return false; }
-                    stdOut = o ?? "";
+                    stdOut = o.Result ?? "";
                     return p.ExitCode == 0;
                 }
             }

@@ -4,8 +4,7 @@
  * AppCompatFlags key. When preferences ask for it, it starts the helper and waits briefly. Whether
  * the helper is then running sets the client's last launch argument. The returned process id feeds
  * GuardLaunchedClientWindow, which polls for that process's largest visible window. It then either
- * makes the window fill the monitor without a frame or centres it in the working area, and
- * centres it again whenever it leaves the screen.
+ * makes the window fill the monitor without a frame or centres it once in the working area.
  */
 using System;
 using System.Diagnostics;
@@ -169,10 +168,9 @@ namespace RenlaTo
         }
 
         /// <summary>
-        /// Blocks the calling thread, polling every 350 ms, for up to about 16 seconds until the
-        /// window is found. It stops when the process exits or any window call throws. After the
-        /// first adjustment it keeps watching while the window exists, about every 1.5 s, and puts
-        /// a window that left the screen back; 3 s after the window is last seen it returns.
+        /// Blocks the calling thread for up to about 16 seconds, polling every 350 ms. It stops
+        /// when the process exits or any window call throws. After the first adjustment it waits
+        /// 1.2 s and exits.
         /// </summary>
         public static void GuardLaunchedClientWindow(int pid, bool borderless)
         {
@@ -235,7 +233,7 @@ namespace RenlaTo
                     {
                         Thread.Sleep(1200);
                         endAt = DateTime.UtcNow.AddSeconds(3);
-                        continue;
+                        break;
                     }
                 }
                 catch { break; }

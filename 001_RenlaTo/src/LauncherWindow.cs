@@ -205,10 +205,7 @@ namespace RenlaTo
             });
         }
 
-        /// <summary>
-        /// Launches the client and then guards its window on a background thread; the guard keeps
-        /// that thread while the client's window exists.
-        /// </summary>
+        /// <summary>Launches the client, then guards its window, both on a background thread.</summary>
         private void LaunchClient()
         {
             ctaButton.IsEnabled = false;

@@ -10,8 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using TorleTia.Core.Automation;
-using TorleTia.Core.GFX;
 namespace TorleTia.Core
 {
     public sealed partial class BotEngine : IDisposable

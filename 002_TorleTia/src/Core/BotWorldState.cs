@@ -105,9 +105,9 @@ namespace TorleTia.Core
         // ---- hesaplanmış alanlar ----
         public bool IsEuropean => RefObjId >= 14875 && RefObjId <= 14900;
         /// <summary>
-        /// Always false regardless of the fortress and job fields.
+        /// True while a job suit is worn or the character is inside a fortress area.
         /// </summary>
-        public bool IsJobOrFortressLocked => false;
+        public bool IsJobOrFortressLocked => HasJobSuitEquipped || IsInFortressArea;
         /// <summary>
         /// The multiply runs in ulong, so CurHp * 100 cannot overflow uint. For example, 9210 * 100
         /// / 18420 gives 50. Values above MaxHp clamp to 100, and a MaxHp of 0 reports 100.

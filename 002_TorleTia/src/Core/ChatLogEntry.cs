@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Net.Sockets;
 
-using TorleTia.Injection;
-using TorleTia.Memory;
 
 namespace TorleTia.Core
 {

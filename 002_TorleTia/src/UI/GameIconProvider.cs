@@ -87,19 +87,6 @@ namespace TorleTia.UI
         }
 
         /// <summary>
-        /// Builds the 6-byte key by XORing the first six bytes of the ASCII string with the first
-        /// six bytes of the mask array, then initializes a fresh cipher instance with it.
-        /// </summary>
-        private static SilkroadBlowfish CreatePk2Blowfish()
-        {
-            byte[] drop = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            var ascii = Encoding.ASCII.GetBytes("PK2_KEY_PLACEHOLDER");
-            var key = new byte[6];
-            for (int i = 0; i < 6; i++) key[i] = (byte)(ascii[i] ^ drop[i]);
-            var bf = new SilkroadBlowfish(); bf.Initialize(key); return bf;
-        }
-
-        /// <summary>
         /// Directory blocks are 2560 bytes, which is 20 entries of 128 bytes, and are decrypted in
         /// place. A short read returns null, which the directory walkers treat as the end of the
         /// chain.
@@ -121,7 +108,7 @@ namespace TorleTia.UI
         {
             try
             {
-                var bf = CreatePk2Blowfish();
+                var bf = MediaPk2Reader.CreatePk2Blowfish();
                 var tmp = new Dictionary<string, IconLoc>(StringComparer.OrdinalIgnoreCase);
                 using (var fs = new FileStream(_pk2Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {

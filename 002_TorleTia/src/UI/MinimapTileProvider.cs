@@ -71,17 +71,6 @@ namespace TorleTia.UI
                 System.Threading.ThreadPool.QueueUserWorkItem(_ => BuildIndexAsync());
         }
 
-        private static SilkroadBlowfish CreatePk2Blowfish()
-        {
-            byte[] salt = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            byte[] basekey = Encoding.ASCII.GetBytes("PK2KEY");
-            byte[] key = new byte[6];
-            for (int i = 0; i < 6; i++) key[i] = (byte)(basekey[i] ^ salt[i]);
-            SilkroadBlowfish bf = new SilkroadBlowfish();
-            bf.Initialize(key);
-            return bf;
-        }
-
         /// <summary>
         /// Reads and decrypts one 2560-byte directory block, which holds 20 entries of 128 bytes. A
         /// short read near the end of the file returns null, and callers stop walking the chain
@@ -105,7 +94,7 @@ namespace TorleTia.UI
         {
             try
             {
-                SilkroadBlowfish bf = CreatePk2Blowfish();
+                SilkroadBlowfish bf = MediaPk2Reader.CreatePk2Blowfish();
                 Dictionary<string, TileLoc> outMap =
                     new Dictionary<string, TileLoc>(StringComparer.OrdinalIgnoreCase);
                 using (FileStream fs = new FileStream(_pk2Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

@@ -1,10 +1,10 @@
 #!/usr/bin/python3
 # Stands in for the game client sro_client.exe (a copy named TorleTia.exe stands in for the helper
-# The system interpreter starts in well under the launcher's 900 ms wait for the helper (a version
-# manager's shim can take most of it).
 # program the same way). It takes its file name without ".exe" as process name, so that
 # Process.GetProcessesByName finds it, writes its pid and arguments to "<name>.started.json" beside
 # itself, and then runs until it is ended.
+# The system interpreter starts in well under the launcher's 900 ms wait for the helper (a version
+# manager's shim can take most of it).
 import json, os, signal, sys
 
 me = os.path.abspath(sys.argv[0])

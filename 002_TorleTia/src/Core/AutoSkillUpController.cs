@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace TorleTia.Core
 {
@@ -241,6 +242,62 @@ namespace TorleTia.Core
                 "AutoSkillGroups",
                 string.Join(",", set.OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
             );
+        }
+
+        /// <summary>Adds the group to the auto-learn list, or removes it when it is already there.</summary>
+        public void ToggleSkillUpGroup(string group)
+        {
+            if (string.IsNullOrWhiteSpace(group)) return;
+            SetSkillGroupAuto(group, !GetSelectedAutoSkillGroups().Contains(group.Trim()));
+        }
+
+        /// <summary>Logs the selected mastery's level and how many of its skill groups are learned or auto.</summary>
+        public void InspectSilkroadSkillGroup(uint masteryId)
+        {
+            var auto = GetSelectedAutoSkillGroups();
+            var groups = _bot.Db.Skills.Values
+                .Where(s => s.MasteryId == (int)masteryId && !string.IsNullOrEmpty(s.Group))
+                .GroupBy(s => s.Group, StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            byte lvl;
+            int learned;
+            lock (_bot.StateLock)
+            {
+                _bot.State.Masteries.TryGetValue(masteryId, out lvl);
+                learned = groups.Count(g => g.Any(s => _bot.State.LearnedSkills.Contains(s.Id)));
+            }
+            _bot.AddLog("info", string.Format("Mastery #{0} · Lv.{1} · {2} skill grubu ({3} öğrenildi, {4} otomatik).",
+                masteryId, lvl, groups.Count, learned, groups.Count(g => auto.Contains(g.Key))));
+        }
+
+        /// <summary>Sends one mastery level-up by hand.</summary>
+        public Task<bool> UpgradeMasteryAsync(uint masteryId)
+        {
+            if (masteryId == 0 || !_bot.State.InGame) return Task.FromResult(false);
+            RecordManualMasteryRequest(masteryId);
+            _bot.Proxy.SendToAgentServer(BuildMasteryUpPacket(masteryId, 1));
+            _bot.AddLog("info", "Mastery yükseltme gönderildi (#" + masteryId + ").");
+            return Task.FromResult(true);
+        }
+
+        /// <summary>
+        /// Learns a skill by hand. Like the automatic path it waits, up to 3 s, for a moment with no
+        /// cast in flight, since a learn packet right after a cast gets the session dropped.
+        /// </summary>
+        public async Task<bool> LearnSkillAsync(uint skillId)
+        {
+            if (skillId == 0 || !_bot.State.InGame) return false;
+            for (int i = 0; i < 30 && (IsSkillUpgradeInFlight(DateTime.Now) || !_bot.IsSafeWindowForSkillUpgrade(DateTime.Now)); i++)
+                await Task.Delay(100).ConfigureAwait(false);
+            if (IsSkillUpgradeInFlight(DateTime.Now) || !_bot.IsSafeWindowForSkillUpgrade(DateTime.Now))
+            {
+                _bot.AddLog("warn", "Skill öğrenme ertelendi: karakter şu an skill kullanıyor, tekrar deneyin.");
+                return false;
+            }
+            RecordManualSkillRequest(skillId);
+            _bot.Proxy.SendToAgentServer(BuildLearnSkillPacket(skillId));
+            _bot.AddLog("info", "Skill öğrenme gönderildi (#" + skillId + ").");
+            return true;
         }
 
         public bool IsPrerequisiteMetLocked(SkillEntry sk)

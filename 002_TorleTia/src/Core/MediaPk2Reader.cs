@@ -83,7 +83,7 @@ namespace TorleTia.Core
         /// FirstOrDefault on a missing name gives a zeroed entry, which is why callers test Size
         /// &gt; 0 or Position == 0.
         /// </summary>
-        private struct Pk2Entry
+        internal struct Pk2Entry
         {
             public byte Type;
             public string Name;
@@ -97,7 +97,7 @@ namespace TorleTia.Core
         /// field. The guard caps the walk at 4096 blocks so that a chain pointing back on itself
         /// cannot loop forever.
         /// </summary>
-        private static List<Pk2Entry> ListDir(FileStream fs, SilkroadBlowfish bf, long dirOff)
+        internal static List<Pk2Entry> ListDir(FileStream fs, SilkroadBlowfish bf, long dirOff)
         {
             var list = new List<Pk2Entry>();
             long cur = dirOff;
@@ -143,7 +143,7 @@ namespace TorleTia.Core
         /// asked. If the stream ends early, the buffer is still returned at full length with zero
         /// bytes at the tail.
         /// </summary>
-        private static byte[] ReadFileBytes(FileStream fs, Pk2Entry e)
+        internal static byte[] ReadFileBytes(FileStream fs, Pk2Entry e)
         {
             if (e.Size == 0 || e.Position <= 0 || e.Position + e.Size > fs.Length)
                 return new byte[0];

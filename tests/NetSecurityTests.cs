@@ -1,0 +1,103 @@
+/*
+ * Tests of the packet layer: a packet's fields read back as written, the Blowfish cipher against
+ * published test vectors, and two PacketSecurity ends (server and client role) that shake hands and
+ * then carry encrypted and massive packets, refusing a frame with a damaged checksum.
+ */
+using System;
+using System.IO;
+using TorleTia.Core;
+using TorleTia.Core.Security;
+using Xunit;
+
+namespace Tests
+{
+    public sealed class NetSecurityTests
+    {
+        [Fact]
+        public void Packet_ReadsBackEveryWidthAndString()
+        {
+            var p = new SilkroadPacket(0x7025);
+            p.WriteByte(0xAB); p.WriteUShort(0xBEEF); p.WriteShort(-2); p.WriteUInt(0xDEADBEEF); p.WriteInt(-5);
+            p.WriteULong(0x0102030405060708); p.WriteAscii("merhaba");
+            var r = new SilkroadPacket(p.Opcode, p.GetBytes(), false, false);
+            Assert.Equal(0xAB, r.ReadByte());
+            Assert.Equal(0xBEEF, r.ReadUShort());
+            Assert.Equal(-2, r.ReadShort());
+            Assert.Equal(0xDEADBEEF, r.ReadUInt());
+            Assert.Equal(unchecked((uint)-5), r.ReadUInt());
+            Assert.Equal(0x0102030405060708UL, r.ReadULong());
+            Assert.Equal("merhaba", r.ReadAscii());
+            Assert.Equal(0, r.Remaining);
+            Assert.Throws<EndOfStreamException>(() => r.ReadByte());
+        }
+
+        [Theory]
+        [InlineData("0000000000000000", "0000000000000000", "4EF997456198DD78")]
+        [InlineData("FFFFFFFFFFFFFFFF", "FFFFFFFFFFFFFFFF", "51866FD5B85ECB8A")]
+        public void Blowfish_MatchesPublishedVectors(string key, string plain, string cipher)
+        {
+            var bf = new SilkroadBlowfish();
+            bf.Initialize(Convert.FromHexString(key));
+            byte[] buf = Convert.FromHexString(plain);
+            bf.EncryptInPlace(buf, 0, 8);
+            Assert.Equal(cipher, Convert.ToHexString(buf));
+            bf.DecryptInPlace(buf, 0, 8);
+            Assert.Equal(plain, Convert.ToHexString(buf));
+        }
+
+        private static void Pass(PacketSecurity from, PacketSecurity to)
+        {
+            byte[] b = from.TakeOutgoing();
+            to.Feed(b, 0, b.Length);
+        }
+
+        [Fact]
+        public void Handshake_ThenEncryptedAndMassivePacketsArrive_DamagedChecksumRefused()
+        {
+            var server = new PacketSecurity(true);
+            var client = new PacketSecurity(false);
+            var hello = new SilkroadPacket(0x2001);
+            hello.WriteAscii("SR_Client");
+            client.Send(hello);
+            for (int i = 0; i < 3; i++) { Pass(server, client); Pass(client, server); }
+            Assert.True(server.IsReady && client.IsReady);
+            Assert.Equal("SR_Client", server.TakeIncoming().ReadAscii());
+
+            var item = new SilkroadPacket(0x704C, encrypted: true);
+            item.WriteByte(13); item.WriteUShort(0x08EC);
+            client.Send(item);
+            byte[] wire = client.TakeOutgoing();
+            Assert.Equal(0x80, wire[1] & 0x80);
+            Assert.Equal(10, wire.Length);
+            server.Feed(wire, 0, wire.Length);
+            var got = server.TakeIncoming();
+            Assert.True(got.Encrypted);
+            Assert.Equal(new byte[] { 13, 0xEC, 0x08 }, got.GetBytes());
+
+            byte[] big = new byte[9000];
+            new Random(1).NextBytes(big);
+            server.Send(new SilkroadPacket(0x3013, big, false, true));
+            Pass(server, client);
+            var whole = client.TakeIncoming();
+            Assert.Equal(0x3013, whole.Opcode);
+            Assert.Equal(big, whole.GetBytes());
+
+            client.Send(new SilkroadPacket(0x2002));
+            wire = client.TakeOutgoing();
+            wire[5] ^= 0x55;
+            Assert.Throws<InvalidDataException>(() => server.Feed(wire, 0, wire.Length));
+        }
+
+        [Fact]
+        public void ReplayedFrame_IsRefusedByCount()
+        {
+            var server = new PacketSecurity(true);
+            var client = new PacketSecurity(false);
+            for (int i = 0; i < 2; i++) { Pass(server, client); Pass(client, server); }
+            client.Send(new SilkroadPacket(0x2002));
+            byte[] wire = client.TakeOutgoing();
+            server.Feed(wire, 0, wire.Length);
+            Assert.Throws<InvalidDataException>(() => server.Feed(wire, 0, wire.Length));
+        }
+    }
+}

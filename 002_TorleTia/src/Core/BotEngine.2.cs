@@ -484,7 +484,7 @@ namespace TorleTia.Core
             // The character's route is loaded whether or not its INI existed.
             LoadRecordedRouteFromFile(safeName);
 
-            var onProfileRouteSwitch = li;
+            var onProfileRouteSwitch = OnCharacterProfileLoaded;
             if (onProfileRouteSwitch != null)
             {
                 onProfileRouteSwitch(ActiveProfileName);

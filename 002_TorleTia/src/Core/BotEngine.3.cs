@@ -16,7 +16,7 @@ namespace TorleTia.Core
     {
         /// <summary>
         /// Returns the names of characters not marked for deletion. Any read failure is swallowed,
-        /// so a cut-off packet yields the names parsed so far, while LiveLobbyChars and the le
+        /// so a cut-off packet yields the names parsed so far, while LiveLobbyChars and OnLobbyCharsUpdated
         /// callback are updated only when parsing ends without an exception.
         /// </summary>
         public List<string> ParseCharacterListPacket(SilkroadPacket p)
@@ -74,7 +74,7 @@ namespace TorleTia.Core
                 }
                 // The callback is copied to a local before the null check so it cannot become null
                 // between check and call; its exceptions are swallowed.
-                var lr = le;
+                var lr = OnLobbyCharsUpdated;
                 if (lr != null) { try { lr(); } catch { } }
             }
             catch { }
@@ -82,9 +82,9 @@ namespace TorleTia.Core
         }
         public void EmitDesktopAlert(string title, string message, bool warning = false)
         {
-            // When toasts are off, or no lh handler is attached, the alert is dropped silently.
+            // When toasts are off, or no OnDesktopAlert handler is attached, the alert is dropped silently.
             if (!Config.DesktopToastEnabled) return;
-            var h = lh;
+            var h = OnDesktopAlert;
             if (h != null) h(title, message, warning);
         }
         public InventoryItem FindInventoryItem(ItemKind kind) => FindItem(kind);

@@ -20,21 +20,21 @@ namespace TorleTia.Core
     public sealed partial class BotEngine : IDisposable
     {
         // Modüller
-        public readonly GameDatabase     Db        = new GameDatabase();
-        public readonly ProxyEngine      Proxy     = new ProxyEngine();
-        public readonly TownLoopController  TownLoop  = new TownLoopController();
-        public readonly PartyAndPetController PartyPet = new PartyAndPetController();
-        public readonly AntiStuckController   AntiStuck = new AntiStuckController();
-        public readonly HorseAndMountController Horse    = new HorseAndMountController();
-        public readonly PickPetBagController   PickPet  = new PickPetBagController();
-        public readonly AutoStatAndPartyMatchController StatParty = new AutoStatAndPartyMatchController();
-        public readonly AlchemyController        Alchemy    = new AlchemyController();
-        public readonly ConditionEngine          Conditions = new ConditionEngine();
-        public readonly ItemFilterEngine         ItemFilter = new ItemFilterEngine();
-        public readonly ChatAndCommandController Chat      = new ChatAndCommandController();
-        public readonly QuestTracker             Quests    = new QuestTracker();
-        public readonly AutoSkillUpController    SkillUp   = new AutoSkillUpController();
-        public readonly TorleTiaEngineHub       Mellezo    = new TorleTiaEngineHub();
+        public readonly GameDatabase     Db;
+        public readonly ProxyEngine      Proxy;
+        public readonly TownLoopController  TownLoop;
+        public readonly PartyAndPetController PartyPet;
+        public readonly AntiStuckController   AntiStuck;
+        public readonly HorseAndMountController Horse;
+        public readonly PickPetBagController   PickPet;
+        public readonly AutoStatAndPartyMatchController StatParty;
+        public readonly AlchemyController        Alchemy;
+        public readonly ConditionEngine          Conditions;
+        public readonly ItemFilterEngine         ItemFilter;
+        public readonly ChatAndCommandController Chat;
+        public readonly QuestTracker             Quests;
+        public readonly AutoSkillUpController    SkillUp;
+        public readonly TorleTiaEngineHub       Mellezo;
 
         private int _navPreviewSeq;
 

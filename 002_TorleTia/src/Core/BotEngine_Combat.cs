@@ -131,19 +131,20 @@ namespace TorleTia.Core
         public void AddLog(string level, string text)
         {
             // When no handler is assigned, the log line is dropped.
-            lf?.Invoke(level, text);
+            OnActivityLog?.Invoke(level, text);
         }
 
         private void NotifyUi()
         {
-            lg?.Invoke();
+            OnStateUpdated?.Invoke();
         }
 
         public void Dispose()
         {
-            // Dispose only sets the flags and does not release any other resource.
+            // The tick loop sees the flag on its next pass and ends; it is waited for briefly.
             _disposed = true;
             BotRunning = false;
+            if (_loopThread != null && _loopThread != System.Threading.Thread.CurrentThread) _loopThread.Join(1000);
         }
     }
 }

@@ -189,20 +189,15 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void ClientThroughRelay_AutoLoginFillsCredentials_AgentAddressRewritten_HookDrops()
+        /// <summary>Logs a test client in through the relay's local ports, with the credentials left to auto-login.</summary>
+        private TestClient ClientThroughRelay()
         {
             proxy.LocalGatewayPort = FreePort();
             proxy.LocalAgentPort = FreePort();
             proxy.Start();
-            var second = new ProxyEngine { LocalGatewayPort = proxy.LocalGatewayPort, LocalAgentPort = FreePort() };
-            Assert.ThrowsAny<SocketException>(() => second.Start());
-            second.Dispose();
             proxy.AutoLoginEnabled = true;
             proxy.AutoLoginUser = "ali";
             proxy.AutoLoginPass = "gizli";
-            proxy.OnClientPacket = p => p.Opcode != 0x7074;
-
             uint token;
             using (var gw = new TestClient(proxy.LocalGatewayPort))
             {
@@ -217,11 +212,22 @@ namespace Tests
                 Assert.Equal("127.0.0.1", reply.ReadAscii());
                 Assert.Equal(proxy.LocalAgentPort, reply.ReadUShort());
             }
-            using (var ag = new TestClient(proxy.LocalAgentPort))
+            var ag = new TestClient(proxy.LocalAgentPort);
+            ag.Send(Pk(0x2001, "SR_Client", (byte)0));
+            ag.Send(Pk(0x6103, token, "", "", (byte)22));
+            Assert.Equal(1, ag.Expect(0xA103).ReadByte());
+            return ag;
+        }
+
+        [Fact]
+        public void ClientThroughRelay_AutoLoginFillsCredentials_AgentAddressRewritten_HookDrops()
+        {
+            proxy.OnClientPacket = p => p.Opcode != 0x7074;
+            using (var ag = ClientThroughRelay())
             {
-                ag.Send(Pk(0x2001, "SR_Client", (byte)0));
-                ag.Send(Pk(0x6103, token, "", "", (byte)22));
-                Assert.Equal(1, ag.Expect(0xA103).ReadByte());
+                var second = new ProxyEngine { LocalGatewayPort = proxy.LocalGatewayPort, LocalAgentPort = FreePort() };
+                Assert.ThrowsAny<SocketException>(() => second.Start());
+                second.Dispose();
                 ag.Send(Pk(0x7007, (byte)2));
                 Assert.Equal(new byte[] { 2, 1, 2 }, ag.Expect(0xB007).ReadBytes(3));
                 Assert.True(proxy.IsAgentConnected && !proxy.IsClientlessMode && !proxy.WasClientlessSession);
@@ -238,6 +244,22 @@ namespace Tests
             WaitFor(() => !proxy.IsAgentConnected);
             Assert.True(proxy.LastAgentCloseWasClientEof);
             Assert.False(proxy.LastAgentCloseWasClientCrash);
+        }
+
+        [Fact]
+        public void GoClientless_DropsTheClientAndKeepsTheServerSession()
+        {
+            using (var ag = ClientThroughRelay())
+            {
+                proxy.GoClientless();
+                Assert.True(proxy.IsClientlessMode && proxy.WasClientlessSession);
+                proxy.SendToAgentServer(Pk(0x7021, (byte)1));
+                Next(server.AgentPackets, 0x7021);
+                Assert.Throws<IOException>(() => ag.Expect(0xB007));
+            }
+            Thread.Sleep(200);
+            Assert.True(proxy.IsAgentConnected);
+            Assert.False(proxy.LastAgentCloseWasClientEof || proxy.LastAgentCloseWasClientCrash);
         }
 
         [Fact]

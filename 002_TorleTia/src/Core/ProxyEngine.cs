@@ -107,15 +107,11 @@ namespace TorleTia.Core
         {
             var gw = new TcpListener(IPAddress.Loopback, LocalGatewayPort);
             var ag = new TcpListener(IPAddress.Loopback, LocalAgentPort);
-            try
-            {
-                gw.Start();
-                ag.Start();
-            }
+            gw.Start();
+            try { ag.Start(); }
             catch
             {
                 gw.Stop();
-                ag.Stop();
                 throw;
             }
             _gwListener = gw;
@@ -317,9 +313,13 @@ namespace TorleTia.Core
                 other = link.Peer;
                 if (link == _agLocal)
                 {
+                    // A broken connection, or the launched client gone with an error code, counts as a crash.
+                    Process c = _client;
+                    bool died = false;
+                    try { died = c != null && c.HasExited && c.ExitCode != 0; } catch { }
                     _agLocal = null;
-                    LastAgentCloseWasClientEof = eof;
-                    LastAgentCloseWasClientCrash = !eof;
+                    LastAgentCloseWasClientEof = eof && !died;
+                    LastAgentCloseWasClientCrash = !eof || died;
                 }
                 else if (link == _gwLocal) _gwLocal = null;
                 else if (link == _gwRemote)
@@ -481,10 +481,8 @@ namespace TorleTia.Core
         /// </summary>
         public bool GoClient(string clientDir, out string err)
         {
-            if (IsClientlessMode)
+            if (IsClientlessMode && File.Exists(Path.Combine(clientDir ?? "", "sro_client.exe")))
             {
-                if (!File.Exists(Path.Combine(clientDir ?? "", "sro_client.exe")))
-                    return LaunchClient(clientDir, out err);
                 SuppressNextReconnect = true;
                 DisconnectSession();
                 Log("info", "Clientless oturum kapatıldı, istemci ile yeniden giriş yapılacak.");

@@ -77,7 +77,7 @@ namespace TorleTia.Core
             Mellezo = new TorleTiaEngineHub(this);
 
             Proxy.OnConnectionChanged += HandleConnectionChanged;
-            Proxy.ClientPacketHandler = HandleClientPacket;
+            Proxy.OnClientPacket = HandleClientPacket;
             Proxy.OnServerPacket += HandleServerPacket;
 
             _loopThread = new Thread(BotTickLoop) { IsBackground = true, Name = "TorleTia tick" };

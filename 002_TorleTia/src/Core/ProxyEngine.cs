@@ -6,9 +6,9 @@
  * for the other side. The gateway's login reply is rewritten to name the local agent port, so the
  * client's agent connection comes to the relay too. With auto-login the relay puts the saved user name
  * and password into the client's login. In clientless mode the relay logs in by itself and sends
- * what the client would: the character list request, the ready packet after the character data and
- * the keep-alive. It also queries the shard list, measures the ping and starts or ends the client
- * process it launched.
+ * what the client would: the character list request, the ready packet after the character data, the
+ * answer to a teleport start and the keep-alive. It also queries the shard list, measures the ping
+ * and starts or ends the client process it launched.
  */
 using System;
 using System.Collections.Generic;
@@ -33,6 +33,8 @@ namespace TorleTia.Core
         private const ushort OpCharList = 0x7007;
         private const ushort OpReady = 0x3012;
         private const ushort OpCharDataEnd = 0x34A6;
+        private const ushort OpTeleportStart = 0x34B5;
+        private const ushort OpTeleportReady = 0x34B6;
         private const ushort OpVersionReply = 0xA100;
         private const ushort OpShardListReply = 0xA101;
         private const ushort OpLoginReply = 0xA102;
@@ -85,6 +87,8 @@ namespace TorleTia.Core
         public Func<SilkroadPacket, bool> OnClientPacket { get; set; }
         /// <summary>Sees a copy of each server-to-client packet.</summary>
         public event Action<SilkroadPacket> OnServerPacket;
+        /// <summary>Sees a copy of each server-to-client packet; returning false keeps it from the client.</summary>
+        public Func<SilkroadPacket, bool> OnServerPacketToClient { get; set; }
         /// <summary>Log lines as (level, text).</summary>
         public event Action<string, string> OnLog;
 
@@ -245,9 +249,15 @@ namespace TorleTia.Core
                 catch (Exception ex) { Log("warn", "Sunucu paketi işlenemedi (0x" + p.Opcode.ToString("X4") + "): " + ex.Message); }
             }
             Link peer = from.Peer;
-            if (peer != null) Forward(peer, p);
+            var pass = OnServerPacketToClient;
+            if (peer != null)
+            {
+                if (pass == null || pass(Copy(p))) Forward(peer, p);
+            }
             else if (from.Agent && p.Opcode == OpCharDataEnd)
                 SendAsClient(new SilkroadPacket(OpReady));
+            else if (from.Agent && p.Opcode == OpTeleportStart)
+                SendAsClient(new SilkroadPacket(OpTeleportReady));
         }
 
         /// <summary>The client's gateway login or agent authentication with the saved user name and password.</summary>

@@ -814,7 +814,7 @@ namespace TorleTia.UI
             var stack = new StackPanel();
 
             var ui = new StackPanel();
-            ui.Children.Add(MellezoTheme.MakeToggleRow("Uzman Mod (Tüm Modüller Kenar Çubuğunda)", _isExpertMode, v => { _isExpertMode = v; ApplySidebarModeVisuals(); UpdateStageHeaderForActivePage(); }));
+            ui.Children.Add(MellezoTheme.MakeToggleRow("Uzman Mod (Tüm Modüller Kenar Çubuğunda)", _isExpertMode, v => { _isExpertMode = v; _bot.Config.SetBool("UI_ExpertMode", v); ApplySidebarModeVisuals(); UpdateStageHeaderForActivePage(); }));
             ui.Children.Add(MellezoTheme.MakeToggleRow("Simge Durumunda Sistem Tepsisine Gizle (Düşük CPU)", _bot.Config.LowCpuTrayMode, v => _bot.Config.LowCpuTrayMode = v));
             string[] langCodes = { "tr", "en" };
             int langIdx = Math.Max(0, Array.IndexOf(langCodes, _bot.Config.GetStr("Sys_Lang", "tr")));

@@ -158,8 +158,10 @@ namespace TorleTia.UI
         // ------------------------------------------------------------------
         // KART
         // ------------------------------------------------------------------
-        public static Border MakeCard(string title, UIElement content, UIElement headerRight = null, Thickness? margin = null)
+        public static Border MakeCard(string title, UIElement content, UIElement extra = null, Thickness? margin = null)
         {
+            // The third argument is the element shown at the right end of the header.
+            UIElement headerRight = extra;
             // Builds a bordered card: an optional header with an accent bar, the upper-cased title
             // and a right-aligned extra element, then a divider line, then the content stacked
             // below.
@@ -440,8 +442,13 @@ namespace TorleTia.UI
         // ------------------------------------------------------------------
         // BUTONLAR
         // ------------------------------------------------------------------
-        public static Border MakeButton(string text, Action onClick, bool goldPrimary = false, bool crimson = false, bool jade = false, double height = 32, string iconPrefix = null)
+        public static Border MakeButton(string text, Action onClick, bool goldPrimary = false, bool crimson = false, bool jade = false, double height = 32, string iconPrefix = null,
+            bool primary = false, bool danger = false, bool cta = false, bool secondary = false, bool bold = false, bool super = false, bool enabled = true, bool active = false)
         {
+            // The named styles fold into the three base ones: primary is gold, danger and super are
+            // crimson, cta and active (a selected tab or chip) are jade, and secondary stays muted.
+            goldPrimary |= primary; crimson |= danger || super; jade |= cta || active;
+            if (secondary) goldPrimary = crimson = jade = false;
             // The style flags are checked in a fixed order: gold beats crimson, crimson beats
             // jade, and with no flag the button is muted. Passing goldPrimary and crimson together
             // therefore gives a gold button.
@@ -483,7 +490,7 @@ namespace TorleTia.UI
                 Text = text,
                 FontFamily = FontUi,
                 FontSize = 11.6,
-                FontWeight = (goldPrimary || crimson || jade) ? FontWeights.Bold : FontWeights.SemiBold,
+                FontWeight = (goldPrimary || crimson || jade || bold) ? FontWeights.Bold : FontWeights.SemiBold,
                 Foreground = fg,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -501,6 +508,8 @@ namespace TorleTia.UI
                 Tag = "MELLEZO_BTN",
                 Child = contentStack
             };
+            // A disabled button is dimmed and, since WPF sends no mouse input to it, never clicks.
+            if (!enabled) { btn.IsEnabled = false; btn.Opacity = 0.45; }
 
             // Hover swaps to a second brush of the same family chosen above; leaving the button
             // restores both the background and any press dimming.
@@ -531,7 +540,7 @@ namespace TorleTia.UI
             return MakeButton(text, onClick, goldPrimary: false, crimson: false, jade: false, height: height);
         }
 
-        public static TextBox MakeInput(string initial, double width = 120, Action<string> onChanged = null)
+        public static TextBox MakeInput(string initial = "", double width = 120, Action<string> onChanged = null)
         {
             // Text is assigned before TextChanged is subscribed, so the initial value never calls
             // onChanged or raises a notification.

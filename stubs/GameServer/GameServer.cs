@@ -6,7 +6,8 @@
  * character list, and on a character selection the character data of that character. A connection
  * that sends nothing (not even the keep-alive) for IdleTimeoutMs is closed. All answers are built from
  * the accounts, characters and shards given at start. Every agent packet a client sends is kept in
- * AgentPackets, so one can see what arrived.
+ * AgentPackets, so one can see what arrived. Once a character is chosen, its packets go to the world
+ * (GameServer.World.cs) and, for what the world does not take, to HandleTownAgentPacket.
  */
 using System;
 using System.Collections.Concurrent;
@@ -25,6 +26,19 @@ namespace Stubs
         public string Name;
         public uint RefObjId = 1907;
         public byte Level = 1;
+        /// <summary>World id and the owner id its drops carry; given at the first selection when 0.</summary>
+        public uint UniqueId, Jid;
+        public ulong Exp, Gold;
+        public uint SkillPoints;
+        public ushort StatPoints, Str = 20, Int = 20;
+        public uint Hp = 200, Mp = 200, MaxHp = 200, MaxMp = 200;
+        /// <summary>World position in metres.</summary>
+        public float X, Y;
+        public byte Capacity = 45;
+        /// <summary>Keyed by slot: 0-12 worn, 13 up the bag.</summary>
+        public readonly Dictionary<byte, StandInItem> Items = new Dictionary<byte, StandInItem>();
+        public readonly Dictionary<uint, byte> Masteries = new Dictionary<uint, byte>();
+        public readonly List<uint> Skills = new List<uint>();
     }
 
     public sealed class StandInAccount
@@ -43,14 +57,18 @@ namespace Stubs
         public bool IsOnline = true;
     }
 
-    public sealed class GameServer : IDisposable
+    public sealed partial class GameServer : IDisposable
     {
-        private sealed class Session
+        internal sealed class Session
         {
             public bool VersionOk;
             public StandInAccount Account;
             public StandInCharacter Character;
             public bool InGame;
+            public Socket Sock;
+            public PacketSecurity Sec;
+            /// <summary>World entities this session was sent a spawn of.</summary>
+            public readonly HashSet<uint> Seen = new HashSet<uint>();
         }
 
         public uint Version = 1;
@@ -74,6 +92,7 @@ namespace Stubs
                 if (p == 15779 || p == 15889) throw new ArgumentException("15779/15889 yerel röleye ayrılmıştır.");
             GatewayPort = Listen(gatewayPort, false);
             AgentPort = Listen(agentPort, true);
+            new Thread(WorldLoop) { IsBackground = true }.Start();
         }
 
         private int Listen(int port, bool agent)
@@ -96,6 +115,7 @@ namespace Stubs
 
         public void Dispose()
         {
+            _stopped = true;
             foreach (var l in _listeners) l.Stop();
             foreach (var s in _open.Keys) s.Close();
         }
@@ -103,35 +123,54 @@ namespace Stubs
         private void Serve(Socket sock, bool agent)
         {
             _open[sock] = true;
-            var sec = new PacketSecurity(true);
-            var session = new Session();
+            var session = new Session { Sock = sock, Sec = new PacketSecurity(true) };
             var buf = new byte[8192];
+            var got = new List<SilkroadPacket>();
             sock.ReceiveTimeout = IdleTimeoutMs;
+            if (agent) lock (_world) _sessions.Add(session);
             try
             {
-                sock.Send(sec.TakeOutgoing());
+                Send(session, null);
                 while (true)
                 {
                     int n = sock.Receive(buf);
                     if (n == 0) break;
-                    sec.Feed(buf, 0, n);
-                    SilkroadPacket p;
-                    while ((p = sec.TakeIncoming()) != null)
+                    got.Clear();
+                    lock (session)
+                    {
+                        session.Sec.Feed(buf, 0, n);
+                        SilkroadPacket p;
+                        while ((p = session.Sec.TakeIncoming()) != null) got.Add(p);
+                    }
+                    Send(session, null);
+                    foreach (var p in got)
                     {
                         if (agent) AgentPackets.Add(new SilkroadPacket(p.Opcode, p.GetBytes(), p.Encrypted, p.Massive));
-                        foreach (var reply in agent ? Agent(p, session) : Gateway(p, session)) sec.Send(reply);
+                        foreach (var reply in agent ? Agent(p, session) : Gateway(p, session)) Send(session, reply);
+                        if (agent && session.Character != null) lock (_world) InGame(session, p);
                     }
-                    byte[] o = sec.TakeOutgoing();
-                    if (o.Length > 0) sock.Send(o);
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine((agent ? "agent" : "gateway") + " bağlantısı kapandı: " + ex.Message);
             }
+            lock (_world) _sessions.Remove(session);
             bool ignored;
             _open.TryRemove(sock, out ignored);
             sock.Close();
+        }
+
+        /// <summary>Queues the packet (none: only flushes) and writes what the security has to send; safe from any thread.</summary>
+        private static void Send(Session s, SilkroadPacket p)
+        {
+            lock (s)
+            {
+                if (p != null) s.Sec.Send(p);
+                byte[] o = s.Sec.TakeOutgoing();
+                try { if (o.Length > 0) s.Sock.Send(o); }
+                catch (Exception) { }
+            }
         }
 
         private static SilkroadPacket Identity(string name)
@@ -231,11 +270,17 @@ namespace Stubs
                 s.Character = s.Account.Characters.Find(c => c.Name == name);
                 yield return Result(0xB001, (byte)(s.Character != null ? 0 : 1));
                 if (s.Character == null) yield break;
+                SilkroadPacket data;
+                lock (_world)
+                {
+                    if (s.Character.UniqueId == 0) s.Character.UniqueId = NextUid();
+                    if (s.Character.Jid == 0) s.Character.Jid = NextUid();
+                    data = CharacterData(s.Character);
+                }
                 yield return new SilkroadPacket(0x34A5);
-                yield return CharacterData(s.Character);
+                yield return data;
                 yield return new SilkroadPacket(0x34A6);
             }
-            else if (p.Opcode == 0x3012) s.InGame = s.Character != null;
         }
 
         /// <summary>0xB007 in the layout the bot's character list parser reads.</summary>
@@ -264,19 +309,6 @@ namespace Stubs
                 r.WriteByte(0);
                 r.WriteByte(0);
             }
-            return r;
-        }
-
-        /// <summary>Character data: server time, ref id, scale, level, highest level, experience.</summary>
-        private static SilkroadPacket CharacterData(StandInCharacter c)
-        {
-            var r = new SilkroadPacket(0x3013);
-            r.WriteUInt((uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            r.WriteUInt(c.RefObjId);
-            r.WriteByte(34);
-            r.WriteByte(c.Level);
-            r.WriteByte(c.Level);
-            r.WriteULong(0);
             return r;
         }
     }

@@ -84,19 +84,6 @@ namespace TorleTia.Core
             _loopThread.Start();
         }
 
-        /// <summary>
-        /// Server-to-client packets. Only what needs no packet reader of its own is handled here:
-        /// the lobby character list and the own level-up notice (0x3054 names the entity that
-        /// levelled; the tick loop applies it after 350 ms).
-        /// </summary>
-        private void HandleServerPacket(SilkroadPacket p)
-        {
-            if (p.Opcode == 0xB007)
-                ParseCharacterListPacket(p);
-            else if (p.Opcode == 0x3054 && p.Length >= 4 && State.InGame && p.ReadUInt() == State.UniqueId)
-                lock (StateLock) _pending3054LevelUpAt = DateTime.Now;
-        }
-
         /// <summary>NavMesh verisini istemci klasöründen arka planda yüklemeye başlar.</summary>
         public void InitializeNavMesh(string clientDir)
         {

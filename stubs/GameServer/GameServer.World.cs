@@ -147,6 +147,7 @@ namespace Stubs
             if (!handled) HandleTownAgentPacket(s, p, ref handled);
         }
 
+        /// <summary>An agent packet of a chosen character that the world does not take; runs under the world lock.</summary>
         partial void HandleTownAgentPacket(Session s, SilkroadPacket p, ref bool handled);
 
         private void MoveTo(Session s, float x, float y)

@@ -147,7 +147,7 @@ namespace Stubs
                     {
                         if (agent) AgentPackets.Add(new SilkroadPacket(p.Opcode, p.GetBytes(), p.Encrypted, p.Massive));
                         foreach (var reply in agent ? Agent(p, session) : Gateway(p, session)) Send(session, reply);
-                        if (agent && session.Character != null) lock (_world) InGame(session, p);
+                        if (agent && session.Character != null && p.Opcode != 0x7001) lock (_world) InGame(session, p);
                     }
                 }
             }

@@ -474,7 +474,7 @@ namespace TorleTia.Core
                 }
             }
             if (uid != 0 && uid == PartyPet.Pet.UniqueId) PartyPet.OnCosUpdate(uid, hp, -1);
-            else if (uid != 0 && uid == Horse.HorseUid && hp >= 0) Horse.OnHorseHp(uid, Pct(hp, _horseMaxHp));
+            else if (uid != 0 && uid == Horse.HorseUid && hp >= 0 && _horseMaxHp > 0) Horse.OnHorseHp(uid, Pct(hp, _horseMaxHp));
             if (!died) return;
             AddLog("warn", "☠ Karakter öldü (" + State.AreaLabel + ").");
             Mellezo.TriggerSoundEvent("PlayerDied", State.CharName, false);

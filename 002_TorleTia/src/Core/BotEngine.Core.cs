@@ -79,6 +79,7 @@ namespace TorleTia.Core
             Proxy.OnConnectionChanged += HandleConnectionChanged;
             Proxy.OnClientPacket = HandleClientPacket;
             Proxy.OnServerPacket += HandleServerPacket;
+            Proxy.OnServerPacketToClient = PassServerPacketToClient;
             Proxy.OnLog += AddLog;
 
             _loopThread = new Thread(BotTickLoop) { IsBackground = true, Name = "TorleTia tick" };

@@ -24,14 +24,16 @@
  *             ushort region, short x, short z (region-local tenths of a metre)
  *   0xB0C5 pet command ack, 0xB157 dismantle, 0x3026 chat, 0x317A/0xB0D8/0xB0D9 quests: as their
  *   parsers read them
- *   0xB034 item move: result, byte type, then on success by type:
+ *   0xB034 item move: byte type, result, then on success by type:
  *     0 bag move, 1 storage move: byte from, byte to, ushort quantity (0 = whole stack)
  *     2 deposit: byte bag slot, byte storage slot; 3 withdraw: byte storage slot, byte bag slot
  *     8 buy: byte tab, byte shop slot, byte count + count × (byte bag slot, ushort new quantity)
  *     9 sell: byte bag slot, ushort quantity; 12 gold deposit: ulong amount
- *     0x10 pet move, 0x12/0x14 pet sell or drop: uint pet uid, byte from, byte to / ushort quantity
+ *     0x10 pet move: uint pet uid, byte from, byte to, ushort quantity (0 = whole stack)
+ *     0x11 pet pickup: uint pet uid, item record
+ *     0x12/0x14 pet drop or sell: uint pet uid, byte pet slot, ushort quantity
  *     0x1A pet to bag, 0x1B pet to other: uint pet uid, byte pet slot, byte other slot
- *   and on failure the ushort error.
+ *   (type 6, the pickup, is the main dispatch's).
  */
 using System;
 using System.Collections.Generic;
@@ -275,36 +277,32 @@ namespace TorleTia.Core
         // ── Eşya taşıma yanıtları (0xB034) ───────────────────────────
 
         /// <summary>
-        /// Item-move replies other than pickups. The packet is read again from its start, so it
-        /// does not matter how much of it the main dispatch has read.
+        /// Item-move replies other than the pickup; the main dispatch has read the type byte.
         /// </summary>
         partial void OnTownItemMoveReply(byte type, SilkroadPacket p)
         {
-            var r = new SilkroadPacket(p.Opcode, p.GetBytes(), p.Encrypted, p.Massive);
-            if (r.ReadByte() != 1)
+            if (p.ReadByte() != 1)
             {
-                r.ReadByte();
-                ushort err = ReadError(r);
+                ushort err = ReadError(p);
                 if (type != 0) TownLoop.OnStorageMoveResult(false, type, 255, 255, err);
                 else lock (StateLock) if (_swapStage != 0) _swapRejectedErr = err;
                 return;
             }
-            r.ReadByte();
             byte a = 255, b = 255;
             switch (type)
             {
                 case 0:
                 case 1:
-                    a = r.ReadByte();
-                    b = r.ReadByte();
-                    ushort qty = r.ReadUShort();
+                    a = p.ReadByte();
+                    b = p.ReadByte();
+                    ushort qty = p.ReadUShort();
                     lock (StateLock) MoveStack(type == 0 ? State.Inventory : TownLoop.StorageItems, a, b, qty);
                     if (type == 0) return;
                     break;
                 case 2:
                 case 3:
-                    a = r.ReadByte();
-                    b = r.ReadByte();
+                    a = p.ReadByte();
+                    b = p.ReadByte();
                     lock (StateLock)
                     {
                         var from = type == 2 ? State.Inventory : TownLoop.StorageItems;
@@ -320,11 +318,11 @@ namespace TorleTia.Core
                     }
                     break;
                 case 8:
-                    OnBuyReply(r);
+                    OnBuyReply(p);
                     break;
                 case 9:
-                    a = r.ReadByte();
-                    ushort sold = r.ReadUShort();
+                    a = p.ReadByte();
+                    ushort sold = p.ReadUShort();
                     lock (StateLock)
                     {
                         if (State.Inventory.TryGetValue(a, out var it) && sold > 0 && it.Quantity > sold)
@@ -334,21 +332,26 @@ namespace TorleTia.Core
                     }
                     break;
                 case 12:
-                    ulong gold = r.ReadULong();
+                    ulong gold = p.ReadULong();
                     lock (StateLock) TownLoop.StorageGold += gold;
                     TownLoop.OnStorageOpAck(true, 12);
+                    return;
+                case 0x11:
+                    p.ReadUInt();
+                    var picked = ReadInventoryItemPublic(p);
+                    PickPet.OnPetInventoryMove(type, picked.Slot, 0, picked);
                     return;
                 case 0x10:
                 case 0x12:
                 case 0x14:
                 case 0x1A:
                 case 0x1B:
-                    r.ReadUInt();
-                    a = r.ReadByte();
+                    p.ReadUInt();
+                    a = p.ReadByte();
                     ushort petQty = 0;
-                    if (type == 0x12 || type == 0x14) petQty = r.ReadUShort();
-                    else b = r.ReadByte();
-                    if (type == 0x10) petQty = r.ReadUShort();
+                    if (type == 0x12 || type == 0x14) petQty = p.ReadUShort();
+                    else b = p.ReadByte();
+                    if (type == 0x10) petQty = p.ReadUShort();
                     if (type == 0x1A)
                     {
                         lock (StateLock)

@@ -1,7 +1,7 @@
 /*
  * Tests of the engine's town dispatch through the relay against the stand-in world (WorldFixture):
  * the town loop that buys HP potions at Jangan's potion seller and walks the recorded route back,
- * a whisper answered by the automatic PM reply, and the relay's server filter that keeps the bot's
+ * the town loop that reads the storage list and deposits a valuable, a whisper answered by the automatic PM reply, and the relay's server filter that keeps the bot's
  * NPC replies from the game client during the bot's own NPC session.
  */
 using System;
@@ -35,6 +35,31 @@ namespace Tests
                 WorldFixture.WaitFor(() => !w.Bot.TownLoop.IsActive, 30);
                 Assert.InRange(Math.Abs(w.Character.Y - endY), 0, 5);
                 Assert.Equal(50, w.Character.Items.Values.Where(i => i.RefObjId == WorldFixture.HpPot).Sum(i => i.Quantity));
+            }
+        }
+
+        [Fact]
+        public void TownLoop_ReadsTheStorageList_ThenDepositsAValuable()
+        {
+            using (var w = new WorldFixture())
+            {
+                TownNpcSpec keeper = TownCatalog.Jangan.WarehouseNpc;
+                w.Character.X = keeper.WorldX - 6;
+                w.Character.Y = keeper.WorldY;
+                w.Character.Items[17] = new StandInItem { RefObjId = WorldFixture.Elixir, Quantity = 3 };
+                var storage = new StandInStorage { Gold = 77 };
+                storage.Items[0] = new StandInItem { RefObjId = WorldFixture.HpPot, Quantity = 7 };
+                w.Server.Storages["ali"] = storage;
+                w.Bot.ItemFilter.Deserialize(WorldFixture.Elixir + ":T");
+                w.Login();
+
+                w.Bot.StartManualTownLoop();
+                WorldFixture.WaitFor(() => w.Bot.TownLoop.StorageItems.Count == 2 && !w.Bot.TownLoop.IsActive, 20);
+                Assert.Equal(77UL, w.Bot.TownLoop.StorageGold);
+                Assert.Equal(7, w.Bot.TownLoop.StorageItems[0].Quantity);
+                Assert.Equal(WorldFixture.Elixir, storage.Items[1].RefObjId);
+                Assert.Null(w.Bot.FindInventoryItem(ItemKind.Elixir));
+                Assert.Equal(5000UL - w.Server.StorageFee, w.Bot.State.Gold);
             }
         }
 

@@ -19,9 +19,9 @@
  *   0x3065 party data: uint leader member id, byte party type, byte count + count × member
  *   0x3864 party update: byte kind; 1 dismissed; 2 joined + member; 3 left: uint member id;
  *          6 hp/mp: uint member id, byte hp step, byte mp step;
- *          7 moved: uint member id, ushort region, short x, short z; 9 new leader: uint member id
- *     member: uint member id, ascii name, uint refObjId, byte level, byte hp step, byte mp step,
- *             ushort region, short x, short z (region-local tenths of a metre)
+ *          7 moved: uint member id, pos; 9 new leader: uint member id
+ *     member: uint member id, ascii name, uint refObjId, byte level, byte hp step, byte mp step, pos
+ *     (pos as the main dispatch reads it: region, then x, height and z)
  *   0xB0C5 pet command ack, 0xB157 dismantle, 0x3026 chat, 0x317A/0xB0D8/0xB0D9 quests: as their
  *   parsers read them
  *   0xB034 item move: byte type, result, then on success by type:
@@ -240,10 +240,9 @@ namespace TorleTia.Core
             var m = new PartyMemberState
             {
                 MemberId = p.ReadUInt(), Name = p.ReadAscii(), RefObjId = p.ReadUInt(), Level = p.ReadByte(),
-                HpStep = p.ReadByte(), MpStep = p.ReadByte(), RegionId = p.ReadUShort()
+                HpStep = p.ReadByte(), MpStep = p.ReadByte()
             };
-            m.WorldX = ToWorldX(m.RegionId, p.ReadShort());
-            m.WorldY = ToWorldY(m.RegionId, p.ReadShort());
+            ReadPos(p, out m.RegionId, out m.WorldX, out m.WorldY);
             return m;
         }
 
@@ -267,9 +266,8 @@ namespace TorleTia.Core
             else if (kind == 7)
             {
                 uint id = p.ReadUInt();
-                ushort region = p.ReadUShort();
-                short x = p.ReadShort(), z = p.ReadShort();
-                PartyPet.OnPartyMemberMoved(id, region, ToWorldX(region, x), ToWorldY(region, z));
+                ReadPos(p, out ushort region, out float x, out float y);
+                PartyPet.OnPartyMemberMoved(id, region, x, y);
             }
             else if (kind == 9) PartyPet.OnPartyLeaderChanged(p.ReadUInt());
         }

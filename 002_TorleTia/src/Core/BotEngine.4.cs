@@ -213,9 +213,6 @@ namespace TorleTia.Core {
                                     UseInventoryItem(res);
                                     _rebirthSent = true;
                                     _lastRebirthSentAt = now2;
-                                    // If the scroll does not raise the character, the next try
-                                    // after the 6 s resend window goes to the town respawn.
-                                    _resScrollBackoffUntil = now2.AddSeconds(20);
                                     _pendingTownAfterRebirth = BotRunning;
                                     AddLog("gold", "✦ Resurrection Scroll ile otomatik dirilme gönderildi!");
                                     // Skips the town respawn, so only one revival request is sent

@@ -87,6 +87,9 @@ namespace TorleTia.Core
                         lock (StateLock)
                         {
                             LastCombatError = err;
+                            // A refused Devil's Spirit cast is not retried for a while.
+                            if (_lastSentSkillId != 0 && _lastSentSkillId == ResolveDevilSkillLocked())
+                                _devilSkillBackoffUntil = DateTime.Now.AddSeconds(30);
                             _pendingSkillCastId = 0;
                             _castingUntil = DateTime.MinValue;
                         }

@@ -77,6 +77,7 @@ namespace TorleTia.UI
                     bool ok = _bot.Proxy.QueryLiveShards(out err);
                     if (ok) _bot.AddLog("green", "Sunucu listesi güncellendi (" + _bot.Proxy.GetLiveShardsSnapshot().Count + " sunucu).");
                     else _bot.AddLog("warn", "Sunucu sorgusu: " + (err ?? "yanıt yok"));
+                    if (ok) Dispatcher.BeginInvoke(new Action(RefreshLoginLiveLists));
                 });
             }, false, false, true, 26, null)));
             prow.Children.Add(WrapBtn(MellezoTheme.MakeButton("Media.pk2'den Algıla", () =>

@@ -244,9 +244,13 @@ namespace TorleTia.UI
 				}
 			}
 			// The banner and page refresh run last, after all shared header widgets reflect the
-			// current state.
+			// current state. The page is skipped while the left button is down: several pages
+			// rebuild their button rows here, and a row replaced between press and release would
+			// swallow the click.
 			UpdateRecoveryBanner();
-			RefreshActivePageLiveData(_activePageKey);
+			if (Mouse.LeftButton != MouseButtonState.Pressed) {
+				RefreshActivePageLiveData(_activePageKey);
+			}
 		}
 
 		/// <summary>

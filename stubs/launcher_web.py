@@ -6,7 +6,8 @@
 # State keys: gameserver, agent (bool), online_players, max_players, tax_ratio (int),
 # owner_guild, unique, killer, time, announcement (string).
 # Start: python3 stubs/launcher_web.py STATE.json [HOST [HTTP_PORT [GATEWAY_PORT]]]
-# (defaults 127.0.0.2 80 15779; GATEWAY_PORT 0 runs no gateway listener). Prints "ready" once bound.
+# (defaults 127.0.0.2 80 15779; GATEWAY_PORT 0 runs no gateway listener; HOST must be a loopback
+# address). Prints "ready" once bound.
 import json, socket, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -14,6 +15,8 @@ state_path = sys.argv[1]
 host = sys.argv[2] if len(sys.argv) > 2 else "127.0.0.2"
 http_port = int(sys.argv[3]) if len(sys.argv) > 3 else 80
 gateway_port = int(sys.argv[4]) if len(sys.argv) > 4 else 15779
+if not host.startswith("127."):
+    sys.exit("HOST bir loopback adresi olmalı (127.x.x.x).")
 FIELDS = {
     "/api/status": ["gameserver", "agent", "online_players", "max_players"],
     "/api/world-info": ["owner_guild", "tax_ratio", "unique", "killer", "time"],

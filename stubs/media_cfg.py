@@ -12,7 +12,7 @@ import hashlib, json, os, sys
 
 def main(args):
     if len(args) < 2 or not os.path.isfile(args[1]):
-        sys.stderr.write("usage: inspect|patch|import|cropworld ARCHIVE ...\n")
+        sys.stderr.write("kullanım: inspect|patch|import|cropworld ARŞİV ...\n")
         return 2
     verb, archive = args[0], args[1]
     side = archive + ".media_cfg.json"
@@ -40,7 +40,7 @@ def main(args):
     elif verb == "cropworld" and len(args) == 2:
         state["cropworld"] = True
     else:
-        sys.stderr.write("bad arguments for %s\n" % verb)
+        sys.stderr.write("%s için hatalı argümanlar\n" % verb)
         return 2
     with open(side, "w") as f:
         json.dump(state, f)

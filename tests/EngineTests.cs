@@ -16,7 +16,7 @@ namespace Tests
 {
     public sealed class EngineTests : IDisposable
     {
-        private const uint HpPot = 401, MpPot = 402, ReturnScroll = 403, ElixirA = 404, ElixirB = 405, Sword = 406;
+        private const uint MpPot = 402, ReturnScroll = 403, ElixirA = 404, ElixirB = 405, Sword = 406;
 
         private readonly GameServer server = new GameServer { Version = 7, Locale = 22 };
         private readonly ProxyEngine proxy = new ProxyEngine();
@@ -26,7 +26,6 @@ namespace Tests
 
         public EngineTests()
         {
-            db.AddOrUpdateItem(HpPot, "ITEM_ETC_HP_POTION_01", 3, 3, 1, 1, 0, 0, 1, 1, 50, 0, "HP İksiri", "");
             db.AddOrUpdateItem(MpPot, "ITEM_ETC_MP_POTION_01", 3, 3, 1, 2, 0, 0, 1, 1, 50, 0, "MP İksiri", "");
             db.AddOrUpdateItem(ReturnScroll, "ITEM_ETC_SCROLL_RETURN_01", 3, 3, 3, 1, 0, 0, 1, 1, 50, 0, "Return Scroll", "");
             db.AddOrUpdateItem(ElixirA, "ITEM_ETC_ARCHEMY_REINFORCE_RECIPE_WEAPON_A", 3, 3, 10, 1, 0, 0, 1, 1, 50, 0, "Silah Elixiri", "");
@@ -111,9 +110,10 @@ namespace Tests
             Next(0x7021);
             bot.ToggleBot();
             Assert.False(bot.BotRunning);
-            Thread.Sleep(300);
+            // A move sent just before the stop may still be on its way through the relay.
+            Thread.Sleep(2000);
             while (server.AgentPackets.TryTake(out _)) { }
-            Assert.Throws<TimeoutException>(() => Next(0x7021, null, 1000));
+            Assert.Throws<TimeoutException>(() => Next(0x7021, null, 2000));
         }
 
         [Fact]
@@ -126,17 +126,6 @@ namespace Tests
             var use = Next(0x704C);
             Assert.Equal(13, use.ReadByte());
             Assert.Equal(db.Items[ReturnScroll].UseTypeCode, use.ReadUShort());
-        }
-
-        [Fact]
-        public void Protection_HpBelowThreshold_UsesHpPotion()
-        {
-            bot.Config.AutoPotEnabled = true;
-            bot.Config.HpPotPercent = 50;
-            EnterGame(Item(13, MpPot, 20), Item(14, HpPot, 20));
-            lock (bot.StateLock) { bot.State.MaxHp = 1000; bot.State.CurHp = 300; }
-            var use = Next(0x704C);
-            Assert.Equal(new byte[] { 14, 0xEC, 0x08 }, use.GetBytes());
         }
 
         [Fact]

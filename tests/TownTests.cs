@@ -1,8 +1,9 @@
 /*
  * Tests of the engine's town dispatch through the relay against the stand-in world (WorldFixture):
  * the town loop that buys HP potions at Jangan's potion seller and walks the recorded route back,
- * the town loop that reads the storage list and deposits a valuable, a whisper answered by the automatic PM reply, and the relay's server filter that keeps the bot's
- * NPC replies from the game client during the bot's own NPC session.
+ * the town loop that reads the storage list and deposits a valuable, a whisper answered by the
+ * automatic PM reply, and the relay's server filter that keeps the bot's NPC replies from the game
+ * client during the bot's own NPC session.
  */
 using System;
 using System.Collections.Concurrent;

@@ -69,19 +69,26 @@ namespace Tests
             }
         }
 
+        /// <summary>Hunts without potions among monsters that kill in one hit, until the first death.</summary>
+        private static void HuntUntilDeath(WorldFixture w, bool resScroll)
+        {
+            w.Server.MobDamage = 5000;
+            w.Bot.Config.AttackSkillIds.Add(WorldFixture.AttackSkill);
+            w.Bot.Config.AutoPotEnabled = false;
+            w.Bot.Config.AutoReturnAfterDeath = true;
+            w.Bot.Config.SetInt("Death_WaitResSec", 0);
+            w.Bot.Config.SetBool("Scroll_ResScroll", resScroll);
+            w.Login();
+            w.Bot.StartBot();
+            WorldFixture.WaitFor(() => w.Bot.State.DeathCount == 1, 20);
+        }
+
         [Fact]
         public void Death_IsFollowedByRebirthInTown()
         {
             using (var w = new WorldFixture())
             {
-                w.Server.MobDamage = 5000;
-                w.Bot.Config.AttackSkillIds.Add(WorldFixture.AttackSkill);
-                w.Bot.Config.AutoPotEnabled = false;
-                w.Bot.Config.AutoReturnAfterDeath = true;
-                w.Bot.Config.SetInt("Death_WaitResSec", 0);
-                w.Login();
-                w.Bot.StartBot();
-                WorldFixture.WaitFor(() => w.Bot.State.DeathCount == 1, 20);
+                HuntUntilDeath(w, false);
                 w.Next(0x3053);
                 WorldFixture.WaitFor(() => !w.Bot.State.IsDead && w.Bot.State.RegionId == TownCatalog.Jangan.CoreRegionId);
                 Assert.Equal(1000u, w.Bot.State.CurHp);
@@ -94,15 +101,7 @@ namespace Tests
         {
             using (var w = new WorldFixture())
             {
-                w.Server.MobDamage = 5000;
-                w.Bot.Config.AttackSkillIds.Add(WorldFixture.AttackSkill);
-                w.Bot.Config.AutoPotEnabled = false;
-                w.Bot.Config.AutoReturnAfterDeath = true;
-                w.Bot.Config.SetInt("Death_WaitResSec", 0);
-                w.Bot.Config.SetBool("Scroll_ResScroll", true);
-                w.Login();
-                w.Bot.StartBot();
-                WorldFixture.WaitFor(() => w.Bot.State.DeathCount == 1, 20);
+                HuntUntilDeath(w, true);
                 w.Server.MobDamage = 1;
                 Assert.Equal(16, w.Next(0x704C).ReadByte());
                 WorldFixture.WaitFor(() => !w.Bot.State.IsDead);

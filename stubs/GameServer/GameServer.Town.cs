@@ -110,12 +110,7 @@ namespace Stubs
                     c.StatPoints--;
                     if (p.Opcode == 0x7050) c.Str++;
                     else c.Int++;
-                    var st = new SilkroadPacket(0x303D);
-                    st.WriteUInt(c.MaxHp);
-                    st.WriteUInt(c.MaxMp);
-                    st.WriteUShort(c.Str);
-                    st.WriteUShort(c.Int);
-                    Send(s, st);
+                    Send(s, Stats(c));
                     break;
                 case 0x70A2: RaiseMastery(s, p.ReadUInt()); break;
                 case 0x70A1: LearnSkill(s, p.ReadUInt()); break;

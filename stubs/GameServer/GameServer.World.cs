@@ -235,12 +235,7 @@ namespace Stubs
                 c.Hp = c.MaxHp;
                 c.Mp = c.MaxMp;
                 Send(s, U32(0x3054, c.UniqueId));
-                var st = new SilkroadPacket(0x303D);
-                st.WriteUInt(c.MaxHp);
-                st.WriteUInt(c.MaxMp);
-                st.WriteUShort(c.Str);
-                st.WriteUShort(c.Int);
-                Send(s, st);
+                Send(s, Stats(c));
             }
             c.SkillPoints++;
             var sp = new SilkroadPacket(0x304E);
@@ -517,6 +512,17 @@ namespace Stubs
             r.WriteByte((byte)(mp.HasValue ? 3 : 1));
             r.WriteUInt(hp);
             if (mp.HasValue) r.WriteUInt(mp.Value);
+            return r;
+        }
+
+        /// <summary>0x303D: maximum HP and MP, STR and INT.</summary>
+        private static SilkroadPacket Stats(StandInCharacter c)
+        {
+            var r = new SilkroadPacket(0x303D);
+            r.WriteUInt(c.MaxHp);
+            r.WriteUInt(c.MaxMp);
+            r.WriteUShort(c.Str);
+            r.WriteUShort(c.Int);
             return r;
         }
 

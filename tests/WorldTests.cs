@@ -1,8 +1,9 @@
 /*
  * Tests of the bot engine's packet dispatch through the relay against the stand-in world
  * (WorldFixture): the login that selects the named character and reads its data and inventory,
- * a bot started after login that kills a monster and picks up its drop, an HP potion used when
- * a monster's hits bring HP under the threshold, and the rebirth in town that follows a death
+ * a bot started after login that kills a monster and picks up its drop, a bag item the filter
+ * marks dropped, an HP potion used when a monster's hits bring HP under the threshold, and the
+ * rebirth in town that follows a death
  * (or, with the resurrection scroll switched on, the revival in place).
  */
 using System.Linq;
@@ -50,6 +51,21 @@ namespace Tests
                 WorldFixture.WaitFor(() => w.Bot.State.Kills >= 1, 20);
                 WorldFixture.WaitFor(() => w.Bot.CountInventoryItems(ItemKind.Elixir) >= 1, 20);
                 Assert.True(w.Bot.State.SessionExp > 0);
+            }
+        }
+
+        [Fact]
+        public void FilterMarkedItem_IsDroppedAndLeavesTheBag()
+        {
+            using (var w = new WorldFixture())
+            {
+                w.Server.ViewRange = 5;
+                w.Login();
+                w.Bot.Config.SetStr("ItemFilter_Rules", WorldFixture.ResScroll + ":X");
+                w.Bot.SyncConfigToEngines();
+                w.Bot.StartBot();
+                Assert.Equal(new byte[] { 7, 16 }, w.Next(0x7034).GetBytes());
+                WorldFixture.WaitFor(() => w.Bot.FindInventoryItem(ItemKind.ResScroll) == null);
             }
         }
 

@@ -209,7 +209,7 @@ namespace Stubs
             Send(s, new SilkroadPacket(0x3048));
         }
 
-        /// <summary>0x7034 by its type byte; the reply is 0xB034 with the type, the result and what changed.</summary>
+        /// <summary>0x7034 by its type byte (7 drops a bag item); the reply is 0xB034 with the type, the result and what changed.</summary>
         private void MoveItem(Session s, SilkroadPacket p)
         {
             StandInCharacter c = s.Character;
@@ -253,6 +253,16 @@ namespace Stubs
                     r.WriteByte(1);
                     r.WriteByte(from);
                     r.WriteByte(to);
+                }
+            }
+            else if (type == 7)
+            {
+                byte slot = p.ReadByte();
+                if (slot < 13 || !c.Items.Remove(slot)) err = 0x1801;
+                else
+                {
+                    r.WriteByte(1);
+                    r.WriteByte(slot);
                 }
             }
             else if (type == 8)

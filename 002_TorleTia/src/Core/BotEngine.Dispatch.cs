@@ -2,7 +2,7 @@
  * Applies the packets the game server sends to the engine: the lobby character list (with the
  * automatic selection), the character data, spawns and despawns of monsters, items on the ground,
  * NPCs, players and pets, movement, HP/MP and deaths, actions and skill casts, buffs, berserk,
- * experience, level, stats and gold, the pickup reply and the item use reply. A packet this part
+ * experience, level, stats and gold, the pickup, item use and mount replies. A packet this part
  * does not read goes to OnTownServerPacket, and an item-move reply other than a pickup to
  * OnTownItemMoveReply; the town side implements both.
  * Values are little-endian. A position ("pos") is a ushort region, then x, height and z in tenths
@@ -141,6 +141,12 @@ namespace TorleTia.Core
                         _berserkRetryAfter = DateTime.Now.AddSeconds(5);
                         AddLog("info", "⚡ Berserk reddedildi (0x" + (p.Remaining >= 2 ? p.ReadUShort() : 0).ToString("X4") + ").");
                     }
+                    break;
+                // Mount reply (0x70CB): 1, byte mounted, uint horse uid; or 2 and ushort error.
+                case 0xB0CB:
+                    if (p.ReadByte() != 1) break;
+                    bool mounted = p.ReadByte() == 1;
+                    Horse.OnMountChanged(p.ReadUInt(), mounted);
                     break;
                 case 0x304E: OnCharacterUpdate(p); break;
                 // Experience: uint sourceUid, ulong exp.

@@ -27,6 +27,7 @@
  *   0xB034 item move: byte type, result, then on success by type:
  *     0 bag move, 1 storage move: byte from, byte to, ushort quantity (0 = whole stack)
  *     2 deposit: byte bag slot, byte storage slot; 3 withdraw: byte storage slot, byte bag slot
+ *     7 drop to the ground: byte bag slot
  *     8 buy: byte tab, byte shop slot, byte count + count × (byte bag slot, ushort new quantity)
  *     9 sell: byte bag slot, ushort quantity; 12 gold deposit: ulong amount
  *     0x10 pet move: uint pet uid, byte from, byte to, ushort quantity (0 = whole stack)
@@ -315,6 +316,10 @@ namespace TorleTia.Core
                         else TownLoop.StorageUsedSlots.Remove(a);
                     }
                     break;
+                case 7:
+                    a = p.ReadByte();
+                    lock (StateLock) State.Inventory.Remove(a);
+                    return;
                 case 8:
                     OnBuyReply(p);
                     break;

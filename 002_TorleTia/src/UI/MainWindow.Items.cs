@@ -74,11 +74,6 @@ namespace TorleTia.UI
         // ══════════════════════════════════════════════════════════════
         // Shared small helpers
         // ══════════════════════════════════════════════════════════════
-        private static TextBlock MakeItemsHint(string text)
-        {
-            return new TextBlock { Text = text, FontSize = 11, Foreground = MellezoTheme.TxMuted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) };
-        }
-
         /// <summary>A list row: wrapping text in the star column and an optional element on the right.</summary>
         private static Grid MakeItemsRow(string text, Brush fg, UIElement right)
         {
@@ -157,11 +152,11 @@ namespace TorleTia.UI
             body.Children.Add(MellezoTheme.MakeToggleRow("8DG Ekipman & Tablet Topla", _bot.Config.LootEquipAndTablet8DG, v => _bot.Config.LootEquipAndTablet8DG = v));
             body.Children.Add(MellezoTheme.MakeToggleRow("Altın & Görev Eşyalarını Topla", _bot.Config.LootGoldAndQuest, v => _bot.Config.LootGoldAndQuest = v));
             body.Children.Add(MellezoTheme.MakeToggleRow("Çöp Ekipmanları da Topla", _bot.Config.LootTrash, v => _bot.Config.LootTrash = v));
-            body.Children.Add(MellezoTheme.MakeToggleRow("Başka Oyuncuların Düşürdüklerini de Topla", _bot.Config.GetBool("Loot_PickOtherPlayers", false), v => _bot.Config.SetBool("Loot_PickOtherPlayers", v)));
+            body.Children.Add(ConfigToggle("Başka Oyuncuların Düşürdüklerini de Topla", "Loot_PickOtherPlayers", false));
             // The engine splits this text on commas and semicolons and matches each part inside
             // the item name.
             body.Children.Add(MakeFieldRow("Özel Toplama Listesi (Virgülle Ayır)", MellezoTheme.MakeInput(_bot.Config.CustomLootFilter, 260, s => _bot.Config.CustomLootFilter = s)));
-            body.Children.Add(MakeItemsHint("Bu seçenekler, kendine özel kuralı olmayan eşyaların varsayılan Topla / Pet işaretlerini belirler."));
+            body.Children.Add(MakeHintText("Bu seçenekler, kendine özel kuralı olmayan eşyaların varsayılan Topla / Pet işaretlerini belirler."));
             return MellezoTheme.MakeCard("Yerden Toplama Seçenekleri", body);
         }
 
@@ -171,7 +166,7 @@ namespace TorleTia.UI
             body.Children.Add(MellezoTheme.MakeToggleRow("Şehirde Fazla Altını Depoya Yatır", _bot.Config.StoreGoldEnabled, v => _bot.Config.StoreGoldEnabled = v));
             // Text that does not parse as a ulong keeps the previous amount.
             body.Children.Add(MakeFieldRow("Çantada Bırakılacak Altın", MellezoTheme.MakeInput(_bot.Config.KeepGoldAmount.ToString(), 140, s => { ulong val; if (ulong.TryParse(s, out val)) _bot.Config.KeepGoldAmount = val; })));
-            body.Children.Add(MakeItemsHint("Depo adımında çantadaki altın bu miktarın 10.000 üzerine çıktıysa fazlası depoya yatırılır."));
+            body.Children.Add(MakeHintText("Depo adımında çantadaki altın bu miktarın 10.000 üzerine çıktıysa fazlası depoya yatırılır."));
             return MellezoTheme.MakeCard("Altın Depolama", body);
         }
 
@@ -179,7 +174,7 @@ namespace TorleTia.UI
         {
             var body = new StackPanel();
             body.Children.Add(MellezoTheme.MakeToggleRow("Şehirde Rondo ile Otomatik Ekipman Parçala", _bot.Config.AutoDismantleInTown, v => _bot.Config.AutoDismantleInTown = v));
-            body.Children.Add(MellezoTheme.MakeToggleRow("Void Rondo Kullan (Kapalı = Destroyer Rondo)", _bot.Config.GetBool("Dis_UseVoidRondo", false), v => _bot.Config.SetBool("Dis_UseVoidRondo", v)));
+            body.Children.Add(ConfigToggle("Void Rondo Kullan (Kapalı = Destroyer Rondo)", "Dis_UseVoidRondo", false));
             body.Children.Add(MellezoTheme.MakeToggleRow("Mavi Özellikli 8DG Ekipmanları Koru", _bot.Config.KeepBlue8Dg, v => _bot.Config.KeepBlue8Dg = v));
             // 0 turns the plus protection off.
             body.Children.Add(MellezoTheme.MakeNumericFieldRow("Bu Artı (+) ve Üzerini Koru (0 = Kapalı)", _bot.Config.KeepPlusMin, 0, 20, v => _bot.Config.KeepPlusMin = v, "+"));
@@ -212,7 +207,7 @@ namespace TorleTia.UI
 
             _pfListPanel.Children.Clear();
             if (_pfCurrentList.Count == 0)
-                _pfListPanel.Children.Add(MakeItemsHint(_bot.Db.Items.Count == 0 ? "Eşya veritabanı yüklenmedi (Media.pk2 / veri klasörü bulunamadı)." : "Aramaya uyan eşya yok."));
+                _pfListPanel.Children.Add(MakeHintText(_bot.Db.Items.Count == 0 ? "Eşya veritabanı yüklenmedi (Media.pk2 / veri klasörü bulunamadı)." : "Aramaya uyan eşya yok."));
             foreach (var e in _pfCurrentList)
                 _pfListPanel.Children.Add(MakePickFilterRow(e));
             UpdatePickFilterCountLabel();
@@ -379,7 +374,7 @@ namespace TorleTia.UI
                 if (SameItemsSig(_invStoragePanel, sig)) return;
                 _invStoragePanel.Children.Clear();
                 if (storage.Count == 0)
-                    _invStoragePanel.Children.Add(MakeItemsHint("Depo listesi boş. Depo bu oturumda bir kez açıldığında (şehir döngüsü veya oyun içinden) eşyalar burada listelenir."));
+                    _invStoragePanel.Children.Add(MakeHintText("Depo listesi boş. Depo bu oturumda bir kez açıldığında (şehir döngüsü veya oyun içinden) eşyalar burada listelenir."));
                 foreach (var it in storage)
                 {
                     byte slot = it.Slot;
@@ -424,12 +419,12 @@ namespace TorleTia.UI
             _alchDismantleLbl = new TextBlock { Text = "Parçalanacak eşya: -", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = MellezoTheme.BrGoldBright, Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap };
             body.Children.Add(_alchDismantleLbl);
             body.Children.Add(MellezoTheme.MakeToggleRow("Şehirde Rondo ile Otomatik Ekipman Parçala", _bot.Config.AutoDismantleInTown, v => _bot.Config.AutoDismantleInTown = v));
-            body.Children.Add(MellezoTheme.MakeToggleRow("Void Rondo Kullan (Kapalı = Destroyer Rondo)", _bot.Config.GetBool("Dis_UseVoidRondo", false), v => _bot.Config.SetBool("Dis_UseVoidRondo", v)));
+            body.Children.Add(ConfigToggle("Void Rondo Kullan (Kapalı = Destroyer Rondo)", "Dis_UseVoidRondo", false));
             var actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             actions.Children.Add(WrapBtn(MellezoTheme.MakeButton("▶ Parçalamayı Şimdi Başlat", () => _bot.Alchemy.StartAutoDismantle(), true, false, false, 28)));
             actions.Children.Add(WrapBtn(MellezoTheme.MakeUtilityButton("🎒 Parçala İşaretleri →", () => NavigateToPage("pickfilter"), 28)));
             body.Children.Add(actions);
-            body.Children.Add(MakeItemsHint("Eşya filtresinde 'Parçala' işaretli, korunmayan çanta ekipmanları sırayla parçalanır; rondo ya da çantada yer bitince durur."));
+            body.Children.Add(MakeHintText("Eşya filtresinde 'Parçala' işaretli, korunmayan çanta ekipmanları sırayla parçalanır; rondo ya da çantada yer bitince durur."));
             RefreshAlchemyPage();
             return MellezoTheme.MakeCard("Rondo ile Ekipman Parçalama", body);
         }
@@ -504,7 +499,7 @@ namespace TorleTia.UI
             string sig = string.Join(",", queue.Select(q => $"{q.GetHashCode()}:{q.Status}"));
             if (SameItemsSig(_alchQueuePanel, sig)) return;
             _alchQueuePanel.Children.Clear();
-            if (queue.Count == 0) _alchQueuePanel.Children.Add(MakeItemsHint("Kuyruk boş."));
+            if (queue.Count == 0) _alchQueuePanel.Children.Add(MakeHintText("Kuyruk boş."));
             foreach (var q in queue)
             {
                 var cap = q;
@@ -577,7 +572,7 @@ namespace TorleTia.UI
             string sig = string.Join(",", _stallItems.Select(s => $"{s.StallSlot}:{s.InvSlot}:{s.Price}:{s.Enabled}:{inBag(s)}"));
             if (SameItemsSig(_stallListPanel, sig)) return;
             _stallListPanel.Children.Clear();
-            if (_stallItems.Count == 0) { _stallListPanel.Children.Add(MakeItemsHint("Tezgah listesi boş.")); return; }
+            if (_stallItems.Count == 0) { _stallListPanel.Children.Add(MakeHintText("Tezgah listesi boş.")); return; }
             ulong total = 0;
             foreach (var s in _stallItems.ToList())
             {
@@ -607,7 +602,7 @@ namespace TorleTia.UI
             var opts = new StackPanel();
             _tradeTransportLbl = new TextBlock { Text = "Kervan Hayvanı: -", FontSize = 12, FontWeight = FontWeights.Bold, Foreground = MellezoTheme.BrGoldBright, Margin = new Thickness(0, 0, 0, 8) };
             opts.Children.Add(_tradeTransportLbl);
-            opts.Children.Add(MellezoTheme.MakeToggleRow("Binek / Kervan Hayvanı Ölünce Yeniden Çağır", _bot.Config.GetBool("Misc_RespawnTransport", true), v => _bot.Config.SetBool("Misc_RespawnTransport", v)));
+            opts.Children.Add(ConfigToggle("Binek / Kervan Hayvanı Ölünce Yeniden Çağır", "Misc_RespawnTransport", true));
             stack.Children.Add(MellezoTheme.MakeCard("Ticaret & Kervan", opts));
 
             var form = new StackPanel();
@@ -641,7 +636,7 @@ namespace TorleTia.UI
             string sig = string.Join(",", _tradeLegs.Select(l => $"{l.GetHashCode()}:{l.Status}"));
             if (SameItemsSig(_tradeLegsPanel, sig)) return;
             _tradeLegsPanel.Children.Clear();
-            if (_tradeLegs.Count == 0) _tradeLegsPanel.Children.Add(MakeItemsHint("Henüz rota ayağı eklenmedi."));
+            if (_tradeLegs.Count == 0) _tradeLegsPanel.Children.Add(MakeHintText("Henüz rota ayağı eklenmedi."));
             for (int i = 0; i < _tradeLegs.Count; i++)
             {
                 var leg = _tradeLegs[i];
@@ -656,7 +651,7 @@ namespace TorleTia.UI
         private FrameworkElement BuildPageUnionParty()
         {
             var body = new StackPanel();
-            body.Children.Add(MakeItemsHint("Birlik (union) bilgisi bu sürümde sunucu paketlerinden okunmuyor. Parti kurma, davet, eşleştirme ve parti komutları Parti sayfasındadır."));
+            body.Children.Add(MakeHintText("Birlik (union) bilgisi bu sürümde sunucu paketlerinden okunmuyor. Parti kurma, davet, eşleştirme ve parti komutları Parti sayfasındadır."));
             var actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             actions.Children.Add(WrapBtn(MellezoTheme.MakeUtilityButton("Parti →", () => NavigateToPage("party"), 26)));
             body.Children.Add(actions);
@@ -666,7 +661,7 @@ namespace TorleTia.UI
         private FrameworkElement BuildPageGuild()
         {
             var body = new StackPanel();
-            body.Children.Add(MakeItemsHint("Lonca üyeleri ve lonca deposu bu sürümde sunucu paketlerinden okunmuyor. Lonca sohbetine Parti sayfasındaki Canlı Sohbet sekmesinden yazabilirsiniz."));
+            body.Children.Add(MakeHintText("Lonca üyeleri ve lonca deposu bu sürümde sunucu paketlerinden okunmuyor. Lonca sohbetine Parti sayfasındaki Canlı Sohbet sekmesinden yazabilirsiniz."));
             var actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             actions.Children.Add(WrapBtn(MellezoTheme.MakeUtilityButton("Sohbet →", () => NavigateToPage("party"), 26)));
             actions.Children.Add(WrapBtn(MellezoTheme.MakeUtilityButton("Oyuncular →", () => NavigateToPage("players"), 26)));
@@ -731,7 +726,7 @@ namespace TorleTia.UI
                 if (!SameItemsSig(_playersNearbyPanel, sig))
                 {
                     _playersNearbyPanel.Children.Clear();
-                    if (rows.Count == 0) _playersNearbyPanel.Children.Add(MakeItemsHint("Görüş alanında oyuncu yok."));
+                    if (rows.Count == 0) _playersNearbyPanel.Children.Add(MakeHintText("Görüş alanında oyuncu yok."));
                     foreach (var t in rows)
                     {
                         string name = t.Item1.Name;
@@ -755,7 +750,7 @@ namespace TorleTia.UI
             {
                 _playersSeenPanel.Children.Clear();
                 var seen = _gearSpyPlayers.Values.OrderByDescending(g => g.LastSeen).Take(100).ToList();
-                if (seen.Count == 0) _playersSeenPanel.Children.Add(MakeItemsHint("Bu oturumda henüz oyuncu görülmedi."));
+                if (seen.Count == 0) _playersSeenPanel.Children.Add(MakeHintText("Bu oturumda henüz oyuncu görülmedi."));
                 foreach (var g in seen)
                     _playersSeenPanel.Children.Add(MakeItemsRow($"• {g.Name} — Son Görülme: {g.LastSeen:HH:mm:ss} · ({g.WorldX:0}, {g.WorldY:0})", MellezoTheme.TxSecondary, null));
             }
@@ -767,9 +762,9 @@ namespace TorleTia.UI
         private FrameworkElement BuildPageAcademy()
         {
             var body = new StackPanel();
-            body.Children.Add(MellezoTheme.MakeToggleRow("Akademi Şifresiyle Otomatik Parti Daveti", _bot.Config.GetBool("Academy_Enabled", false), v => _bot.Config.SetBool("Academy_Enabled", v)));
+            body.Children.Add(ConfigToggle("Akademi Şifresiyle Otomatik Parti Daveti", "Academy_Enabled", false));
             body.Children.Add(MakeFieldRow("Akademi Şifresi", MellezoTheme.MakeInput(_bot.Config.GetStr("Academy_Password", ""), 200, s => _bot.Config.SetStr("Academy_Password", s))));
-            body.Children.Add(MakeItemsHint("Size PM olarak tam olarak bu şifreyi yazan oyuncu, görüş alanınızdaysa ve partide yer varsa partiye davet edilir. Şifre boşsa özellik çalışmaz."));
+            body.Children.Add(MakeHintText("Size PM olarak tam olarak bu şifreyi yazan oyuncu, görüş alanınızdaysa ve partide yer varsa partiye davet edilir. Şifre boşsa özellik çalışmaz."));
             return new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = MellezoTheme.MakeCard("Akademi Şifresi (PM ile Davet)", body) };
         }
 
@@ -798,7 +793,7 @@ namespace TorleTia.UI
             lock (_bot.StateLock) quests = _bot.Quests.ActiveQuests.Values.OrderBy(q => q.Name).ToList();
             if (_questInfoLbl != null) _questInfoLbl.Text = $"Aktif: {quests.Count} · Görev Veritabanı: {_bot.Db.Quests.Count}";
             _questListPanel.Children.Clear();
-            if (quests.Count == 0) _questListPanel.Children.Add(MakeItemsHint("Aktif görev yok (karakter verisi geldiğinde görevler burada listelenir)."));
+            if (quests.Count == 0) _questListPanel.Children.Add(MakeHintText("Aktif görev yok (karakter verisi geldiğinde görevler burada listelenir)."));
             foreach (var q in quests)
             {
                 bool done = q.Status != null && q.Status.Contains("Tamam");
@@ -825,7 +820,7 @@ namespace TorleTia.UI
             stack.Children.Add(MellezoTheme.MakeCard("Arayüz", ui));
 
             var client = new StackPanel();
-            client.Children.Add(MellezoTheme.MakeToggleRow("Açılan Oyun Penceresini Otomatik Ortala (DX9)", _bot.Config.GetBool("Sys_AutoCenterDx9", true), v => _bot.Config.SetBool("Sys_AutoCenterDx9", v)));
+            client.Children.Add(ConfigToggle("Açılan Oyun Penceresini Otomatik Ortala (DX9)", "Sys_AutoCenterDx9", true));
             stack.Children.Add(MellezoTheme.MakeCard("Oyun İstemcisi", client));
 
             var trace = new StackPanel();

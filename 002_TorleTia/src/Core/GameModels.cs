@@ -84,12 +84,8 @@ namespace TorleTia.Core
         public ushort RegionId;
         public float LocalX, LocalZ;
 
-        /// <summary>
-        /// A region is 192 m wide and local units are tenths of a metre; the low byte of the
-        /// region id is its X (135 at world 0), the high byte its Z (92 at world 0).
-        /// </summary>
-        public float WorldX => ((RegionId & 0xFF) - 135) * 192f + LocalX / 10f;
-        public float WorldY => (((RegionId >> 8) & 0xFF) - 92) * 192f + LocalZ / 10f;
+        public float WorldX => BotEngine.ToWorldX(RegionId, LocalX);
+        public float WorldY => BotEngine.ToWorldY(RegionId, LocalZ);
     }
 
     /// <summary>Oturumda düşen değerli eşyaların kaydı.</summary>

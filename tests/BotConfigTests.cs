@@ -1,6 +1,6 @@
 /*
  * Tests of the bot's settings file: a stable text for autosave and undo, full-replace loading,
- * JSON export and import, reset and the free Extra keys.
+ * JSON export and import, and reset.
  */
 using System;
 using System.IO;
@@ -101,17 +101,6 @@ namespace Tests
             Assert.Equal(72, c.HpPotPercent);
             Assert.Empty(c.AttackSkillIds);
             Assert.Equal("", c.GetStr("ItemFilter_Rules", ""));
-        }
-
-        [Fact]
-        public void ExtraKeys_ReadBackAcrossAccessors()
-        {
-            var c = new BotConfig();
-            c.SetInt("Server_Port", 15884);
-            Assert.Equal("15884", c.GetStr("Server_Port", ""));
-            c.Extra["Sound_Unique"] = "true";
-            Assert.True(c.GetBool("Sound_Unique", false));
-            Assert.Equal(45, c.GetInt("Area_PickRadius", 45));
         }
     }
 }

@@ -163,6 +163,7 @@ namespace Tests
         public void FortressCountdown_IsWarOrTimeToNextSundayEightPmUtcPlus3()
         {
             DateTime now = DateTime.UtcNow.AddHours(3);
+            now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
             string text = TelemetrySnapshot.ComputeFortressCountdown();
             if (now.DayOfWeek == DayOfWeek.Sunday && now.TimeOfDay >= TimeSpan.FromHours(20) && now.TimeOfDay < TimeSpan.FromHours(21.5))
             {
@@ -174,7 +175,7 @@ namespace Tests
             DateTime war = now.Date.AddDays((7 - (int)now.DayOfWeek) % 7).AddHours(20);
             if (war <= now) war = war.AddDays(7);
             double shown = int.Parse(m.Groups[1].Value) * 86400 + int.Parse(m.Groups[2].Value) * 3600 + int.Parse(m.Groups[3].Value) * 60;
-            // Seconds are cut off, so the war starts within the minute after the shown time.
+            // Seconds are cut off on both sides, so the war starts within the minute after the shown time.
             Assert.InRange((war - now).TotalSeconds - shown, 0, 61);
         }
 
@@ -200,7 +201,9 @@ namespace Tests
             File.WriteAllText(Path.Combine(tools, "synced", "refshopgoods.txt"), "shop");
             File.WriteAllText(Path.Combine(tools, "synced", "worldmap_mapinfo.txt"), "map");
             File.WriteAllText(Path.Combine(tools, "visuals", "loading_fortress.ddj"), "img");
+            File.WriteAllText(LauncherPrefs.GetIniPath(dir), "ServerHost=127.0.0.2\n");
             LauncherPrefs prefs = LauncherPrefs.Load(dir);
+            TelemetryService.ServerHost = prefs.ServerHost;
             IntegrityReport r = IntegrityAndPatchService.CheckIntegrity(dir, prefs, false);
             Assert.True(r.NeedsMediaSync && !r.IsUpToDate);
 
@@ -210,6 +213,7 @@ namespace Tests
             Assert.Equal(new[] { 12, 26, 40, 62, 96, 98, 100 }, steps);
             string archive = File.ReadAllText(Path.Combine(dir, "Media.pk2.media_cfg.json"));
             foreach (string entry in new[] { "refshopgoods.txt", "worldmap_mapinfo.txt", "loading_loksan.ddj" }) Assert.Contains(entry, archive);
+            Assert.Contains("\"host\": \"127.0.0.2\"", archive);
 
             // A restarted launcher reads the record from renlato.ini and finds the folder current.
             r = IntegrityAndPatchService.CheckIntegrity(dir, LauncherPrefs.Load(dir), false);

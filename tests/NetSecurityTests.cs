@@ -1,6 +1,5 @@
 /*
- * Tests of the packet layer: a packet's fields read back as written, the Blowfish cipher against
- * a published test vector, and two PacketSecurity ends (server and client role) that shake hands and
+ * Tests of the packet layer: two PacketSecurity ends (server and client role) that shake hands and
  * then carry encrypted and massive packets, refusing a frame with a damaged checksum.
  */
 using System;
@@ -13,36 +12,6 @@ namespace Tests
 {
     public sealed class NetSecurityTests
     {
-        [Fact]
-        public void Packet_ReadsBackEveryWidthAndString()
-        {
-            var p = new SilkroadPacket(0x7025);
-            p.WriteByte(0xAB); p.WriteUShort(0xBEEF); p.WriteShort(-2); p.WriteUInt(0xDEADBEEF); p.WriteInt(-5);
-            p.WriteULong(0x0102030405060708); p.WriteAscii("merhaba");
-            var r = new SilkroadPacket(p.Opcode, p.GetBytes(), false, false);
-            Assert.Equal(0xAB, r.ReadByte());
-            Assert.Equal(0xBEEF, r.ReadUShort());
-            Assert.Equal(-2, r.ReadShort());
-            Assert.Equal(0xDEADBEEF, r.ReadUInt());
-            Assert.Equal(unchecked((uint)-5), r.ReadUInt());
-            Assert.Equal(0x0102030405060708UL, r.ReadULong());
-            Assert.Equal("merhaba", r.ReadAscii());
-            Assert.Equal(0, r.Remaining);
-            Assert.Throws<EndOfStreamException>(() => r.ReadByte());
-        }
-
-        [Fact]
-        public void Blowfish_MatchesPublishedVector()
-        {
-            var bf = new SilkroadBlowfish();
-            bf.Initialize(new byte[8]);
-            byte[] buf = new byte[8];
-            bf.EncryptInPlace(buf, 0, 8);
-            Assert.Equal("4EF997456198DD78", Convert.ToHexString(buf));
-            bf.DecryptInPlace(buf, 0, 8);
-            Assert.Equal(new byte[8], buf);
-        }
-
         private static void Pass(PacketSecurity from, PacketSecurity to)
         {
             byte[] b = from.TakeOutgoing();

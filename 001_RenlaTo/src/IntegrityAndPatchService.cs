@@ -170,7 +170,7 @@ namespace RenlaTo
                 // All three connection values must appear in the inspect output; lacking any one
                 // forces a media sync.
                 cfgHasTargets = outp.IndexOf("Mellezo Online", StringComparison.OrdinalIgnoreCase) >= 0
-                             && outp.IndexOf("203.0.113.10", StringComparison.OrdinalIgnoreCase) >= 0
+                             && outp.IndexOf(TelemetryService.ServerHost, StringComparison.OrdinalIgnoreCase) >= 0
                              && outp.IndexOf(15779.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) >= 0;
             }
 
@@ -224,7 +224,7 @@ namespace RenlaTo
             string outp;
             // The connection patch must succeed before any content import; its failure aborts the
             // whole update.
-            if (!RunMediaCfg(baseDir, string.Format("patch \"{0}\" \"Mellezo Online\" {1} {2}", mediaPk2, "203.0.113.10", 15779), out outp, 45000))
+            if (!RunMediaCfg(baseDir, string.Format("patch \"{0}\" \"Mellezo Online\" {1} {2}", mediaPk2, TelemetryService.ServerHost, 15779), out outp, 45000))
             { errorMsg = "Media.pk2 bağlantı bilgisi güncellenemedi."; return false; }
 
             string shopPath = Path.Combine(baseDir, "_tools", "synced", "refshopgoods.txt");

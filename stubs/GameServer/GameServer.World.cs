@@ -216,6 +216,7 @@ namespace Stubs
             StandInCharacter c = s.Character;
             mob.Dead = true;
             mob.Aggro = null;
+            CountQuestKill(s, mob.RefObjId);
             MobEntry m = null;
             if (Db != null) Db.Mobs.TryGetValue(mob.RefObjId, out m);
             int level = m != null ? Math.Max(1, m.Level) : 1;
@@ -449,7 +450,7 @@ namespace Stubs
             else if (m.Type2 == 3) r.WriteUShort(it.Quantity);
         }
 
-        /// <summary>0x3013 in the layout the dispatch reads; no quests.</summary>
+        /// <summary>0x3013 in the layout the dispatch reads, the quests last (GameServer.Quests.cs).</summary>
         private SilkroadPacket CharacterData(StandInCharacter c)
         {
             var r = new SilkroadPacket(0x3013);
@@ -484,7 +485,7 @@ namespace Stubs
             r.WriteAscii(c.Name);
             r.WriteUInt(c.Jid);
             r.WriteUShort(0);
-            r.WriteByte(0);
+            WriteQuests(r, c.Quests);
             return r;
         }
 

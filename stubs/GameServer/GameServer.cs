@@ -39,6 +39,7 @@ namespace Stubs
         public readonly Dictionary<byte, StandInItem> Items = new Dictionary<byte, StandInItem>();
         public readonly Dictionary<uint, byte> Masteries = new Dictionary<uint, byte>();
         public readonly List<uint> Skills = new List<uint>();
+        public readonly List<StandInQuest> Quests = new List<StandInQuest>();
     }
 
     public sealed class StandInAccount

@@ -1,7 +1,8 @@
 /*
- * Console entry of the stand-in game server: reads ports, version, locale, shards and accounts from
- * the command line, starts the gateway and agent on loopback and runs until ended.
- *   GameServer GW_PORT AGENT_PORT [--version N] [--locale N] [--shard ID:NAME:ONLINE:CAPACITY]... USER:PASS:CHAR[/REFID[/LEVEL]][,CHAR...]...
+ * Console entry of the stand-in game server: reads ports, version, locale, shards, the world (game
+ * data folder and world file, GameServer.WorldFile.cs) and accounts from the command line, starts
+ * the gateway and agent on loopback and runs until ended.
+ *   GameServer GW_PORT AGENT_PORT [--version N] [--locale N] [--shard ID:NAME:ONLINE:CAPACITY]... [--world DATA_DIR WORLD_FILE] [USER:PASS:CHAR[/REFID[/LEVEL]][,CHAR...]]...
  * Without --shard one online shard (1, "StandIn") is listed.
  */
 using System;
@@ -15,7 +16,7 @@ namespace Stubs
         {
             if (args.Length < 3)
             {
-                Console.WriteLine("Kullanım: GameServer GW_PORT AGENT_PORT [--version N] [--locale N] [--shard ID:AD:ONLINE:KAPASİTE]... KULLANICI:ŞİFRE:KARAKTER[/REFID[/SEVİYE]][,...]...");
+                Console.WriteLine("Kullanım: GameServer GW_PORT AGENT_PORT [--version N] [--locale N] [--shard ID:AD:ONLINE:KAPASİTE]... [--world VERİ_KLASÖRÜ DÜNYA_DOSYASI] [KULLANICI:ŞİFRE:KARAKTER[/REFID[/SEVİYE]][,...]]...");
                 return 2;
             }
             var server = new GameServer();
@@ -23,6 +24,11 @@ namespace Stubs
             {
                 if (args[i] == "--version") server.Version = uint.Parse(args[++i]);
                 else if (args[i] == "--locale") server.Locale = byte.Parse(args[++i]);
+                else if (args[i] == "--world")
+                {
+                    server.LoadWorld(args[i + 1], args[i + 2]);
+                    i += 2;
+                }
                 else if (args[i] == "--shard")
                 {
                     string[] f = args[++i].Split(':');

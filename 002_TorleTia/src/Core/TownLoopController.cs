@@ -3239,6 +3239,8 @@ namespace TorleTia.Core
             _navReroutes = 0;
             _walkStuckCount = 0;
             _lastNavReroute = DateTime.MinValue;
+            // Only the NavMesh branch below shows a route preview; the others leave none standing.
+            _bot.SetActiveAutoPath(null, null);
 
             float sx, sy, ax, ay;
             bool haveArea;

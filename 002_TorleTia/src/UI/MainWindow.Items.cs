@@ -811,9 +811,6 @@ namespace TorleTia.UI
             var ui = new StackPanel();
             ui.Children.Add(MellezoTheme.MakeToggleRow("Uzman Mod (Tüm Modüller Kenar Çubuğunda)", _isExpertMode, v => { _isExpertMode = v; _bot.Config.SetBool("UI_ExpertMode", v); ApplySidebarModeVisuals(); UpdateStageHeaderForActivePage(); }));
             ui.Children.Add(MellezoTheme.MakeToggleRow("Simge Durumunda Sistem Tepsisine Gizle (Düşük CPU)", _bot.Config.LowCpuTrayMode, v => _bot.Config.LowCpuTrayMode = v));
-            string[] langCodes = { "tr", "en" };
-            int langIdx = Math.Max(0, Array.IndexOf(langCodes, _bot.Config.GetStr("Sys_Lang", "tr")));
-            ui.Children.Add(MakeFieldRow("Arayüz Dili", MellezoTheme.MakeCombo(new[] { "Türkçe", "English" }, langIdx, 160, (idx, _) => _bot.Config.SetStr("Sys_Lang", langCodes[idx]))));
             var compact = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             compact.Children.Add(WrapBtn(MellezoTheme.MakeButton("▣ Kompakt Moda Geç", () => SetCompactMode(true), true, false, false, 28)));
             ui.Children.Add(compact);

@@ -256,25 +256,8 @@ namespace TorleTia.UI
             centerPanel.Children.Add(_topTelemetryPanel);
 
             // ZERK Paneli (Başlık üzerine ⚡, bullet'lar alt satırda için)
-            _topZerkPill = new Border
-            {
-                Margin = new Thickness(8, 0, 0, 0),
-                Padding = new Thickness(8, 5, 8, 5),
-                CornerRadius = new CornerRadius(7),
-                Background = MellezoTheme.Solid("#131824"),
-                BorderBrush = MellezoTheme.BrBorderSubtle,
-                BorderThickness = new Thickness(1),
-                VerticalAlignment = VerticalAlignment.Center,
-                Cursor = Cursors.Hand,
-                Tag = "MELLEZO_BTN",
-                ToolTip = "Berserk (Zerk) Barı — 5/5 dolduğunda tıklayarak manuel açabilirsiniz"
-            };
-            // Unlike the profile pill, this acts on the press itself and marks it handled so no
-            // drag starts. It calls TriggerManualBerserk on every click, whatever the orbs show.
-            _topZerkPill.MouseLeftButtonDown += (s, e) => {
-                e.Handled = true;
-                _bot.TriggerManualBerserk();
-            };
+            _topZerkPill = MakeZerkPill(new Thickness(8, 5, 8, 5));
+            _topZerkPill.VerticalAlignment = VerticalAlignment.Center;
 
             // Inner container: başlık üstte, bullet'lar altta, ortalanmış
             StackPanel zerkInner = new StackPanel
@@ -377,6 +360,33 @@ namespace TorleTia.UI
 
             bar.Child = shell;
             return bar;
+        }
+
+        /// <summary>
+        /// The berserk pill of the top bar and of the compact cockpit; the caller gives its
+        /// padding and content.
+        /// </summary>
+        private Border MakeZerkPill(Thickness padding)
+        {
+            var pill = new Border
+            {
+                Margin = new Thickness(8, 0, 0, 0),
+                Padding = padding,
+                CornerRadius = new CornerRadius(7),
+                Background = MellezoTheme.Solid("#131824"),
+                BorderBrush = MellezoTheme.BrBorderSubtle,
+                BorderThickness = new Thickness(1),
+                Cursor = Cursors.Hand,
+                Tag = "MELLEZO_BTN",
+                ToolTip = "Berserk (Zerk) Barı — 5/5 dolduğunda tıklayarak manuel açabilirsiniz"
+            };
+            // Unlike the profile pill, this acts on the press itself and marks it handled so no
+            // drag starts. It calls TriggerManualBerserk on every click, whatever the orbs show.
+            pill.MouseLeftButtonDown += (s, e) => {
+                e.Handled = true;
+                _bot.TriggerManualBerserk();
+            };
+            return pill;
         }
 
         /// <summary>

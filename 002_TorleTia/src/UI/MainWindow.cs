@@ -4,7 +4,7 @@
  * Navigation resolves a key against AllPages and falls back to the first page when nothing
  * matches. It restyles three sets of sidebar rows and updates the stage header. It then builds
  * each page only once through BuildPageByKey and keeps it in _pageCache. Every action that
- * rewrites the config calls InvalidateAllCachedPages (keeping the active page) and
+ * rewrites the config calls InvalidateAllCachedPages (which builds the active page again) and
  * SyncQuickSettingWidgets afterwards, so pages built earlier do not keep showing old values.
  * Outcomes and errors are reported through _bot.AddLog rather than dialogs.
  */
@@ -178,9 +178,9 @@ namespace TorleTia.UI
         }
 
         /// <summary>
-        /// When UndoLastChange reports success, all cached pages except the active one are dropped
-        /// and the quick widgets are resynced, so the restored values show. When there is nothing
-        /// to undo, only a warning is logged and the UI is left unchanged.
+        /// When UndoLastChange reports success, all cached pages are dropped, the visible one is
+        /// built again and the quick widgets are resynced, so the restored values show. When
+        /// there is nothing to undo, only a warning is logged and the UI is left unchanged.
         /// </summary>
         private void HandleUndoClick()
         {

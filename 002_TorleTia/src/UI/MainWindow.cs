@@ -186,7 +186,7 @@ namespace TorleTia.UI
         {
             if (_bot.UndoLastChange())
             {
-                InvalidateAllCachedPages(preserveActive: true);
+                InvalidateAllCachedPages();
                 SyncQuickSettingWidgets();
             }
             else
@@ -252,7 +252,7 @@ namespace TorleTia.UI
                         _bot.SyncConfigToEngines();
                         _bot.SyncAutoLoginToProxy();
                         _bot.RequestAutoSave();
-                        InvalidateAllCachedPages(preserveActive: true);
+                        InvalidateAllCachedPages();
                         SyncQuickSettingWidgets();
                         _bot.AddLog("green", "Profil başarıyla içe aktarıldı: " + System.IO.Path.GetFileName(dlg.FileName));
                     }
@@ -289,7 +289,7 @@ namespace TorleTia.UI
             _bot.Config.ResetToDefaults();
             _bot.SyncConfigToEngines();
             _bot.RequestAutoSave();
-            InvalidateAllCachedPages(preserveActive: true);
+            InvalidateAllCachedPages();
             SyncQuickSettingWidgets();
             _bot.AddLog("gold", "Ayarlar varsayılan değerlere döndürüldü (Geri Al ile eski ayarlarınıza dönebilirsiniz).");
         }

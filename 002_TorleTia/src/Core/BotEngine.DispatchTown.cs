@@ -16,6 +16,7 @@
  *   0xB0A2 mastery: result, uint masteryId, byte new level; 0xB0A1 skill: result, uint skillId
  *   0xB069 party match register: result, uint matchId; 0xB06B party match delete: result
  *   0x706D party match join request: as HandlePartyMatchJoinRequest reads it
+ *   0x3080 party invitation: uint inviter uid, byte party type; answered 0x3080: byte 1 yes, 2 no
  *   0x3065 party data: uint leader member id, byte party type, byte count + count × member
  *   0x3864 party update: byte kind; 1 dismissed; 2 joined + member; 3 left: uint member id;
  *          6 hp/mp: uint member id, byte hp step, byte mp step;
@@ -95,6 +96,9 @@ namespace TorleTia.Core
                     break;
                 case 0x706D:
                     StatParty.HandlePartyMatchJoinRequest(p);
+                    break;
+                case 0x3080:
+                    PartyPet.OnPartyInvite(p.ReadUInt());
                     break;
                 case 0xB069:
                     if (p.ReadByte() == 1) StatParty.OnPartyMatchRegistered(p.ReadUInt());

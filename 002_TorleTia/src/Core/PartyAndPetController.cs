@@ -1,7 +1,7 @@
 /*
  * Keeps the party (members keyed by member id, the leader and the party type), the players seen
  * nearby and the summoned attack pet, all guarded by the bot's StateLock, and sends the party and
- * pet packets: kick, leave, invite, pet commands, pet summon and unsummon. The packet dispatch
+ * pet packets: kick, leave, invite, the answer to an invitation, pet commands, pet summon and unsummon. The packet dispatch
  * feeds it through the On* methods. Combat actions it is told about give the leader's current
  * target and the mobs that hit other party members, which the mob scoring reads.
  * TickPetProtection keeps the attack pet going: HP and HGP items below their thresholds, Grass of
@@ -317,6 +317,18 @@ namespace TorleTia.Core
             if (!inParty) p.WriteByte((byte)_bot.Config.GetInt("Party_MatchType", 5));
             _bot.Proxy.SendToAgentServer(p);
             _bot.AddLog("info", "Partiye davet gönderildi → " + target.Name);
+        }
+
+        /// <summary>An invitation from a player (world uid): yes with AutoAcceptParty when the inviter passes the name list, else no.</summary>
+        public void OnPartyInvite(uint inviterUid)
+        {
+            string name;
+            lock (_bot.StateLock) name = NearbyPlayers.TryGetValue(inviterUid, out TrackedPlayer t) ? t.Name : null;
+            bool accept = _bot.Config.AutoAcceptParty && IsPartyInviteAllowed(name);
+            var p = new SilkroadPacket(0x3080, false, false);
+            p.WriteByte(accept ? (byte)1 : (byte)2);
+            _bot.Proxy.SendToAgentServer(p);
+            _bot.AddLog(accept ? "green" : "info", "Parti daveti " + (accept ? "kabul edildi (0x3080)" : "reddedildi (0x3080)") + (name == null ? "" : " → " + name) + ".");
         }
 
         // ─── Fed by the packet dispatch ───

@@ -5,10 +5,11 @@
  * a bot engine to it. Alim stands at a hunting spot outside Jangan with HP/MP potions, a return and
  * a resurrection scroll, gold and one learned attack skill; three monsters stand around it and
  * Jangan's potion seller, storage and teleport gate stand in town. Login() logs in clientless and
- * waits until the bot is in game.
+ * waits until the bot is in game; LoginVeli() does the same for a second relay and bot as Veli.
  */
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Stubs;
@@ -32,6 +33,8 @@ namespace Tests
         {
             Name = "Alim", Level = 10, Hp = 1000, MaxHp = 1000, Mp = 500, MaxMp = 500, Gold = 5000, X = SpotX, Y = SpotY
         };
+        public readonly StandInCharacter Veli = new StandInCharacter { Name = "Veli" };
+        private readonly List<IDisposable> _others = new List<IDisposable>();
 
         public WorldFixture()
         {
@@ -59,7 +62,7 @@ namespace Tests
 
             Server = new GameServer { Db = Db, TownX = TownCatalog.Jangan.CenterX, TownY = TownCatalog.Jangan.CenterY };
             var account = new StandInAccount { User = "ali", Pass = "gizli" };
-            account.Characters.Add(new StandInCharacter { Name = "Veli" });
+            account.Characters.Add(Veli);
             account.Characters.Add(Character);
             Server.Accounts["ali"] = account;
             Server.Shards.Add(new StandInShard { Id = 1, Name = "StandIn", Capacity = 1000 });
@@ -92,6 +95,22 @@ namespace Tests
             WaitFor(() => Bot.State.InGame);
         }
 
+        /// <summary>A second relay and bot in the same world, logged in clientless as Veli standing beside Alim.</summary>
+        public BotEngine LoginVeli()
+        {
+            Veli.X = Character.X + 5;
+            Veli.Y = Character.Y;
+            var proxy = new ProxyEngine { TargetHost = "127.0.0.1", TargetGatewayPort = Server.GatewayPort, ClientVersion = Server.Version, ClientLocale = Server.Locale };
+            var bot = new BotEngine(Db, proxy) { ProfilesDir = Dir };
+            _others.Add(bot);
+            _others.Add(proxy);
+            bot.Config.AutoSelectCharName = Veli.Name;
+            string err;
+            Assert.True(proxy.ConnectClientlessDirectly("ali", "gizli", out err), err);
+            WaitFor(() => bot.State.InGame);
+            return bot;
+        }
+
         /// <summary>Waits up to the given seconds for the condition, then asserts it.</summary>
         public static void WaitFor(Func<bool> condition, int seconds = 10)
         {
@@ -112,6 +131,7 @@ namespace Tests
 
         public void Dispose()
         {
+            _others.ForEach(o => o.Dispose());
             Bot.Dispose();
             Proxy.Dispose();
             Server.Dispose();

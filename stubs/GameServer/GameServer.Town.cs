@@ -119,6 +119,12 @@ namespace Stubs
                 case 0x3080: AnswerInvite(s, p.ReadByte() == 1); break;
                 case 0x7061: Leave(s); break;
                 case 0x7025: Chat(s, p); break;
+                case 0x7063: Kick(s, p.ReadUInt()); break;
+                case 0x7069:
+                case 0x706B:
+                case 0x706C:
+                case 0x706D:
+                case 0x706E: HandlePartyMatch(s, p); break;
                 default: handled = false; break;
             }
         }

@@ -108,6 +108,7 @@ namespace Stubs
                         Send(s, Hp(c.UniqueId, c.Hp, c.Mp));
                         if (c.Hp == 0) StopFighting(s);
                     }
+                    CharactersTick();
                 }
             }
         }
@@ -160,6 +161,7 @@ namespace Stubs
             WritePos(r, x, y);
             Send(s, r);
             UpdateView(s);
+            ShowMove(s, r);
         }
 
         /// <summary>0x7074: 1 then 4 (skill, target flag, target) or 2 (pickup); 2 cancels.</summary>
@@ -362,7 +364,7 @@ namespace Stubs
         private void UpdateView(Session s)
         {
             StandInCharacter c = s.Character;
-            var inView = _entities.Where(e => Math.Sqrt((e.X - c.X) * (e.X - c.X) + (e.Y - c.Y) * (e.Y - c.Y)) <= ViewRange).ToList();
+            var inView = _entities.Concat(Players(s)).Where(e => Math.Sqrt((e.X - c.X) * (e.X - c.X) + (e.Y - c.Y) * (e.Y - c.Y)) <= ViewRange).ToList();
             var add = inView.Where(e => !s.Seen.Contains(e.UniqueId)).ToList();
             var gone = s.Seen.Where(u => !inView.Any(e => e.UniqueId == u)).ToList();
             foreach (var e in add) s.Seen.Add(e.UniqueId);
@@ -417,6 +419,7 @@ namespace Stubs
                 r.WriteUInt(e.Hp);
                 r.WriteUInt(e.MaxHp);
             }
+            else WritePlayer(r, e);
         }
 
         private static void WritePos(SilkroadPacket r, float x, float y)

@@ -3,7 +3,8 @@
  * nearby and the summoned attack pet, all guarded by the bot's StateLock, and sends the party and
  * pet packets: kick, leave, invite, the answer to an invitation, pet commands, pet summon and
  * unsummon. The packet dispatch feeds it through the On* methods. Combat actions it is told
- * about give the leader's current target and the mobs that hit other party members, which the mob scoring reads.
+ * about give the leader's current target and the mobs that hit other party members, which the
+ * mob scoring reads.
  * TickPetProtection keeps the attack pet going: HP and HGP items below their thresholds, Grass of
  * Life on a dead pet's scroll, a summon when no pet is out and attack orders on the character's
  * target. TickAutoInvite invites nearby players while auto invite is on.

@@ -43,12 +43,13 @@ namespace Tests
                 w.Bot.Config.PartyWhitelist = "Kara";
                 w.Login();
                 BotEngine veli = w.LoginVeli();
+                veli.Config.AutoAcceptParty = true;
+                veli.Config.PartyWhitelist = "Kara, Alim";
                 WorldFixture.WaitFor(() => w.Bot.PartyPet.NearbyPlayers.ContainsKey(w.Veli.UniqueId) && veli.PartyPet.NearbyPlayers.ContainsKey(w.Character.UniqueId));
 
                 Assert.True(veli.PartyPet.InvitePlayerByName("Alim"));
                 Assert.Equal(2, w.Next(0x3080).ReadByte());
-                w.Bot.Config.PartyWhitelist = "Kara, Veli";
-                Assert.True(veli.PartyPet.InvitePlayerByName("Alim"));
+                Assert.True(w.Bot.PartyPet.InvitePlayerByName("Veli"));
                 Assert.Equal(1, w.Next(0x3080).ReadByte());
                 WorldFixture.WaitFor(() => w.Bot.State.PartyMemberCount == 2);
             }

@@ -378,7 +378,7 @@ namespace Stubs
             if (err == 0) Send(s, SkillPointUpdate(c));
         }
 
-        /// <summary>0x70A1: a skill of Db whose mastery level and skill points suffice.</summary>
+        /// <summary>0x70A1: a skill of Db whose mastery level and skill points suffice; it replaces the lower levels of its group.</summary>
         private void LearnSkill(Session s, uint id)
         {
             StandInCharacter c = s.Character;
@@ -391,6 +391,7 @@ namespace Stubs
             var r = Result16(0xB0A1, err);
             if (err == 0)
             {
+                c.Skills.RemoveAll(o => Db.Skills.TryGetValue(o, out var os) && os.Level < sk.Level && os.Group == sk.Group);
                 c.Skills.Add(id);
                 c.SkillPoints -= (uint)sk.ReqLearnSp;
                 r.WriteUInt(id);

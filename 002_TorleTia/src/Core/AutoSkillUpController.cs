@@ -72,13 +72,7 @@ namespace TorleTia.Core
                         if (kv == targetSkillId) continue;
                         if (!_bot.Db.Skills.TryGetValue(kv, out var s)) continue;
 
-                        bool sameGroup =
-                            (target.GroupId > 0 && s.GroupId > 0)
-                                ? (s.GroupId == target.GroupId)
-                                : (!string.IsNullOrEmpty(target.Group) &&
-                                   string.Equals(s.Group, target.Group, StringComparison.OrdinalIgnoreCase));
-
-                        if (sameGroup)
+                        if (IsSameSkillGroup(s, target))
                             prevIds.Add(kv);
                     }
                 }
@@ -97,6 +91,15 @@ namespace TorleTia.Core
                 _skillUpgradeInFlightUntil = DateTime.Now.AddMilliseconds(2200);
                 _wantsSafeUpgradeWindow = false;
             }
+        }
+
+        /// <summary>Two levels of one skill: the same group id when both have one, else the same group name.</summary>
+        internal static bool IsSameSkillGroup(SkillEntry s, SkillEntry target)
+        {
+            return (target.GroupId > 0 && s.GroupId > 0)
+                ? (s.GroupId == target.GroupId)
+                : (!string.IsNullOrEmpty(target.Group) &&
+                   string.Equals(s.Group, target.Group, StringComparison.OrdinalIgnoreCase));
         }
 
         public static SilkroadPacket BuildMasteryUpPacket(uint masteryId, byte byValue = 1)

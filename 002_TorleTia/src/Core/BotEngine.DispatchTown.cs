@@ -224,14 +224,49 @@ namespace TorleTia.Core
             if (p.ReadByte() == 1)
             {
                 uint id = p.ReadUInt();
-                lock (StateLock) State.LearnedSkills.Add(id);
+                bool replaced;
+                lock (StateLock) replaced = ReplaceOlderSkillLevelsLocked(id);
                 SkillUp.OnSkillLearnAck(true, id, 0);
+                if (replaced) RequestAutoSave("Skill Yükseltme");
                 AddLog("green", "Skill öğrenildi: " + (Db.Skills.TryGetValue(id, out var s) ? s.DisplayName : "#" + id) + ".");
                 return;
             }
             ushort err = ReadError(p);
             SkillUp.OnSkillLearnAck(false, 0, err);
             AddLog("warn", "Skill öğrenilemedi (0xB0A1 err=0x" + err.ToString("X4") + ").");
+        }
+
+        /// <summary>
+        /// Adds a learned skill; a new level takes the older levels' place in the learned skills,
+        /// the attack and buff lists (same position) and the imbue setting, so the next cast uses
+        /// it. True when a setting changed.
+        /// </summary>
+        private bool ReplaceOlderSkillLevelsLocked(uint id)
+        {
+            bool changed = false;
+            if (Db.Skills.TryGetValue(id, out var learned))
+            {
+                foreach (uint old in State.LearnedSkills.Where(o => o != id && Db.Skills.TryGetValue(o, out var os) && os.Level < learned.Level
+                                                                && AutoSkillUpController.IsSameSkillGroup(os, learned)).ToList())
+                {
+                    State.LearnedSkills.Remove(old);
+                    foreach (var list in new[] { Config.AttackSkillIds, Config.BuffSkillIds, Config.EmergencyBuffSkillIds })
+                    {
+                        int i = list.IndexOf(old);
+                        if (i < 0) continue;
+                        if (list.Contains(id)) list.RemoveAt(i);
+                        else list[i] = id;
+                        changed = true;
+                    }
+                    if (Config.ImbueSkillId == old)
+                    {
+                        Config.ImbueSkillId = id;
+                        changed = true;
+                    }
+                }
+            }
+            State.LearnedSkills.Add(id);
+            return changed;
         }
 
         // ── Parti ────────────────────────────────────────────────────

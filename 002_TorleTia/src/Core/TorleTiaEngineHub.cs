@@ -1,6 +1,7 @@
 /*
- * Gathers the engine's smaller session services: the named training areas and which one is
- * active, the timer behind the "no mob attacked us" return trigger, event and unique alert sounds
+ * Gathers the engine's smaller session services: the named training areas, which one is active
+ * and the move to the next one at the active area's switch level, the launched client's memory
+ * trim, the timer behind the "no mob attacked us" return trigger, event and unique alert sounds
  * with their settings, the notification and player-attack lists the UI shows, the party taxi
  * passengers with their countdown, PM warning and kick, the custom town purchases, the academy
  * password answer and the profile list and switch. Each UI list is locked on itself. Sounds play
@@ -9,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Media;
@@ -65,9 +67,14 @@ namespace TorleTia.Core
         private DateTime _lastSlowTick = DateTime.MinValue;
         private string _lastAttackerName;
         private DateTime _lastAttackerAt = DateTime.MinValue;
+        private DateTime _lastMemoryTrimAt = DateTime.MinValue;
+        private int _areaSwitchedAtLevel;
 
         [DllImport("winmm.dll")]
         private static extern int waveOutSetVolume(IntPtr hwo, uint dwVolume);
+
+        [DllImport("psapi.dll")]
+        private static extern bool EmptyWorkingSet(IntPtr hProcess);
 
         public TorleTiaEngineHub(BotEngine bot)
         {
@@ -89,7 +96,8 @@ namespace TorleTia.Core
 
         /// <summary>
         /// Runs on every engine tick. Time spent stopped, dead or on a town trip does not count as
-        /// hunting without being attacked. Once a second it runs the taxi countdown and auto invite.
+        /// hunting without being attacked. Once a second it runs the taxi countdown, auto invite and
+        /// the area switch by level, and once a minute the client memory trim when it is on.
         /// </summary>
         public void Tick(DateTime now)
         {
@@ -98,6 +106,42 @@ namespace TorleTia.Core
             _lastSlowTick = now;
             TickTaxi(now);
             _bot.PartyPet.TickAutoInvite(now);
+            TickAreaSwitchLevel();
+            if (_bot.Config.GetBool("ReduceMemoryEnabled", false) && (now - _lastMemoryTrimAt).TotalSeconds >= 60)
+            {
+                _lastMemoryTrimAt = now;
+                TrimClientMemory();
+            }
+        }
+
+        /// <summary>
+        /// Moves on to the next training area once the character's level reaches the active area's
+        /// switch level (above 0); once a level, so areas with lower switch levels do not chain. It
+        /// waits while a town trip runs or the job / fortress protection is on.
+        /// </summary>
+        private void TickAreaSwitchLevel()
+        {
+            if (_bot.TownLoop.IsActive || _bot.State.IsJobOrFortressLocked) return;
+            int level = _bot.State.Level, switchLevel;
+            lock (TrainingAreas)
+                switchLevel = ActiveTrainingAreaIndex >= 0 && ActiveTrainingAreaIndex < TrainingAreas.Count ? TrainingAreas[ActiveTrainingAreaIndex].AutoSwitchLevel : 0;
+            if (switchLevel <= 0 || level < switchLevel || level == _areaSwitchedAtLevel) return;
+            _areaSwitchedAtLevel = level;
+            _bot.AddLog("gold", "Alan geçiş seviyesine ulaşıldı (Lv." + level + ").");
+            _bot.SwitchToNextTrainingArea();
+        }
+
+        /// <summary>Trims the working set of the client this relay launched; off Windows the call fails quietly.</summary>
+        private void TrimClientMemory()
+        {
+            int pid = _bot.Proxy.LaunchedClientPid;
+            if (pid <= 0) return;
+            try
+            {
+                using (var p = Process.GetProcessById(pid))
+                    EmptyWorkingSet(p.Handle);
+            }
+            catch { }
         }
 
         // ─── Sounds and notifications ───

@@ -573,6 +573,7 @@ namespace TorleTia.Core
                 err = "sro_client.exe bulunamadı: " + exe;
                 return false;
             }
+            ClientWindowHelper.EnsureClientDpiAndFullscreenCompat(exe);
             try
             {
                 var p = Process.Start(new ProcessStartInfo { FileName = exe, Arguments = "0 /22 0 1", WorkingDirectory = clientDir, UseShellExecute = false });

@@ -106,6 +106,7 @@ namespace Stubs
                         Send(s, Action(0, e.UniqueId, NextUid(), c.UniqueId, 0));
                         c.Hp = c.Hp > MobDamage ? c.Hp - MobDamage : 0;
                         Send(s, Hp(c.UniqueId, c.Hp, c.Mp));
+                        if (c.Hp > 0) MaybeBadStatus(s);
                         if (c.Hp == 0) StopFighting(s);
                     }
                 }
@@ -137,6 +138,7 @@ namespace Stubs
             }
             else if (p.Opcode == 0x7074) Command(s, p);
             else if (p.Opcode == 0x704C) UseItem(s, p);
+            else if (p.Opcode == 0x70A7 || p.Opcode == 0x7150 || p.Opcode == 0x7157) Alchemy(s, p);
             else if (p.Opcode == 0x3053 && c.Hp == 0)
             {
                 c.Hp = c.MaxHp;
@@ -202,6 +204,7 @@ namespace Stubs
                 return;
             }
             mob.Hp = mob.Hp > SkillDamage ? mob.Hp - SkillDamage : 0;
+            FillBerserk(s);
             if (mob.Aggro == null)
             {
                 mob.Aggro = s;
@@ -311,7 +314,7 @@ namespace Stubs
             ItemKind kind = c.Items.TryGetValue(slot, out item) && Db != null && Db.Items.TryGetValue(item.RefObjId, out it) && it.UseTypeCode == code
                 ? it.Kind : ItemKind.Other;
             bool ok = kind == ItemKind.ResScroll ? c.Hp == 0
-                : c.Hp > 0 && (kind == ItemKind.HpPot || kind == ItemKind.MpPot || kind == ItemKind.ReturnScroll);
+                : c.Hp > 0 && (kind == ItemKind.HpPot || kind == ItemKind.MpPot || kind == ItemKind.ReturnScroll || IsStatusItem(kind));
             var r = new SilkroadPacket(0xB04C);
             if (!ok)
             {
@@ -327,6 +330,7 @@ namespace Stubs
             r.WriteByte(slot);
             r.WriteUShort(item.Quantity);
             Send(s, r);
+            if (UseStatusItem(s, kind)) return;
             if (kind == ItemKind.ReturnScroll)
             {
                 After(1000, () => { if (c.Hp > 0 && s.Character == c) Teleport(s, TownX, TownY); });
@@ -461,7 +465,7 @@ namespace Stubs
             r.WriteULong(c.Exp);
             r.WriteUInt(c.SkillPoints);
             r.WriteUShort(c.StatPoints);
-            r.WriteByte(0);
+            r.WriteByte(BerserkGauge(c));
             r.WriteULong(c.Gold);
             foreach (uint v in new[] { c.Hp, c.Mp, c.MaxHp, c.MaxMp }) r.WriteUInt(v);
             r.WriteByte(c.Capacity);

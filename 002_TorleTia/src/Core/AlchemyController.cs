@@ -1,12 +1,13 @@
 /*
  * Dismantles equipment with rondos and works through the alchemist queue. Auto dismantle takes the
  * bag items the item filter marks for dismantling and that are not protected, one at a time: it
- * sends 0x7157 (1, item slot, rondo slot) and waits until the slot empties or changes; a slot that
- * stays for 4 s, or that the server refused (the reply handler adds it), is skipped until the
- * session's item state is reset. The queue holds elixir fusing up to a target plus (0x7150: 2, 3,
- * count, item slot, elixir slot and, with a catalyst, a lucky powder slot) and magic stone fusing
- * a given number of times (0x7151: 2, 4, item slot, stone slot). All state is kept under the
- * engine's StateLock, as the reply handlers already hold it when they call in.
+ * sends 0x7157 (1, item slot, rondo slot) and waits for its reply or for the slot to empty or
+ * change; a slot that stays for 4 s, or that the server refused, is skipped until the session's
+ * item state is reset. The queue holds elixir fusing up to a target plus (0x7150: 2, 3, count,
+ * item slot, elixir slot and, with a catalyst, a lucky powder slot; its reply is read by
+ * OnFuseReply) and magic stone fusing a given number of times (0x7151: 2, 4, item slot, stone
+ * slot). All state is kept under the engine's StateLock, as the reply handlers already hold it
+ * when they call in.
  */
 using System;
 using System.Collections.Generic;
@@ -162,6 +163,18 @@ namespace TorleTia.Core
             _nextStepAt = now.AddMilliseconds(600);
         }
 
+        /// <summary>The dismantle reply while the run waits for one: a done item counts, a refused one is skipped.</summary>
+        public void OnDismantleReply(bool ok)
+        {
+            lock (_bot.StateLock)
+            {
+                if (_pendingSlot == 255) return;
+                if (ok) _dismantledCount++;
+                else _dismantleSkipSlots.Add(_pendingSlot);
+                _pendingSlot = 255;
+            }
+        }
+
         /// <summary>Dismantle request; its reply goes to the engine's dismantle ack handler.</summary>
         public static SilkroadPacket BuildDismantlePacket(byte itemSlot, byte rondoSlot)
         {
@@ -173,9 +186,9 @@ namespace TorleTia.Core
         }
 
         /// <summary>
-        /// Runs the first queued or running entry one step every 3 s: an enhance entry is done at
-        /// its target plus, a stone entry after TargetValue stones; a missing item or material
-        /// marks it failed.
+        /// Runs the first queued or running entry one step at each fuse reply, or 3 s after a step
+        /// without one: an enhance entry is done at its target plus, a stone entry after
+        /// TargetValue stones; a missing item or material marks it failed.
         /// </summary>
         private void TickQueue(DateTime now)
         {
@@ -237,6 +250,29 @@ namespace TorleTia.Core
             }
             _bot.Proxy.SendToAgentServer(pkt);
             _nextStepAt = now.AddSeconds(3);
+        }
+
+        /// <summary>
+        /// Fuse reply (0xB150): 1, byte fused (1 the plus rose, 0 it failed and was reset), byte
+        /// item slot, byte new plus; or 2, ushort error. The item takes the new plus; a failed or
+        /// refused fuse marks the running entry failed, and the next step follows at once.
+        /// </summary>
+        public void OnFuseReply(SilkroadPacket p)
+        {
+            bool ok = p.ReadByte() == 1;
+            string error = null;
+            AlchemyQueueEntry e;
+            lock (_bot.StateLock)
+            {
+                if (!ok) error = "birleştirme reddedildi (0x" + (p.Remaining >= 2 ? p.ReadUShort() : 0).ToString("X4") + ")";
+                else if (p.ReadByte() != 1) error = "Elixir tutmadı, eşya +0'a döndü";
+                if (ok && _bot.State.Inventory.TryGetValue(p.ReadByte(), out var item)) item.Plus = p.ReadByte();
+                e = _queueCurrent;
+                if (e == null || e.Status != "İşleniyor") return;
+                if (error != null) e.Status = "Hata";
+                _nextStepAt = DateTime.MinValue;
+            }
+            if (error != null) _bot.AddLog("warn", "Simya kuyruğu: " + (e.ItemName ?? "#" + e.EquipSlot) + " — " + error + ".");
         }
 
         /// <summary>Elixirs come per family: weapon, shield, accessory, and armour for the rest.</summary>

@@ -128,7 +128,11 @@ namespace TorleTia.Core
             catch { }
         }
 
-        /// <summary>Slotta parçalama cevabı: 1=OK, diğer değerler hata.</summary>
+        /// <summary>
+        /// Dismantle reply (0xB157): 1, byte item slot, byte count + the material item records; or
+        /// 2, ushort error. The item leaves the bag and the materials enter it; the reply goes to
+        /// the hunting-time dismantle when it waits for one, else to the alchemy page's run.
+        /// </summary>
         private void OnSpotDismantleAck(SilkroadPacket p)
         {
             try
@@ -141,11 +145,18 @@ namespace TorleTia.Core
                 {
                     lock (StateLock)
                     {
+                        State.Inventory.Remove(p.ReadByte());
+                        for (int i = p.ReadByte(); i > 0; i--)
+                        {
+                            InventoryItem it = ReadInventoryItemPublic(p);
+                            State.Inventory[it.Slot] = it;
+                        }
                         if (_spotDismantlePendingSlot != 255)
                         {
                             _spotDismantleSkipSlots.Remove(_spotDismantlePendingSlot);
                             Alchemy.ClearDismantleSkipSlot(_spotDismantlePendingSlot);
                         }
+                        else Alchemy.OnDismantleReply(true);
                         _spotDismantlePendingSlot = 255;
                     }
                     return;
@@ -173,6 +184,7 @@ namespace TorleTia.Core
                         _spotDismantleSkipSlots.Add(pending);
                         Alchemy.AddDismantleSkipSlot(pending);
                     }
+                    if (pending == 255) Alchemy.OnDismantleReply(false);
                 }
 
                 // Logging runs outside the lock. Code 0 is not logged, even though it still marked

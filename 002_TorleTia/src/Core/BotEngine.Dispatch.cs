@@ -610,13 +610,12 @@ namespace TorleTia.Core
         }
 
         /// <summary>
-        /// Item use: 1, byte slot, ushort quantity left; or 2, ushort error, byte slot. A rondo's
-        /// reply is the dismantle reply; a refused resurrection scroll leaves the scroll for 60 s
-        /// (the town rebirth goes next), a refused return scroll tells the town loop.
+        /// Item use: 1, byte slot, ushort quantity left; or 2, ushort error, byte slot. A refused
+        /// resurrection scroll leaves the scroll for 60 s (the town rebirth goes next), a refused
+        /// return scroll tells the town loop.
         /// </summary>
         private void OnItemUse(SilkroadPacket p)
         {
-            var copy = new SilkroadPacket(p.Opcode, p.GetBytes(), false, false);
             bool ok = p.ReadByte() == 1;
             ushort err = ok ? (ushort)0 : p.ReadUShort();
             byte slot = p.ReadByte();
@@ -630,7 +629,6 @@ namespace TorleTia.Core
                     if (it.Quantity == 0) State.Inventory.Remove(slot);
                 }
             }
-            if (kind == ItemKind.Rondo && _spotDismantlePendingSlot != 255) OnSpotDismantleAck(copy);
             if (ok) return;
             if (kind == ItemKind.ResScroll)
             {

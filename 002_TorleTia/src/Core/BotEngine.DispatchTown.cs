@@ -22,8 +22,8 @@
  *          7 moved: uint member id, pos; 9 new leader: uint member id
  *     member: uint member id, ascii name, uint refObjId, byte level, byte hp step, byte mp step, pos
  *     (pos as the main dispatch reads it: region, then x, height and z)
- *   0xB0C5 pet command ack, 0xB157 dismantle, 0x3026 chat, 0x317A/0xB0D8/0xB0D9 quests: as their
- *   parsers read them
+ *   0xB0C5 pet command ack, 0xB150 fuse, 0xB157 dismantle, 0x3026 chat, 0x317A/0xB0D8/0xB0D9
+ *   quests: as their parsers read them
  *   0xB034 item move: byte type, result, then on success by type:
  *     0 bag move, 1 storage move: byte from, byte to, ushort quantity (0 = whole stack)
  *     2 deposit: byte bag slot, byte storage slot; 3 withdraw: byte storage slot, byte bag slot
@@ -116,6 +116,9 @@ namespace TorleTia.Core
                 case 0xB050:
                 case 0xB051:
                     OnStatPointReply(p.ReadByte() == 1, p.Opcode == 0xB051);
+                    break;
+                case 0xB150:
+                    Alchemy.OnFuseReply(p);
                     break;
                 case 0xB157:
                     OnSpotDismantleAck(p);

@@ -339,14 +339,15 @@ namespace TorleTia.Core
         }
 
         /// <summary>
-        /// Uses a rondo on the next bag item the filter marks for dismantling, one at a time; the
-        /// reply (OnSpotDismantleAck) clears the pending slot, and one with no reply for 6 s is
-        /// skipped.
+        /// Dismantles the next bag item the filter marks for dismantling with a rondo (0x7157), one
+        /// at a time; the reply (OnSpotDismantleAck) clears the pending slot, and one with no reply
+        /// for 6 s is skipped.
         /// </summary>
         private bool TrySpotDismantle(DateTime now)
         {
             if (now < _spotDismantleFullUntil || now < _spotDismantleNoRondoUntil) return false;
-            InventoryItem target, rondo;
+            InventoryItem target;
+            byte rondoSlot;
             lock (StateLock)
             {
                 if (_spotDismantlePendingSlot != 255)
@@ -356,12 +357,12 @@ namespace TorleTia.Core
                     _spotDismantlePendingSlot = 255;
                 }
                 target = Alchemy.FindNextDismantleTarget();
-                byte rondoSlot = target == null || _spotDismantleSkipSlots.Contains(target.Slot) ? (byte)255 : Alchemy.FindRondoSlot(false);
-                if (rondoSlot == 255 || !State.Inventory.TryGetValue(rondoSlot, out rondo)) return false;
+                rondoSlot = target == null || _spotDismantleSkipSlots.Contains(target.Slot) ? (byte)255 : Alchemy.FindRondoSlot(false);
+                if (rondoSlot == 255) return false;
                 _spotDismantlePendingSlot = target.Slot;
                 _spotDismantleSentAt = now;
             }
-            UseInventoryItemWithTargetByte(rondo, target.Slot);
+            Proxy.SendToAgentServer(AlchemyController.BuildDismantlePacket(target.Slot, rondoSlot));
             AddLog("info", "Slotta parçalanıyor: " + (target.Meta != null ? target.Meta.DisplayName : "#" + target.RefObjId));
             _lastAction = now;
             _nextPveActionAt = now.AddMilliseconds(900);

@@ -21,6 +21,7 @@ namespace Tests
     {
         public const uint Gold = 1, HpPot = 4, MpPot = 11, ReturnScroll = 61, ResScroll = 2198, Elixir = 3671;
         public const uint AttackSkill = 30, Monster = 1933;
+        public const uint HorseScroll = 2137, PickPetScroll = 2148;
         public const float SpotX = 6040, SpotY = 1050;
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "torletia_world_" + Guid.NewGuid().ToString("N"));
@@ -41,6 +42,8 @@ namespace Tests
             {
                 "1\tITEM_ETC_GOLD_01\t3\t3\t5\t0\t0\t0\t0\t1",
                 "4\tITEM_ETC_HP_POTION_01\t3\t3\t1\t1\t0\t1\t1\t50",
+                "2137\tITEM_COS_C_HORSE1\t3\t3\t3\t2\t0\t1\t1\t10",
+                "2148\tITEM_COS_P_RABBIT\t3\t2\t1\t2\t0\t1\t1\t1",
                 "11\tITEM_ETC_MP_POTION_01\t3\t3\t1\t2\t0\t1\t1\t50",
                 "61\tITEM_ETC_SCROLL_RETURN_01\t3\t3\t3\t1\t0\t1\t1\t20",
                 "2198\tITEM_ETC_SCROLL_RESURRECTION\t3\t3\t13\t6\t0\t1\t1\t10",
@@ -50,6 +53,8 @@ namespace Tests
             File.WriteAllLines(Path.Combine(data, "mobs_80.tsv"), new[]
             {
                 "1933\tMOB_CH_MANGNYANG\t2\t1\t0\t0\t5\t300",
+                "1912\tCOS_C_HORSE1\t2\t3\t1\t0\t1\t500",
+                "1914\tCOS_P_RABBIT\t2\t3\t4\t0\t1\t300",
                 "2005\tNPC_CH_POTION\t2\t2\t0\t0\t1\t1",
                 "2013\tNPC_CH_WAREHOUSE_M\t2\t2\t0\t0\t1\t1",
                 "2094\tSTORE_CH_GATE\t2\t2\t0\t0\t1\t1"

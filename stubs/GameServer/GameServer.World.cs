@@ -103,6 +103,7 @@ namespace Stubs
                             continue;
                         }
                         e.NextHit = now.AddMilliseconds(MobHitMs);
+                        if (HitCos(s, e)) continue;
                         Send(s, Action(0, e.UniqueId, NextUid(), c.UniqueId, 0));
                         c.Hp = c.Hp > MobDamage ? c.Hp - MobDamage : 0;
                         Send(s, Hp(c.UniqueId, c.Hp, c.Mp));
@@ -122,6 +123,7 @@ namespace Stubs
         private void InGame(Session s, SilkroadPacket p)
         {
             StandInCharacter c = s.Character;
+            if (CosPacket(s, p)) return;
             bool handled = true;
             if (p.Opcode == 0x3012)
             {

@@ -439,8 +439,8 @@ namespace TorleTia.Core
         }
 
         /// <summary>
-        /// HP/MP: uint uniqueId, byte flags (1 hp, 2 mp, 4 bad status), then a uint for each flag
-        /// set. Our HP reaching 0 is a death; a monster's is a kill when we fought it.
+        /// HP/MP: uint uniqueId, byte flags (1 hp, 2 mp, 4 bad status, 8 a pet's HGP), then a uint
+        /// for each flag set. Our HP reaching 0 is a death; a monster's is a kill when we fought it.
         /// </summary>
         private void OnHpMp(SilkroadPacket p)
         {
@@ -449,6 +449,7 @@ namespace TorleTia.Core
             long hp = (flags & 1) != 0 ? p.ReadUInt() : -1;
             long mp = (flags & 2) != 0 ? p.ReadUInt() : -1;
             long bad = (flags & 4) != 0 ? p.ReadUInt() : -1;
+            long hgp = (flags & 8) != 0 ? p.ReadUInt() : -1;
             bool died = false;
             lock (StateLock)
             {
@@ -482,7 +483,7 @@ namespace TorleTia.Core
                     }
                 }
             }
-            if (uid != 0 && uid == PartyPet.Pet.UniqueId) PartyPet.OnCosUpdate(uid, hp, -1);
+            if (uid != 0 && uid == PartyPet.Pet.UniqueId) PartyPet.OnCosUpdate(uid, hp, (int)hgp);
             else if (uid != 0 && uid == Horse.HorseUid && hp >= 0 && _horseMaxHp > 0) Horse.OnHorseHp(uid, Pct(hp, _horseMaxHp));
             if (!died) return;
             AddLog("warn", "☠ Karakter öldü (" + State.AreaLabel + ").");

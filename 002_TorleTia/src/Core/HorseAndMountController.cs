@@ -53,7 +53,7 @@ namespace TorleTia.Core
             _bot.AddLog("green", "Binek çağrıldı (#" + uid + ").");
         }
 
-        /// <summary>An HP of 0 counts as the horse's death.</summary>
+        /// <summary>An HP of 0 counts as the horse's death, which raises the TransportDied sound event.</summary>
         public void OnHorseHp(uint uid, int hpPercent)
         {
             lock (_lock)
@@ -65,6 +65,7 @@ namespace TorleTia.Core
                 _diedAt = DateTime.Now;
             }
             _bot.AddLog("warn", "Binek öldü.");
+            _bot.Mellezo.TriggerSoundEvent("TransportDied", "#" + uid, false);
         }
 
         public void OnMountChanged(uint uid, bool mounted)

@@ -1953,10 +1953,16 @@ namespace TorleTia.Core
         /// Returns true on arrival or when it gives up. Inner waypoints are accepted within 3.6 m
         /// when the next one is in line of sight, otherwise 2.3 m; the last uses arriveMeters. Two
         /// stuck recoveries rebuild the path, up to 4 times. The walk gives up 75 s after the last
-        /// waypoint, or 20 s after the path runs out.
+        /// waypoint, or 20 s after the path runs out. A mounted character first gets off: the
+        /// dismount is asked again (at most every 1.5 s) until the server confirms it.
         /// </summary>
         private bool WalkToNpc(TownNpcSpec spec, float arriveMeters)
         {
+            if (_bot.Horse.IsMounted)
+            {
+                _bot.Horse.EnsureDismounted(false);
+                return false;
+            }
             GetLiveOrSpecNpcPoint(spec, out float nx, out float ny);
             if (Dist(_bot.State.WorldX, _bot.State.WorldY, nx, ny) <= arriveMeters) return true;
 

@@ -112,20 +112,13 @@ namespace Stubs
             CosOwner o = CosOf(s);
             Cos cos = summon ? null : OwnCos(o, p.ReadUInt());
             bool ok = c.Hp > 0 && (summon ? Summon(s, o, slot, it) : cos != null && cos.Hp > 0 && (it.Kind == ItemKind.PetHp || cos.Kind == 3));
-            var r = new SilkroadPacket(0xB04C);
             if (!ok)
             {
-                r.WriteByte(2);
-                r.WriteUShort(1);
-                r.WriteByte(slot);
-                Send(s, r);
+                Send(s, UseReply(false, slot, 0));
                 return true;
             }
             if (it.Type2 == 3 && --item.Quantity == 0) c.Items.Remove(slot);
-            r.WriteByte(1);
-            r.WriteByte(slot);
-            r.WriteUShort(item.Quantity);
-            Send(s, r);
+            Send(s, UseReply(true, slot, item.Quantity));
             if (cos == null) return true;
             if (it.Kind == ItemKind.PetHp) cos.Hp = Math.Min(cos.MaxHp, cos.Hp + cos.MaxHp / 2);
             else cos.Hgp = (ushort)Math.Min(10000, cos.Hgp + 2500);
@@ -386,10 +379,7 @@ namespace Stubs
                 if (Npc(s, p.ReadUInt(), true) == null) err = 0x1C01;
                 else
                 {
-                    if (qty == 0 || qty > it.Quantity) qty = it.Quantity;
-                    StandInShopItem good = ShopGoods.Find(g => g.RefObjId == it.RefObjId);
-                    c.Gold += Math.Max(1UL, (good != null ? good.Price : 2UL) / 2) * qty;
-                    it.Quantity -= qty;
+                    qty = Sell(c, it, qty);
                     if (it.Quantity == 0) pet.Bag.Remove(from);
                     r.WriteByte(1);
                     r.WriteUInt(uid);

@@ -296,10 +296,7 @@ namespace Stubs
                 else if (slot < 13 || !c.Items.TryGetValue(slot, out it)) err = 0x1801;
                 else
                 {
-                    if (qty == 0 || qty > it.Quantity) qty = it.Quantity;
-                    StandInShopItem good = ShopGoods.Find(g => g.RefObjId == it.RefObjId);
-                    c.Gold += Math.Max(1UL, (good != null ? good.Price : 2UL) / 2) * qty;
-                    it.Quantity -= qty;
+                    qty = Sell(c, it, qty);
                     if (it.Quantity == 0) c.Items.Remove(slot);
                     r.WriteByte(1);
                     r.WriteByte(slot);
@@ -327,6 +324,16 @@ namespace Stubs
             }
             Send(s, r);
             if (err == 0 && type != 0 && type != 1 && type != 3) Send(s, GoldUpdate(c));
+        }
+
+        /// <summary>Sells qty of the stack (0 or more than it holds: all of it) for half the shop price, at least 1; returns the quantity sold.</summary>
+        private ushort Sell(StandInCharacter c, StandInItem it, ushort qty)
+        {
+            if (qty == 0 || qty > it.Quantity) qty = it.Quantity;
+            StandInShopItem good = ShopGoods.Find(g => g.RefObjId == it.RefObjId);
+            c.Gold += Math.Max(1UL, (good != null ? good.Price : 2UL) / 2) * qty;
+            it.Quantity -= qty;
+            return qty;
         }
 
         private static byte FreeBagSlot(StandInCharacter c)

@@ -308,6 +308,17 @@ namespace Stubs
             UpdateViews();
         }
 
+        /// <summary>0xB04C: 1, byte slot, ushort quantity left; or a refusal: 2, ushort 1, byte slot.</summary>
+        private static SilkroadPacket UseReply(bool ok, byte slot, ushort left)
+        {
+            var r = new SilkroadPacket(0xB04C);
+            r.WriteByte((byte)(ok ? 1 : 2));
+            if (!ok) r.WriteUShort(1);
+            r.WriteByte(slot);
+            if (ok) r.WriteUShort(left);
+            return r;
+        }
+
         /// <summary>0x704C: bag slot and the item's use code; HP/MP potions heal half, the return scroll teleports to town after 1 s.</summary>
         private void UseItem(Session s, SilkroadPacket p)
         {
@@ -320,21 +331,14 @@ namespace Stubs
                 ? it.Kind : ItemKind.Other;
             bool ok = kind == ItemKind.ResScroll ? c.Hp == 0
                 : c.Hp > 0 && (kind == ItemKind.HpPot || kind == ItemKind.MpPot || kind == ItemKind.ReturnScroll || IsStatusItem(kind));
-            var r = new SilkroadPacket(0xB04C);
             if (!ok)
             {
-                r.WriteByte(2);
-                r.WriteUShort(1);
-                r.WriteByte(slot);
-                Send(s, r);
+                Send(s, UseReply(false, slot, 0));
                 return;
             }
             item.Quantity--;
             if (item.Quantity == 0) c.Items.Remove(slot);
-            r.WriteByte(1);
-            r.WriteByte(slot);
-            r.WriteUShort(item.Quantity);
-            Send(s, r);
+            Send(s, UseReply(true, slot, item.Quantity));
             if (UseStatusItem(s, kind)) return;
             if (kind == ItemKind.ReturnScroll)
             {

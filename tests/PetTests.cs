@@ -17,7 +17,7 @@ namespace Tests
             using (var w = new WorldFixture())
             {
                 w.Character.Items[17] = new StandInItem { RefObjId = WorldFixture.PickPetScroll };
-                w.Bot.ItemFilter.Deserialize(WorldFixture.Elixir + ":P");
+                w.Bot.Config.LootElixirPowder = true;
                 w.Login();
                 w.Bot.SendUseInventoryItem(w.Bot.State.Inventory[17]);
                 WorldFixture.WaitFor(() => w.Bot.PickPet.HasPickPet);

@@ -185,9 +185,18 @@ namespace Stubs
             return r;
         }
 
-        /// <summary>The cos goes away (0x3016); a horse leaves its rider on foot.</summary>
+        /// <summary>The cos goes away (0x3016); a horse leaves its rider on foot, and a dead pet's scroll shows it dead (0x3040: slot, 0x40, state 4).</summary>
         private void Gone(Session s, CosOwner o, Cos cos)
         {
+            if (cos.Hp == 0)
+                foreach (byte slot in o.Pets.Where(kv => kv.Value == cos).Select(kv => kv.Key))
+                {
+                    var d = new SilkroadPacket(0x3040);
+                    d.WriteByte(slot);
+                    d.WriteByte(0x40);
+                    d.WriteByte(4);
+                    Send(s, d);
+                }
             if (o.Horse == cos)
             {
                 o.Horse = null;

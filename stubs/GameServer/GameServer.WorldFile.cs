@@ -5,6 +5,10 @@
  *   spawn REFID X Y                           a monster or NPC
  *   drop REFID                                an item each killed monster leaves
  *   shop NPCREFID TAB SLOT REFID PRICE        a good of an NPC shop
+ *   fuse PERCENT SEED                         the elixir fuse's success chance and the chances' seed
+ *   badstatus PERCENT                         the chance of a monster's hit to set a bad status
+ *   speeddrug SKILLID                         the buff a speed drug gives
+ *   material REFID                            an item each dismantle gives
  *   account USER PASS                         an account; the char lines below are its characters
  *   char NAME REFID LEVEL HP MP X Y GOLD      a character; the lines below are its own:
  *   item SLOT REFID QUANTITY, skill ID, mastery ID LEVEL, quest ID MONSTER COUNT KILLED
@@ -42,6 +46,19 @@ namespace Stubs
                         break;
                     case "shop":
                         ShopGoods.Add(new StandInShopItem { NpcRefObjId = uint.Parse(f[1]), Tab = byte.Parse(f[2]), Slot = byte.Parse(f[3]), RefObjId = uint.Parse(f[4]), Price = uint.Parse(f[5]) });
+                        break;
+                    case "fuse":
+                        FuseSuccessPercent = int.Parse(f[1]);
+                        Seed = int.Parse(f[2]);
+                        break;
+                    case "badstatus":
+                        BadStatusPercent = int.Parse(f[1]);
+                        break;
+                    case "speeddrug":
+                        SpeedDrugSkill = uint.Parse(f[1]);
+                        break;
+                    case "material":
+                        DismantleMaterials.Add(uint.Parse(f[1]));
                         break;
                     case "account":
                         account = Accounts[f[1]] = new StandInAccount { User = f[1], Pass = f[2] };

@@ -163,14 +163,13 @@ namespace TorleTia.Core
             _nextStepAt = now.AddMilliseconds(600);
         }
 
-        /// <summary>The dismantle reply while the run waits for one: a done item counts, a refused one is skipped.</summary>
-        public void OnDismantleReply(bool ok)
+        /// <summary>A refused dismantle while the run waits for one: its slot is skipped at once.</summary>
+        public void OnDismantleRefused()
         {
             lock (_bot.StateLock)
             {
                 if (_pendingSlot == 255) return;
-                if (ok) _dismantledCount++;
-                else _dismantleSkipSlots.Add(_pendingSlot);
+                _dismantleSkipSlots.Add(_pendingSlot);
                 _pendingSlot = 255;
             }
         }

@@ -130,8 +130,9 @@ namespace TorleTia.Core
 
         /// <summary>
         /// Dismantle reply (0xB157): 1, byte item slot, byte count + the material item records; or
-        /// 2, ushort error. The item leaves the bag and the materials enter it; the reply goes to
-        /// the hunting-time dismantle when it waits for one, else to the alchemy page's run.
+        /// 2, ushort error. The item leaves the bag and the materials enter it, which the
+        /// hunting-time dismantle and the alchemy page's run both see; a refusal goes to the
+        /// hunting-time dismantle when it waits for one, else to the page's run.
         /// </summary>
         private void OnSpotDismantleAck(SilkroadPacket p)
         {
@@ -156,7 +157,6 @@ namespace TorleTia.Core
                             _spotDismantleSkipSlots.Remove(_spotDismantlePendingSlot);
                             Alchemy.ClearDismantleSkipSlot(_spotDismantlePendingSlot);
                         }
-                        else Alchemy.OnDismantleReply(true);
                         _spotDismantlePendingSlot = 255;
                     }
                     return;
@@ -184,7 +184,7 @@ namespace TorleTia.Core
                         _spotDismantleSkipSlots.Add(pending);
                         Alchemy.AddDismantleSkipSlot(pending);
                     }
-                    if (pending == 255) Alchemy.OnDismantleReply(false);
+                    if (pending == 255) Alchemy.OnDismantleRefused();
                 }
 
                 // Logging runs outside the lock. Code 0 is not logged, even though it still marked

@@ -25,14 +25,14 @@ namespace TorleTia.Core
                 // The radius never goes below 10, so a configured value of 5 becomes 10; the
                 // default is 45.
                 double pickR = Math.Max(10, Config.GetInt("Area_PickRadius", 45));
-                // With Pet_StrictFilter off the pet also goes for what the character would pick.
+                // With Pet_StrictFilter on the pet goes only for items whose rule has the Pet flag.
                 // Drops of kind SosSomSun rank 10, Elixir ranks 5 and everything else ranks 1,
                 // with the nearest drop winning among equal ranks. FirstOrDefault gives null when
                 // no drop passes the filters.
                 return State.Drops.Values
                     .Where(d => !IsDropOwnedByOtherPlayer(d, now) && !IsDropInPickBackoffLocked(d.UniqueId, now)
                              && CanPickDropIntoPetBagLocked(d)
-                             && (Config.GetBool("Pet_StrictFilter", true) ? ItemFilter.ShouldPetPick(d.RefObjId, d.Kind, d.Name) : ShouldLoot(d))
+                             && (Config.GetBool("Pet_StrictFilter", true) ? ItemFilter.TryGetRule(d.RefObjId, out var rule) && rule.PetPick : ItemFilter.ShouldPetPick(d.RefObjId, d.Kind, d.Name))
                              && Dist(State.WorldX, State.WorldY, d.WorldX, d.WorldY) <= pickR)
                     .OrderByDescending(d => d.Kind == ItemKind.SosSomSun ? 10 : (d.Kind == ItemKind.Elixir ? 5 : 1))
                     .ThenBy(d => Dist(State.WorldX, State.WorldY, d.WorldX, d.WorldY))

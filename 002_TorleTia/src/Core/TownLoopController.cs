@@ -1954,11 +1954,12 @@ namespace TorleTia.Core
         /// when the next one is in line of sight, otherwise 2.3 m; the last uses arriveMeters. Two
         /// stuck recoveries rebuild the path, up to 4 times. The walk gives up 75 s after the last
         /// waypoint, or 20 s after the path runs out. A mounted character first gets off: the
-        /// dismount is asked again (at most every 1.5 s) until the server confirms it.
+        /// dismount is asked again (at most every 1.5 s) while it stays mounted, for at most the
+        /// walk's 75 s.
         /// </summary>
         private bool WalkToNpc(TownNpcSpec spec, float arriveMeters)
         {
-            if (_bot.Horse.IsMounted)
+            if (_bot.Horse.IsMounted && (DateTime.Now - _phaseStarted).TotalSeconds <= 75)
             {
                 _bot.Horse.EnsureDismounted(false);
                 return false;

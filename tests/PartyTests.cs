@@ -1,8 +1,8 @@
 /*
  * Tests of the party jobs with two bots in one stand-in world (WorldFixture): an invitation by
- * name forms the party, whose data follows a member's move and ends with a kick; the automatic
- * answer to an invitation follows the name list; a party match entry is listed, joined through
- * its master's answer and deleted.
+ * name, which the bot leaves to the player without auto accept, forms the party, whose data
+ * follows a member's move and ends with a kick; the automatic answer to an invitation follows the
+ * name list; a party match entry is listed, joined through its master's answer and deleted.
  */
 using Stubs;
 using TorleTia.Core;
@@ -13,16 +13,22 @@ namespace Tests
     public sealed class PartyTests
     {
         [Fact]
-        public void InviteByName_FormsTheParty_ThatFollowsAMoveAndEndsWithAKick()
+        public void InviteByName_LeftToThePlayerWithoutAutoAccept_FormsTheParty_ThatFollowsAMoveAndEndsWithAKick()
         {
             using (var w = new WorldFixture())
             {
                 w.Login();
                 BotEngine veli = w.LoginVeli();
-                veli.Config.AutoAcceptParty = true;
+                bool invited = false;
+                veli.Proxy.OnServerPacket += p => { if (p.Opcode == 0x3080) invited = true; };
                 WorldFixture.WaitFor(() => w.Bot.PartyPet.NearbyPlayers.ContainsKey(w.Veli.UniqueId));
 
                 Assert.True(w.Bot.PartyPet.InvitePlayerByName("Veli"));
+                WorldFixture.WaitFor(() => invited);
+                var yes = new SilkroadPacket(0x3080);
+                yes.WriteByte(1);
+                veli.Proxy.SendToAgentServer(yes);
+                Assert.Equal(1, w.Next(0x3080).ReadByte());
                 WorldFixture.WaitFor(() => w.Bot.PartyPet.Members.ContainsKey(w.Veli.UniqueId) && veli.PartyPet.Members.ContainsKey(w.Character.UniqueId));
                 Assert.Equal(w.Character.UniqueId, veli.PartyPet.LeaderId);
 

@@ -320,12 +320,13 @@ namespace TorleTia.Core
             _bot.AddLog("info", "Partiye davet gönderildi → " + target.Name);
         }
 
-        /// <summary>An invitation from a player (world uid): yes with AutoAcceptParty when the inviter passes the name list, else no.</summary>
+        /// <summary>An invitation from a player (world uid): with AutoAcceptParty, yes when the inviter passes the name list, else no; without it the player answers.</summary>
         public void OnPartyInvite(uint inviterUid)
         {
+            if (!_bot.Config.AutoAcceptParty) return;
             string name;
             lock (_bot.StateLock) name = NearbyPlayers.TryGetValue(inviterUid, out TrackedPlayer t) ? t.Name : null;
-            bool accept = _bot.Config.AutoAcceptParty && IsPartyInviteAllowed(name);
+            bool accept = IsPartyInviteAllowed(name);
             var p = new SilkroadPacket(0x3080, false, false);
             p.WriteByte(accept ? (byte)1 : (byte)2);
             _bot.Proxy.SendToAgentServer(p);

@@ -182,12 +182,17 @@ namespace Tests
         }
 
         [Fact]
-        public void AutoStat_IntMode_SendsIntPoint()
+        public void AutoStat_OffSpendsNothing_IntModeSendsIntPoint()
         {
-            bot.Config.AutoStatMode = "int";
+            bot.Config.AutoStatMode = "off";
+            bot.Config.SetInt("Stat_HybridStr", 2);
             EnterGame();
             lock (bot.StateLock) bot.State.StatPoints = 2;
-            Assert.Equal(0, Next(0x7051).Length);
+            bot.StatParty.TickAutoStat(DateTime.Now);
+            bot.Config.AutoStatMode = "int";
+            var skipped = new List<SilkroadPacket>();
+            Assert.Equal(0, Next(0x7051, skipped).Length);
+            Assert.DoesNotContain(skipped, p => p.Opcode == 0x7050);
         }
 
         private BotConfig ReadProfile(string name)
@@ -201,9 +206,17 @@ namespace Tests
         public void Profiles_AutosaveUndoAndLoadProfile()
         {
             new BotConfig { HpPotPercent = 33 }.Save(Path.Combine(dir, "farm.ini"));
+            // A folder in the profile's place makes the first write fail; the next one, with the
+            // same settings, still writes.
+            Directory.CreateDirectory(Path.Combine(dir, "default.ini"));
+            bool failed = false;
+            bot.OnActivityLog += (level, text) => failed |= text.StartsWith("Otomatik kayıt hatası");
             bot.CaptureUndoBaseline();
             DateTime saved = bot.LastAutoSavedAt;
             bot.SetImbueSkill(101);
+            WaitFor(() => failed);
+            Directory.Delete(Path.Combine(dir, "default.ini"));
+            bot.RequestAutoSave();
             WaitFor(() => bot.LastAutoSavedAt > saved);
             Assert.Equal(101u, ReadProfile("default.ini").ImbueSkillId);
 

@@ -180,7 +180,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Integrity_ReportsMissingOrEmptyCoreFiles()
+        public void Integrity_ReportsMissingOrEmptyCoreFiles_AndEndsWhenTheToolHangs()
         {
             string dir = GameDir("Map.pk2");
             File.WriteAllBytes(Path.Combine(dir, "Music.pk2"), new byte[0]);
@@ -190,6 +190,13 @@ namespace Tests
             Assert.Equal("Map.pk2, Music.pk2", r.MissingCoreList);
             // The --test-update switch reports an update whatever the folder holds.
             Assert.True(IntegrityAndPatchService.CheckIntegrity(dir, null, true).NeedsMediaSync);
+
+            // A tool that fills its error pipe and never ends is killed at the inspect timeout.
+            dir = GameDir();
+            string tool = Path.Combine(dir, "_tools", "media_cfg.exe");
+            File.WriteAllText(tool, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\nexec sleep 60\n");
+            File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Assert.True(System.Threading.Tasks.Task.Run(() => IntegrityAndPatchService.CheckIntegrity(dir, null, false)).Wait(30000));
         }
 
         [Fact]

@@ -2,8 +2,8 @@
  * Tests of the engine's town dispatch through the relay against the stand-in world (WorldFixture):
  * the town loop that buys HP potions at Jangan's potion seller and walks the recorded route back,
  * the town loop that reads the storage list and deposits a valuable, a whisper answered by the
- * automatic PM reply, and the relay's server filter that keeps the bot's NPC replies from the game
- * client during the bot's own NPC session.
+ * automatic PM reply, the relay's server filter that keeps the bot's NPC replies from the game
+ * client during the bot's own NPC session, and the shop slots each town's layout gives an item.
  */
 using System;
 using System.Collections.Concurrent;
@@ -37,6 +37,19 @@ namespace Tests
                 Assert.InRange(Math.Abs(w.Character.Y - endY), 0, 5);
                 Assert.Equal(50, w.Character.Items.Values.Where(i => i.RefObjId == WorldFixture.HpPot).Sum(i => i.Quantity));
             }
+        }
+
+        [Fact]
+        public void TownItemSlots_FollowEachTownsOwnLayout()
+        {
+            byte tab, slot;
+            Assert.True(TownCatalog.Samarkand.ResolveTownItemTabSlot(59, out tab, out slot));
+            Assert.Equal(12, slot);
+            Assert.True(TownCatalog.Samarkand.ResolveTownItemTabSlot(8, out tab, out slot));
+            Assert.Equal(3, slot);
+            Assert.True(TownCatalog.Donwhang.ResolveTownItemTabSlot(57, out tab, out slot));
+            Assert.Equal(11, slot);
+            Assert.False(TownCatalog.Hotan.ResolveTownItemTabSlot(5, out tab, out slot));
         }
 
         [Fact]

@@ -92,8 +92,8 @@ namespace TorleTia.Core
             if (now < _statBackoffUntil) return;
             if ((now - _lastStatSent).TotalMilliseconds < 450) return;
 
-            // A null mode reads as off. Off still spends points when either hybrid weight is
-            // positive. Unknown modes, and off with both weights at 0, send nothing.
+            // A null mode reads as off. Off, unknown modes, and hybrid with both weights at 0
+            // send nothing.
             string mode = (_bot.Config.AutoStatMode ?? "off").ToLowerInvariant();
             int hybridStr = Math.Max(0, _bot.Config.GetInt("Stat_HybridStr", 0));
             int hybridInt = Math.Max(0, _bot.Config.GetInt("Stat_HybridInt", 0));
@@ -103,7 +103,7 @@ namespace TorleTia.Core
                 opcode = 0x7050;
             else if (mode == "int")
                 opcode = 0x7051;
-            else if (mode == "hybrid" || mode == "off")
+            else if (mode == "hybrid")
             {
                 if (hybridStr > 0 || hybridInt > 0)
                 {

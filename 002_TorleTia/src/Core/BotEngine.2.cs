@@ -456,7 +456,7 @@ namespace TorleTia.Core
                 string oldLocale = Config.GetStr("Server_Locale", "");
                 string oldVer = Config.GetStr("Server_Version", "");
 
-                Config.Load(path);
+                lock (StateLock) Config.Load(path);
 
                 // A blank or default profile label is replaced by the character's sanitized name.
                 if (string.IsNullOrWhiteSpace(Config.ActiveProfileName) || Config.ActiveProfileName == "Varsayılan")

@@ -734,8 +734,13 @@ namespace TorleTia.Core
                     else if ((flag & 0x10) != 0 && p.Remaining >= 4)
                     {
                         uint count32 = p.ReadUInt();
-                        // The 32-bit count is capped to fit Quantity, so 70000 becomes 65535.
-                        if (inv != null && inv.Meta != null && inv.Meta.Type2 != 1) inv.Quantity = (ushort)Math.Min(65535, count32);
+                        // The 32-bit count is capped to fit Quantity, so 70000 becomes 65535; it is
+                        // stored, and a 0 removes the slot, as with the 16-bit count.
+                        if (inv != null && (inv.Meta == null || inv.Meta.Type2 != 1))
+                        {
+                            inv.Quantity = (ushort)Math.Min(65535, count32);
+                            if (count32 == 0) State.Inventory.Remove(slot);
+                        }
                     }
                     // Bit 0x20 carries a socket count followed by 8 bytes per socket, all skipped.
                     if ((flag & 0x20) != 0 && p.Remaining >= 1) { byte ss = p.ReadByte(); for (int i = 0; i < ss && p.Remaining >= 8; i++) p.ReadULong(); }

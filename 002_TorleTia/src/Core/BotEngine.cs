@@ -212,6 +212,7 @@ namespace TorleTia.Core
                 // called on a regular basis; until then, later edits join the same step.
                 if (_undoGestureActive && DateTime.UtcNow >= _undoGestureEndAt)
                 {
+                    SyncEnginesToConfig();
                     _undoStableSnapshot = Config.SerializeToIniString();
                     _undoGestureActive  = false;
                 }
@@ -354,7 +355,9 @@ namespace TorleTia.Core
             }
             catch (Exception ex)
             {
-                // Errors are logged and not rethrown, so a failed write never reaches the caller.
+                // Errors are logged and not rethrown, so a failed write never reaches the caller;
+                // the snapshot is dropped so the next flush writes again.
+                _lastSavedIniSnapshot = null;
                 AddLog("warn", "Otomatik kayıt hatası: " + ex.Message);
             }
         }

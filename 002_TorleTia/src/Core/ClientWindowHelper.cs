@@ -369,6 +369,7 @@ namespace TorleTia.Core
                     ShowWindow(_hiddenClientHwnd, SW_SHOW);
                     ShowWindow(_hiddenClientHwnd, SW_RESTORE);
                     CenterWindowHandle(_hiddenClientHwnd, true, true);
+                    SetForegroundWindow(_hiddenClientHwnd);
                     _hiddenClientHwnd = System.IntPtr.Zero;
                     return false;
                 }

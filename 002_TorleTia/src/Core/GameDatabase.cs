@@ -488,8 +488,9 @@ namespace TorleTia.Core
             // A zero basicAct takes act when act is nonzero, and 2 otherwise.
             if (basicAct == 0) basicAct = (act != 0 ? act : 2);
             SkillRole role; bool buf;
-            // A null code is classified as empty.
-            ClassifySkill(code ?? "", act, isImbue, tgt, out role, out buf);
+            // A null code is treated as empty.
+            code = code ?? "";
+            ClassifySkill(code, act, isImbue, tgt, out role, out buf);
             // A nonblank raw name is trimmed and used. Otherwise the group code is prettified,
             // stripping SKILL_EU_ when the code starts with it and SKILL_CH_ otherwise.
             var n0 = !string.IsNullOrWhiteSpace(rawName) ? rawName.Trim() : PrettyName(grp, (code.StartsWith("SKILL_EU_", StringComparison.OrdinalIgnoreCase) ? "SKILL_EU_" : "SKILL_CH_"));

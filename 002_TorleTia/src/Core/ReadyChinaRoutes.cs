@@ -121,7 +121,7 @@ namespace TorleTia.Core
         {
             // Creates the target folder first, so saving into a routes directory that does not
             // exist yet still succeeds.
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("# TorleTia Route File (Mellezo Online)");
             foreach (Waypoint wp in waypoints)

@@ -398,9 +398,10 @@ namespace TorleTia.Core
         /// <summary>
         /// Maps an item reference id to the tab and slot where this town's store sells it. Both
         /// outputs are zeroed first, so they stay 0 whenever the method returns false. Tabs always
-        /// come from the town's fields. HP, MP and pill slots are picked by Name; the rest come
-        /// from fields or fixed numbers. For example, item 57 resolves to slot 8 in Hotan, 11 in
-        /// Donwhang and 12 anywhere else.
+        /// come from the town's fields. HP, MP and pill slots come from the town's slot arrays, and
+        /// Hotan and Donwhang refuse the items their layouts lack; the rest come from fields or
+        /// fixed numbers. For example, item 57 resolves to slot 8 in Hotan, 11 in Donwhang, 10 in
+        /// Samarkand and 12 anywhere else.
         /// </summary>
         public bool ResolveTownItemTabSlot(uint refObjId, out byte tab, out byte slot)
         {
@@ -408,31 +409,31 @@ namespace TorleTia.Core
             switch (refObjId)
             {
                 // HP Potions
-                case 4: if (Name == "Hotan") return false; tab = HpPotTab; slot = 0; return true;
+                case 4: if (Name == "Hotan") return false; tab = HpPotTab; slot = HpPotSlots[0]; return true;
                 // Items 4 and 5 fail in Hotan. From item 6 on, Hotan's slot is two lower than
                 // elsewhere: items 6, 7 and 8 give slots 0, 1 and 2 instead of 2, 3 and 4.
-                case 5: if (Name == "Hotan") return false; tab = HpPotTab; slot = 1; return true;
-                case 6: tab = HpPotTab; slot = (byte)(Name == "Hotan" ? 0 : 2); return true;
-                case 7: tab = HpPotTab; slot = (byte)(Name == "Hotan" ? 1 : 3); return true;
-                case 8: tab = HpPotTab; slot = (byte)(Name == "Hotan" ? 2 : 4); return true;
+                case 5: if (Name == "Hotan") return false; tab = HpPotTab; slot = HpPotSlots[1]; return true;
+                case 6: tab = HpPotTab; slot = HpPotSlots[2]; return true;
+                case 7: tab = HpPotTab; slot = HpPotSlots[3]; return true;
+                case 8: tab = HpPotTab; slot = HpPotSlots[4]; return true;
 
                 // MP Potions
-                case 11: if (Name == "Hotan") return false; tab = MpPotTab; slot = 5; return true;
+                case 11: if (Name == "Hotan") return false; tab = MpPotTab; slot = MpPotSlots[0]; return true;
                 // Items 11 and 12 fail in Hotan. Hotan's MP slots for items 13 to 15 are four
                 // lower than the generic 7 to 9, giving 3 to 5.
-                case 12: if (Name == "Hotan") return false; tab = MpPotTab; slot = 6; return true;
-                case 13: tab = MpPotTab; slot = (byte)(Name == "Hotan" ? 3 : 7); return true;
-                case 14: tab = MpPotTab; slot = (byte)(Name == "Hotan" ? 4 : 8); return true;
-                case 15: tab = MpPotTab; slot = (byte)(Name == "Hotan" ? 5 : 9); return true;
+                case 12: if (Name == "Hotan") return false; tab = MpPotTab; slot = MpPotSlots[1]; return true;
+                case 13: tab = MpPotTab; slot = MpPotSlots[2]; return true;
+                case 14: tab = MpPotTab; slot = MpPotSlots[3]; return true;
+                case 15: tab = MpPotTab; slot = MpPotSlots[4]; return true;
 
                 // Pills / Rage Pills
-                case 55: if (Name == "Donwhang") return false; tab = PillTab; slot = (byte)(Name == "Hotan" ? 6 : 10); return true;
+                case 55: if (Name == "Donwhang") return false; tab = PillTab; slot = PillSlots[0]; return true;
                 // Hotan maps items 55 to 59 onto slots 6 to 10. Donwhang refuses item 55 and maps
                 // items 56 to 59 onto slots 10 to 13, one lower than the generic 11 to 14.
-                case 56: tab = PillTab; slot = (byte)(Name == "Hotan" ? 7 : Name == "Donwhang" ? 10 : 11); return true;
-                case 57: tab = PillTab; slot = (byte)(Name == "Hotan" ? 8 : Name == "Donwhang" ? 11 : 12); return true;
-                case 58: tab = PillTab; slot = (byte)(Name == "Hotan" ? 9 : Name == "Donwhang" ? 12 : 13); return true;
-                case 59: tab = PillTab; slot = (byte)(Name == "Hotan" ? 10 : Name == "Donwhang" ? 13 : 14); return true;
+                case 56: tab = PillTab; slot = PillSlots[1]; return true;
+                case 57: tab = PillTab; slot = PillSlots[2]; return true;
+                case 58: tab = PillTab; slot = PillSlots[3]; return true;
+                case 59: tab = PillTab; slot = PillSlots[4]; return true;
 
                 // Arrows and Return Scrolls
                 case 61: tab = ReturnScrollTab; slot = ReturnScrollSlot; return true;

@@ -277,7 +277,7 @@ namespace TorleTia.UI
                 case "quest":
                     g.Children.Add(new System.Windows.Media.GeometryDrawing(GoldGrad, PenGoldThin, ParseGeo("M 10,8.5 L 22,8.5 L 22,23.5 L 10,23.5 Z")));
                     g.Children.Add(new System.Windows.Media.GeometryDrawing(null, PenGoldLine, ParseGeo("M 8.5,8.5 L 23.5,8.5 M 8.5,23.5 L 23.5,23.5")));
-                    g.Children.Add(new System.Windows.Media.GeometryDrawing(ObsInterior, null, ParseGeo("M 12.5,12.5 L 19.5,12.5 M 12.5,15.5 L 19.5,15.5 M 12.5,18.5 L 17.5,18.5")));
+                    g.Children.Add(new System.Windows.Media.GeometryDrawing(null, MakePen(ObsInterior, 1.2), ParseGeo("M 12.5,12.5 L 19.5,12.5 M 12.5,15.5 L 19.5,15.5 M 12.5,18.5 L 17.5,18.5")));
                     g.Children.Add(new System.Windows.Media.GeometryDrawing(CrimsonGrad, null, new System.Windows.Media.EllipseGeometry(new System.Windows.Point(19.5, 20), 2.0, 2.0)));
                     break;
                 case "conditions":

@@ -206,18 +206,32 @@ namespace Tests
         public void Profiles_AutosaveUndoAndLoadProfile()
         {
             new BotConfig { HpPotPercent = 33 }.Save(Path.Combine(dir, "farm.ini"));
-            // A folder in the profile's place makes the first write fail; the next one, with the
-            // same settings, still writes.
+            // A folder in the profile's place makes a write fail, first of the default profile,
+            // then of the character's; the next flush, with the same settings, still writes.
             Directory.CreateDirectory(Path.Combine(dir, "default.ini"));
             bool failed = false;
-            bot.OnActivityLog += (level, text) => failed |= text.StartsWith("Otomatik kayıt hatası");
+            bot.OnActivityLog += (level, text) => failed |= text.Contains("kayıt hatası") || text.Contains("kaydetme hatası");
             bot.CaptureUndoBaseline();
             DateTime saved = bot.LastAutoSavedAt;
             bot.SetImbueSkill(101);
             WaitFor(() => failed);
             Directory.Delete(Path.Combine(dir, "default.ini"));
+            Directory.CreateDirectory(Path.Combine(dir, "Alim.ini"));
+            lock (bot.StateLock) { bot.State.InGame = true; bot.State.CharName = "Alim"; }
+            // The first failed character save also names the profile, so the second one keeps
+            // the settings as they were.
+            for (int i = 0; i < 2; i++)
+            {
+                failed = false;
+                saved = bot.LastAutoSavedAt;
+                bot.RequestAutoSave();
+                WaitFor(() => failed && bot.LastAutoSavedAt > saved);
+            }
+            Directory.Delete(Path.Combine(dir, "Alim.ini"));
+            saved = bot.LastAutoSavedAt;
             bot.RequestAutoSave();
             WaitFor(() => bot.LastAutoSavedAt > saved);
+            Assert.Equal(101u, ReadProfile("Alim.ini").ImbueSkillId);
             Assert.Equal(101u, ReadProfile("default.ini").ImbueSkillId);
 
             saved = bot.LastAutoSavedAt;

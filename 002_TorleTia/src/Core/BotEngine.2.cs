@@ -420,6 +420,8 @@ namespace TorleTia.Core
             }
             catch (Exception ex)
             {
+                // The snapshot is dropped so the next auto-save flush writes again.
+                _lastSavedIniSnapshot = null;
                 AddLog("warn", "Profil kaydetme hatası: " + ex.Message);
                 return false;
             }

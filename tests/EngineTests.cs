@@ -246,6 +246,19 @@ namespace Tests
             bot.SetImbueSkill(202);
             WaitFor(() => bot.LastAutoSavedAt > saved);
             Assert.Equal(202u, ReadProfile("farm.ini").ImbueSkillId);
+            // Undo goes back to the profile as it was loaded.
+            Assert.True(bot.UndoLastChange());
+            Assert.Equal(new[] { 0, 33 }, new[] { (int)bot.Config.ImbueSkillId, bot.Config.HpPotPercent });
+        }
+
+        [Fact]
+        public void ApplyPreset_TakesTheTopRankOfEachLine_AndNoImbueForAEuropeanBuild()
+        {
+            db.AddOrUpdateSkill(501, "SKILL_EU_WIZARD_EARTHA", "SKILL_EU_WIZARD_EARTHA_01", 1, 0, 10, 1000, 300, 0, 0, true, 1, false, false, null, null);
+            db.AddOrUpdateSkill(502, "SKILL_EU_WIZARD_EARTHA", "SKILL_EU_WIZARD_EARTHA_02", 2, 0, 20, 1000, 300, 0, 0, true, 1, false, false, null, null);
+            bot.ApplyPreset("eu_wiz_bard", false);
+            Assert.Equal(0u, bot.Config.ImbueSkillId);
+            Assert.Equal(new uint[] { 502 }, bot.Config.AttackSkillIds);
         }
 
         [Fact]

@@ -62,7 +62,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PartyMatchEntry_IsListed_JoinedThroughItsMaster_AndDeleted()
+        public void PartyMatchEntry_IsListed_JoinedThroughItsMaster_AndDeletedOrEndedWithTheSession()
         {
             using (var w = new WorldFixture())
             {
@@ -85,6 +85,12 @@ namespace Tests
                 WorldFixture.WaitFor(() => w.Bot.PartyPet.Members.ContainsKey(w.Veli.UniqueId) && veli.PartyPet.Members.ContainsKey(w.Character.UniqueId));
 
                 Assert.True(w.Bot.StatParty.DeletePartyMatchNow());
+                WorldFixture.WaitFor(() => w.Bot.StatParty.ActivePartyMatchId == 0);
+
+                // A lost session takes its listing with it, so the next session lists anew.
+                Assert.True(w.Bot.StatParty.OpenPartyMatchNow());
+                WorldFixture.WaitFor(() => w.Bot.StatParty.ActivePartyMatchId != 0);
+                w.Bot.Proxy.DisconnectSession();
                 WorldFixture.WaitFor(() => w.Bot.StatParty.ActivePartyMatchId == 0);
             }
         }

@@ -181,7 +181,7 @@ namespace TorleTia.Core
 
         /// <summary>
         /// Returns false with no known listing or no connection. The id is cleared only when
-        /// OnPartyMatchDeleted runs.
+        /// OnPartyMatchDeleted runs or the session is lost.
         /// </summary>
         public bool DeletePartyMatchNow()
         {

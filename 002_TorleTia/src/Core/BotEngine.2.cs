@@ -51,7 +51,7 @@ namespace TorleTia.Core
                     : Db.Skills.Values;
 
                 var imbue = availableSkills
-                    .Where(s => s.Code.StartsWith(preset.ImbueMatch, StringComparison.OrdinalIgnoreCase))
+                    .Where(s => preset.ImbueMatch.Length > 0 && s.Code.StartsWith(preset.ImbueMatch, StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(s => s.ReqMasteryLvl)
                     .ThenByDescending(s => s.Level)
                     .FirstOrDefault();
@@ -474,11 +474,12 @@ namespace TorleTia.Core
                 if (string.IsNullOrWhiteSpace(Config.GetStr("Server_Locale", "")) && !string.IsNullOrWhiteSpace(oldLocale)) Config.Extra["Server_Locale"] = oldLocale;
                 if (string.IsNullOrWhiteSpace(Config.GetStr("Server_Version", "")) && !string.IsNullOrWhiteSpace(oldVer)) Config.Extra["Server_Version"] = oldVer;
 
-                // The loaded Config is pushed to the engines and the proxy, and the snapshot
-                // records the loaded state as saved.
+                // The loaded Config is pushed to the engines and the proxy, the snapshot records
+                // the loaded state as saved, and it becomes the state the next undo returns to.
                 SyncConfigToEngines();
                 SyncAutoLoginToProxy();
                 _lastSavedIniSnapshot = Config.SerializeToIniString();
+                CaptureUndoBaseline();
                 loaded = true;
                 AddLog("gold", "Karakter profili otomatik yüklendi: " + ActiveProfileName);
             }
@@ -556,6 +557,7 @@ namespace TorleTia.Core
                         State.CurrentTargetId = 0;
                     }
                     Horse.ResetSession();
+                    StatParty.Reset();
                     BotRunning = false;
                     TownLoop.Abort(null);
                     _pendingAutoStartAt = DateTime.MinValue;

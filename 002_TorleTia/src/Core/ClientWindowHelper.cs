@@ -262,8 +262,9 @@ namespace TorleTia.Core
         {
             // Polls every 350 ms for up to 18 s, falling back to any sro_client window while the
             // given PID has none. The first window found gets one full center with focus after a
-            // further 250 ms. After that, for 8 s, a window is moved only if it is clipped, and it
-            // is not refocused. All errors are swallowed.
+            // further 250 ms, unless the start-up hide took it meanwhile. After that, for 8 s, a
+            // window is moved only if it is clipped, and it is not refocused. All errors are
+            // swallowed.
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
@@ -282,6 +283,7 @@ namespace TorleTia.Core
                         if (!didFullCenter)
                         {
                             Thread.Sleep(250);
+                            if (hWnd == _hiddenClientHwnd) break;
                             CenterWindowHandle(hWnd, false, true);
                             didFullCenter = true;
                             clipLoopUntil = DateTime.UtcNow.AddSeconds(8);

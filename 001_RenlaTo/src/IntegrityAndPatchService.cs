@@ -144,7 +144,7 @@ namespace RenlaTo
             {
                 r.IsUpToDate = false; r.NeedsMediaSync = true; r.PendingUpdateMb = totalMb;
                 r.StatusTitle = "GÜNCELLEME GEREKLİ  ·  DOSYALAR GÜNCEL DEĞİL";
-                r.VersionBadge = string.Format(CultureInfo.InvariantCulture, "v1.80.13 → v{0}  ·  {1:0.0} MB", "1.80.14", totalMb);
+                r.VersionBadge = string.Format(CultureInfo.InvariantCulture, "v1.80.13 → v{0}  ·  {1:0.0} MB", TelemetryService.ClientVersion, totalMb);
                 return r;
             }
 
@@ -171,7 +171,7 @@ namespace RenlaTo
                 // forces a media sync.
                 cfgHasTargets = outp.IndexOf("Mellezo Online", StringComparison.OrdinalIgnoreCase) >= 0
                              && outp.IndexOf(TelemetryService.ServerHost, StringComparison.OrdinalIgnoreCase) >= 0
-                             && outp.IndexOf(15779.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) >= 0;
+                             && outp.IndexOf(TelemetryService.GatewayPort.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) >= 0;
             }
 
             // Stale means some tool file is more than two seconds newer than Media.pk2, e.g.
@@ -179,7 +179,7 @@ namespace RenlaTo
             bool staleTools = toolTicks > 0 && (mf.LastWriteTimeUtc.Ticks + TimeSpan.FromSeconds(2).Ticks < toolTicks);
             // True only when the saved record matches the version, the archive's exact length and
             // write time, and the current tool signature.
-            bool fastGood = prefs != null && prefs.VerifiedVersion == "1.80.14" && prefs.VerifiedMediaLength == mf.Length
+            bool fastGood = prefs != null && prefs.VerifiedVersion == TelemetryService.ClientVersion && prefs.VerifiedMediaLength == mf.Length
                          && prefs.VerifiedMediaTicks == mf.LastWriteTimeUtc.Ticks && prefs.VerifiedToolsSig == curSig;
 
             // Fresh tool files alone are tolerated when the saved record still matches, since that
@@ -188,14 +188,14 @@ namespace RenlaTo
             {
                 r.IsUpToDate = false; r.NeedsMediaSync = true; r.PendingUpdateMb = totalMb;
                 r.StatusTitle = "GÜNCELLEME GEREKLİ  ·  DOSYALAR GÜNCEL DEĞİL";
-                r.VersionBadge = string.Format(CultureInfo.InvariantCulture, "v1.80.13 → v{0}  ·  {1:0.0} MB", "1.80.14", totalMb);
+                r.VersionBadge = string.Format(CultureInfo.InvariantCulture, "v1.80.13 → v{0}  ·  {1:0.0} MB", TelemetryService.ClientVersion, totalMb);
                 return r;
             }
 
             // Refreshes the record on a passing check so later runs can take the fastGood path.
             if (prefs != null && !fastGood)
             {
-                prefs.VerifiedVersion = "1.80.14"; prefs.VerifiedMediaLength = mf.Length; prefs.VerifiedMediaTicks = mf.LastWriteTimeUtc.Ticks; prefs.VerifiedToolsSig = curSig;
+                prefs.VerifiedVersion = TelemetryService.ClientVersion; prefs.VerifiedMediaLength = mf.Length; prefs.VerifiedMediaTicks = mf.LastWriteTimeUtc.Ticks; prefs.VerifiedToolsSig = curSig;
                 prefs.Save(baseDir);
             }
 
@@ -224,7 +224,7 @@ namespace RenlaTo
             string outp;
             // The connection patch must succeed before any content import; its failure aborts the
             // whole update.
-            if (!RunMediaCfg(baseDir, string.Format("patch \"{0}\" \"Mellezo Online\" {1} {2}", mediaPk2, TelemetryService.ServerHost, 15779), out outp, 45000))
+            if (!RunMediaCfg(baseDir, string.Format("patch \"{0}\" \"Mellezo Online\" {1} {2}", mediaPk2, TelemetryService.ServerHost, TelemetryService.GatewayPort), out outp, 45000))
             { errorMsg = "Media.pk2 bağlantı bilgisi güncellenemedi."; return false; }
 
             string shopPath = Path.Combine(baseDir, "_tools", "synced", "refshopgoods.txt");
@@ -262,7 +262,7 @@ namespace RenlaTo
             FileInfo fm = new FileInfo(mediaPk2);
             long t; double sMb;
             string sig = ComputeToolsSignature(baseDir, out t, out sMb);
-            if (prefs != null) { prefs.VerifiedVersion = "1.80.14"; prefs.VerifiedMediaLength = fm.Length; prefs.VerifiedMediaTicks = fm.LastWriteTimeUtc.Ticks; prefs.VerifiedToolsSig = sig; prefs.Save(baseDir); }
+            if (prefs != null) { prefs.VerifiedVersion = TelemetryService.ClientVersion; prefs.VerifiedMediaLength = fm.Length; prefs.VerifiedMediaTicks = fm.LastWriteTimeUtc.Ticks; prefs.VerifiedToolsSig = sig; prefs.Save(baseDir); }
             if (onProgress != null) onProgress(100, "İSTEMCİ HAZIR  ·  DOSYALAR GÜNCEL");
             return true;
         }

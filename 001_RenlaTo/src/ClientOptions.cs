@@ -13,17 +13,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Globalization;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using WinForms = System.Windows.Forms;
 
 namespace RenlaTo
 {

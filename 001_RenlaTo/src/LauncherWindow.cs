@@ -54,7 +54,7 @@ namespace RenlaTo
         private ComboBox resolutionCombo, qualityCombo;
         private Slider mainVolumeSlider, musicVolumeSlider;
 
-        public LauncherWindow(string baseDir, bool testFlag)
+        public LauncherWindow(string baseDir, bool testUpdate)
         {
             this.baseDir = baseDir;
             this.prefs = LauncherPrefs.Load(baseDir);
@@ -74,7 +74,7 @@ namespace RenlaTo
 
             telemetryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
             telemetryTimer.Tick += delegate { RefreshTelemetry(); };
-            Loaded += delegate { StartCheck(testFlag); RefreshTelemetry(); telemetryTimer.Start(); };
+            Loaded += delegate { StartCheck(testUpdate); RefreshTelemetry(); telemetryTimer.Start(); };
             Closed += delegate { telemetryTimer.Stop(); };
         }
 

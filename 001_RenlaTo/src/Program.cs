@@ -10,15 +10,8 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using WinForms = System.Windows.Forms;
 
 namespace RenlaTo
 {
@@ -86,10 +79,7 @@ namespace RenlaTo
                 baseDir = Environment.CurrentDirectory;
             }
 
-            baseDir = baseDir.TrimEnd(new char[]
-            {
-                Path.DirectorySeparatorChar
-            });
+            baseDir = baseDir.TrimEnd(Path.DirectorySeparatorChar);
 
             string installMarker = Path.Combine(baseDir, "sro_client.exe");
 
@@ -98,20 +88,19 @@ namespace RenlaTo
                 baseDir = "C:\\80Silkroad-Client";
             }
 
-            bool testFlag = false;
+            bool testUpdate = false;
             string verifyOutDir = null;
-            int argIndex;
 
             // Switches match case-insensitively and unknown arguments are skipped. --verify-ui
             // consumes the next argument as its folder, so it is ignored when it comes last, and
             // if it is given twice the last folder wins.
             if (args != null)
             {
-                for (argIndex = 0; argIndex < args.Length; argIndex++)
+                for (int argIndex = 0; argIndex < args.Length; argIndex++)
                 {
                     if (args[argIndex].Equals("--test-update", StringComparison.OrdinalIgnoreCase))
                     {
-                        testFlag = true;
+                        testUpdate = true;
                         continue;
                     }
                     if (args[argIndex].Equals("--verify-ui", StringComparison.OrdinalIgnoreCase) && argIndex + 1 < args.Length)
@@ -122,7 +111,7 @@ namespace RenlaTo
             }
 
             Application app = new Application();
-            LauncherWindow win = new LauncherWindow(baseDir, testFlag);
+            LauncherWindow win = new LauncherWindow(baseDir, testUpdate);
 
             if (!string.IsNullOrEmpty(verifyOutDir))
             {

@@ -232,7 +232,6 @@ namespace RenlaTo
                     if (appliedOnce)
                     {
                         Thread.Sleep(1200);
-                        endAt = DateTime.UtcNow.AddSeconds(3);
                         break;
                     }
                 }

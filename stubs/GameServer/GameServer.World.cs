@@ -444,7 +444,7 @@ namespace Stubs
             r.WriteShort(zo);
         }
 
-        /// <summary>One item record in the layout of BotEngine.ReadInventoryItemPublic.</summary>
+        /// <summary>One item record in the layout of BotEngine.ReadInventoryItem.</summary>
         private void WriteItem(SilkroadPacket r, byte slot, StandInItem it)
         {
             ItemEntry m = Db.Items[it.RefObjId];

@@ -222,7 +222,7 @@ namespace TorleTia.Core
         /// Reads one item record (see above). An id missing from Db.Items throws, because the rest
         /// of the record, and so of the list, cannot be located.
         /// </summary>
-        public InventoryItem ReadInventoryItemPublic(SilkroadPacket p)
+        public InventoryItem ReadInventoryItem(SilkroadPacket p)
         {
             var it = new InventoryItem { Slot = p.ReadByte() };
             uint rent = p.ReadUInt();

@@ -246,7 +246,7 @@ namespace TorleTia.Core
             uint hp = p.ReadUInt(), mp = p.ReadUInt(), maxHp = p.ReadUInt(), maxMp = p.ReadUInt();
             byte capacity = p.ReadByte();
             var items = new List<InventoryItem>();
-            for (int i = p.ReadByte(); i > 0; i--) items.Add(ReadInventoryItemPublic(p));
+            for (int i = p.ReadByte(); i > 0; i--) items.Add(ReadInventoryItem(p));
             var masteries = new Dictionary<uint, byte>();
             for (int i = p.ReadByte(); i > 0; i--)
             {
@@ -372,7 +372,7 @@ namespace TorleTia.Core
                 {
                     byte capacity = p.ReadByte();
                     var items = new List<InventoryItem>();
-                    for (int i = p.ReadByte(); i > 0; i--) items.Add(ReadInventoryItemPublic(p));
+                    for (int i = p.ReadByte(); i > 0; i--) items.Add(ReadInventoryItem(p));
                     if (ours) PickPet.OnPickPetSpawn(uid, capacity, items);
                 }
                 else if (mob.Type4 == 1 && ours)
@@ -596,7 +596,7 @@ namespace TorleTia.Core
                 }
                 return;
             }
-            InventoryItem it = ReadInventoryItemPublic(p);
+            InventoryItem it = ReadInventoryItem(p);
             lock (StateLock)
             {
                 State.Inventory[it.Slot] = it;

@@ -67,7 +67,7 @@ namespace TorleTia.Core
                     break;
                 case 0xB03C:
                     ok = p.ReadByte() == 1;
-                    TownLoop.OnStorageOpenError(ok, ok ? (ushort)0 : ReadError(p));
+                    TownLoop.OnStorageOpenReply(ok, ok ? (ushort)0 : ReadError(p));
                     break;
                 case 0x3047:
                     TownLoop.OnStorageOpenStart(p.ReadULong());
@@ -383,7 +383,7 @@ namespace TorleTia.Core
                     return;
                 case 0x11:
                     p.ReadUInt();
-                    var picked = ReadInventoryItemPublic(p);
+                    var picked = ReadInventoryItem(p);
                     PickPet.OnPetInventoryMove(type, picked.Slot, 0, picked);
                     return;
                 case 0x10:

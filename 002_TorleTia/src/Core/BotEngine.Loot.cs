@@ -149,7 +149,7 @@ namespace TorleTia.Core
                         State.Inventory.Remove(p.ReadByte());
                         for (int i = p.ReadByte(); i > 0; i--)
                         {
-                            InventoryItem it = ReadInventoryItemPublic(p);
+                            InventoryItem it = ReadInventoryItem(p);
                             State.Inventory[it.Slot] = it;
                         }
                         if (_spotDismantlePendingSlot != 255)

@@ -1338,7 +1338,7 @@ namespace TorleTia.Core
                     byte count = pkt.ReadByte();
                     for (int i = 0; i < count && pkt.Remaining >= 9; i++)
                     {
-                        InventoryItem? item = _bot.ReadInventoryItemPublic(pkt);
+                        InventoryItem? item = _bot.ReadInventoryItem(pkt);
                         if (item != null)
                         {
                             items[item.Slot] = item;
@@ -1375,7 +1375,7 @@ namespace TorleTia.Core
         /// A success or error 0x1C0E also ends the wait for the storage list, so the deposit step
         /// can go on with the cached slots.
         /// </summary>
-        public void OnStorageOpenError(bool ok, ushort err)
+        public void OnStorageOpenReply(bool ok, ushort err)
         {
             if (ok || err == 0x1C0E)
             {

@@ -170,10 +170,10 @@ namespace TorleTia.UI
                 byte lv = levels[m.Item1];
                 total += lv;
                 bool mAuto = _bot.Config.AutoMasteryIds.Contains(m.Item1);
-                bool isTreeSel = (int)m.Item1 == (int)_selectedSkillTreeMasteryId;
+                bool isTreeSel = m.Item1 == _selectedSkillTreeMasteryId;
                 // The next-upgrade cost is looked up only below the cap; at the cap it is 0 and
                 // the label shows MAX instead.
-                var nextCost = (uint)(lv < capLv ? _bot.Db.GetMasterySpCostForUpgrade(lv) : 0);
+                var nextCost = lv < capLv ? _bot.Db.GetMasterySpCostForUpgrade(lv) : 0;
 
                 var row = new Grid { Margin = new Thickness(0, 3, 0, 3) };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -195,8 +195,8 @@ namespace TorleTia.UI
                 // forces a redraw.
                 nameLbl.MouseLeftButtonUp += delegate
                 {
-                    _selectedSkillTreeMasteryId = (uint)mid;
-                    _bot.SkillUp.InspectSilkroadSkillGroup((uint)mid);
+                    _selectedSkillTreeMasteryId = mid;
+                    _bot.SkillUp.InspectSilkroadSkillGroup(mid);
                     _lastMasteryRenderSig = "";
                     RefreshMasteryPage();
                 };
@@ -223,7 +223,7 @@ namespace TorleTia.UI
 
                 // The auto toggle flips the id in the config list and forces a redraw so the
                 // checkbox and signature agree.
-                var togAuto = MellezoTheme.MakeToggleRow("Oto", mAuto, delegate { _bot.Config.ToggleAutoMasteryId((uint)mid); _lastMasteryRenderSig = ""; RefreshMasteryPage(); });
+                var togAuto = MellezoTheme.MakeToggleRow("Oto", mAuto, delegate { _bot.Config.ToggleAutoMasteryId(mid); _lastMasteryRenderSig = ""; RefreshMasteryPage(); });
                 Grid.SetColumn(togAuto, 3);
                 row.Children.Add(togAuto);
 
@@ -246,12 +246,12 @@ namespace TorleTia.UI
                 _masteryTreeTabsPanel.Children.Clear();
                 foreach (var m in visible)
                 {
-                    int mid = (int)m.Item1;
-                    bool isActive = (mid == (int)_selectedSkillTreeMasteryId);
+                    uint mid = m.Item1;
+                    bool isActive = (mid == _selectedSkillTreeMasteryId);
                     var btnTab = MellezoTheme.MakeButton(m.Item2 + " (Lv." + levels[m.Item1] + ")", delegate
                     {
-                        _selectedSkillTreeMasteryId = (uint)mid;
-                        _bot.SkillUp.InspectSilkroadSkillGroup((uint)mid);
+                        _selectedSkillTreeMasteryId = mid;
+                        _bot.SkillUp.InspectSilkroadSkillGroup(mid);
                         _lastMasteryRenderSig = "";
                         RefreshMasteryPage();
                     }, active: isActive, height: 26);
@@ -301,7 +301,7 @@ namespace TorleTia.UI
                         // the row shows MAX.
                         var curLearned = group.LastOrDefault(x => learnedSnap.Contains(x.Id));
                         int lvlLearned = curLearned != null ? curLearned.Level : 0;
-                        int maxCharToBuy = group[group.Count - 1].Level;
+                        int maxRankLevel = group[group.Count - 1].Level;
 
                         var nextToBuy = curLearned == null ? group[0] : group.FirstOrDefault(x => x.Level > lvlLearned);
                         // The learned rank, or the first rank if none is learned, supplies the
@@ -343,10 +343,10 @@ namespace TorleTia.UI
                         var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                         // Passive skills are labelled as such whatever their Role; active ones are
                         // Imbue, Buff, or attack for every other role.
-                        var roleDefined = representative.IsActive ? (representative.Role == SkillRole.Imbue ? "Imbue" : (representative.Role == SkillRole.Buff ? "Buff" : "Saldırı")) : "Pasif";
+                        var roleLabel = representative.IsActive ? (representative.Role == SkillRole.Imbue ? "Imbue" : (representative.Role == SkillRole.Buff ? "Buff" : "Saldırı")) : "Pasif";
                         textStack.Children.Add(new TextBlock
                         {
-                            Text = string.Format("{0}  [{1}]  —  {2}", representative.RawName ?? representative.DisplayName, roleDefined, lvlLearned > 0 ? "Lv." + lvlLearned + " / " + maxCharToBuy : "Öğrenilmedi"),
+                            Text = string.Format("{0}  [{1}]  —  {2}", representative.RawName ?? representative.DisplayName, roleLabel, lvlLearned > 0 ? "Lv." + lvlLearned + " / " + maxRankLevel : "Öğrenilmedi"),
                             FontSize = 11.4,
                             FontWeight = lvlLearned > 0 ? FontWeights.Bold : FontWeights.SemiBold,
                             Foreground = lvlLearned > 0 ? MellezoTheme.TxPrimary : MellezoTheme.TxSecondary,

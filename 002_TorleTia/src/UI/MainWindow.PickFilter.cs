@@ -97,11 +97,11 @@ namespace TorleTia.UI
             var customCol = new StackPanel();
             // One row is built for each custom town-buy entry when the tab is built, so entries
             // added afterwards appear only after the tab is rebuilt.
-            foreach (var cb2 in _bot.Mellezo.CustomTownBuys)
+            foreach (var customBuy in _bot.Mellezo.CustomTownBuys)
             {
                 // This local copy is the object the quantity and toggle callbacks of this row
                 // capture and mutate.
-                var capEntry = cb2;
+                var capEntry = customBuy;
                 // When RefObjId is not in the item database, entry stays null and the icon falls
                 // back to the placeholder below.
                 _bot.Db.Items.TryGetValue(capEntry.RefObjId, out var entry);
@@ -247,7 +247,7 @@ namespace TorleTia.UI
             // IsHitTestVisible = false lets clicks pass through to the text box.
             var searchGrid = new Grid { Width = 225, Height = 27, Margin = new Thickness(0, 0, 8, 6) };
             var sBox = MellezoTheme.MakeInput(width: 225);
-            var sPh = new TextBlock
+            var searchPlaceholder = new TextBlock
             {
                 Text = "Eşya adı veya kodu ara...",
                 FontSize = 10.8,
@@ -260,12 +260,12 @@ namespace TorleTia.UI
             // the rows, so filtering follows each keystroke.
             sBox.TextChanged += (_, __) =>
             {
-                sPh.Visibility = string.IsNullOrEmpty(sBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+                searchPlaceholder.Visibility = string.IsNullOrEmpty(sBox.Text) ? Visibility.Visible : Visibility.Collapsed;
                 _pfQuery = sBox.Text;
                 RebuildPickFilterRows();
             };
             searchGrid.Children.Add(sBox);
-            searchGrid.Children.Add(sPh);
+            searchGrid.Children.Add(searchPlaceholder);
             tb.Children.Add(searchGrid);
 
             // The chip panel is created empty and stored in a field. Nothing in this method adds

@@ -22,7 +22,7 @@ namespace TorleTia.UI
     public sealed partial class MainWindow : Window
     {
         // ══════════════════════════════════════════════════════════════
-        // §13.1 Pick Pet & At (Horse) Modülleri
+        // Pick Pet & At (Horse) Modülleri
         // ══════════════════════════════════════════════════════════════
         private UIElement BuildPetPickTab()
         {
@@ -121,7 +121,7 @@ namespace TorleTia.UI
         }
 
         // ══════════════════════════════════════════════════════════════
-        // §13.2 Parti (Party) Modülü — Alt Sekmeler
+        // Parti (Party) Modülü — Alt Sekmeler
         // ══════════════════════════════════════════════════════════════
         private FrameworkElement BuildPageParty()
         {
@@ -292,13 +292,13 @@ namespace TorleTia.UI
                     row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                     row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                     row.Children.Add(new TextBlock { Text = $"• {cap.PlayerName} — Kalan: {cap.RemainingLabel} · Ödenen: {cap.PaidGold:N0} Gold", FontSize = 11.2, Foreground = MellezoTheme.BrGoldBright, VerticalAlignment = VerticalAlignment.Center });
-                    var fBtn = new StackPanel { Orientation = Orientation.Horizontal };
+                    var btns = new StackPanel { Orientation = Orientation.Horizontal };
                     // Passes the same player name with 30 minutes to AddTaxiPassenger, then
                     // redraws the list.
                     var extBtn = MellezoTheme.MakeButton("+30 dk", () => { _bot.Mellezo.AddTaxiPassenger(cap.PlayerName, 30); RefreshPartyPage(); }, false, false, true, 22);
-                    extBtn.Margin = new Thickness(0, 0, 4, 0); fBtn.Children.Add(extBtn);
-                    fBtn.Children.Add(MellezoTheme.MakeButton("Sil", () => { lock (_bot.Mellezo.TaxiPassengers) _bot.Mellezo.TaxiPassengers.Remove(cap); RefreshPartyPage(); }, false, true, false, 22));
-                    Grid.SetColumn(fBtn, 1); row.Children.Add(fBtn);
+                    extBtn.Margin = new Thickness(0, 0, 4, 0); btns.Children.Add(extBtn);
+                    btns.Children.Add(MellezoTheme.MakeButton("Sil", () => { lock (_bot.Mellezo.TaxiPassengers) _bot.Mellezo.TaxiPassengers.Remove(cap); RefreshPartyPage(); }, false, true, false, 22));
+                    Grid.SetColumn(btns, 1); row.Children.Add(btns);
                     _partyTaxiPanel.Children.Add(row);
                 }
             }

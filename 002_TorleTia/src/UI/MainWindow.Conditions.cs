@@ -236,7 +236,7 @@ namespace TorleTia.UI
                         // result leaves the text box and config untouched. On confirm, the text
                         // box and config get the chosen path and an autosave is requested under
                         // the event's label.
-                        var btnBrowse = MellezoTheme.MakeButton("...", () => { var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "WAV Ses Dosyası (*.wav)|*.wav|Tüm Dosyalar|*.*" }; bool? res = dlg.ShowDialog(); if (res == true) { txt.Text = dlg.FileName; _bot.Config.SetStr("SoundFile_" + key, dlg.FileName); _bot.RequestAutoSave("\"" + (labels.ContainsKey(key) ? labels[key] : key) + " Sesi\""); } }, false, false, false, 24);
+                        var btnBrowse = MellezoTheme.MakeButton("...", () => { var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "WAV Ses Dosyası (*.wav)|*.wav|Tüm Dosyalar|*.*" }; if (dlg.ShowDialog() == true) { txt.Text = dlg.FileName; _bot.Config.SetStr("SoundFile_" + key, dlg.FileName); _bot.RequestAutoSave("\"" + (labels.ContainsKey(key) ? labels[key] : key) + " Sesi\""); } }, false, false, false, 24);
                         btnBrowse.Margin = new Thickness(0, 0, 4, 0);
                         Grid.SetColumn(btnBrowse, 2);
                         row.Children.Add(btnBrowse);
@@ -271,7 +271,7 @@ namespace TorleTia.UI
                         uWav.ToolTip = "Ses dosyası: " + _bot.Mellezo.GetConfiguredSoundDisplayPath(uKey);
                         Grid.SetColumn(uWav, 1);
                         row.Children.Add(uWav);
-                        var btnBrowseU = MellezoTheme.MakeButton("...", () => { var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "WAV Ses Dosyası (*.wav)|*.wav|Tüm Dosyalar|*.*" }; bool? res = dlg.ShowDialog(); if (res == true) { uWav.Text = dlg.FileName; _bot.Config.SetStr("SoundFile_" + uKey, dlg.FileName); _bot.RequestAutoSave("\"Unique Sesi: " + uName + "\""); } }, false, false, false, 23);
+                        var btnBrowseU = MellezoTheme.MakeButton("...", () => { var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "WAV Ses Dosyası (*.wav)|*.wav|Tüm Dosyalar|*.*" }; if (dlg.ShowDialog() == true) { uWav.Text = dlg.FileName; _bot.Config.SetStr("SoundFile_" + uKey, dlg.FileName); _bot.RequestAutoSave("\"Unique Sesi: " + uName + "\""); } }, false, false, false, 23);
                         btnBrowseU.Margin = new Thickness(0, 0, 4, 0);
                         Grid.SetColumn(btnBrowseU, 2);
                         row.Children.Add(btnBrowseU);

@@ -33,10 +33,10 @@ namespace TorleTia.UI
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             var left = new StackPanel();
-            var sc = new StackPanel();
+            var serverBody = new StackPanel();
             // Math.Max only sets a floor on the numbers shown: a detected cap of 0 displays as 80,
             // and a detected degree of 0 displays as 8.
-            sc.Children.Add(new TextBlock { Text = string.Format("Evrensel vSRO Motoru · DB: {0} ({1} Cap / {2}DG · {3:N0} eşya, {4:N0} skill)",
+            serverBody.Children.Add(new TextBlock { Text = string.Format("Evrensel vSRO Motoru · DB: {0} ({1} Cap / {2}DG · {3:N0} eşya, {4:N0} skill)",
                 _bot.Db.LoadedFromMediaPk2 ? "Media.pk2 Otomatik" : "Yerel TSV", Math.Max(80, _bot.Db.DetectedCapLevel), Math.Max(8, _bot.Db.DetectedMaxDegree), _bot.Db.Items.Count, _bot.Db.Skills.Count),
                 FontSize = 10.6, FontWeight = FontWeights.SemiBold, Foreground = MellezoTheme.BrGoldBright, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
 
@@ -49,9 +49,9 @@ namespace TorleTia.UI
             var verBox = MellezoTheme.MakeInput(_bot.Proxy.ClientVersion.ToString(), 75, s => { uint v; if (uint.TryParse(s, out v) && v > 0) { _bot.Proxy.ClientVersion = v; _bot.Config.SetInt("Server_Version", (int)v); } });
             var locBox = MellezoTheme.MakeInput(_bot.Proxy.ClientLocale.ToString(), 55, s => { byte v; if (byte.TryParse(s, out v) && v > 0) { _bot.Proxy.ClientLocale = v; _bot.Config.SetInt("Server_Locale", v); } });
 
-            sc.Children.Add(MakeFieldRow("Sunucu IP / Host (VDS)", hostBox));
-            sc.Children.Add(MakeFieldRow("Gateway Port", portBox));
-            sc.Children.Add(MakeFieldRow("Client Version (SV.T) / Locale", new StackPanel { Orientation = Orientation.Horizontal, Children = { verBox, new TextBlock { Text = "  /", Foreground = MellezoTheme.TxMuted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 4, 0) }, locBox } }));
+            serverBody.Children.Add(MakeFieldRow("Sunucu IP / Host (VDS)", hostBox));
+            serverBody.Children.Add(MakeFieldRow("Gateway Port", portBox));
+            serverBody.Children.Add(MakeFieldRow("Client Version (SV.T) / Locale", new StackPanel { Orientation = Orientation.Horizontal, Children = { verBox, new TextBlock { Text = "  /", Foreground = MellezoTheme.TxMuted, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 4, 0) }, locBox } }));
 
             // Combo row 0 means automatic and maps to shard id 0. Row i maps to shards[i-1] from a
             // fresh snapshot, so with rows "Auto, A, B", picking row 2 stores shards[1].ShardId.
@@ -63,10 +63,10 @@ namespace TorleTia.UI
                 else if (idx - 1 >= 0 && idx - 1 < shards.Count) _bot.Proxy.PreferredShardId = shards[idx - 1].ShardId;
                 _bot.Config.SetInt("Server_ShardId", _bot.Proxy.PreferredShardId);
             });
-            sc.Children.Add(MakeFieldRow("Sunucu Seçimi (Shard)", _loginShardCombo));
+            serverBody.Children.Add(MakeFieldRow("Sunucu Seçimi (Shard)", _loginShardCombo));
 
-            var prow = new WrapPanel { Margin = new Thickness(0, 6, 0, 2) };
-            prow.Children.Add(WrapBtn(MellezoTheme.MakeButton("Sunucuları Yenile (0xA101)", () =>
+            var serverActions = new WrapPanel { Margin = new Thickness(0, 6, 0, 2) };
+            serverActions.Children.Add(WrapBtn(MellezoTheme.MakeButton("Sunucuları Yenile (0xA101)", () =>
             {
                 // The shard query runs on a thread-pool thread so the UI does not wait on the
                 // network. The combo itself is repopulated later by RefreshLoginLiveLists from the
@@ -80,7 +80,7 @@ namespace TorleTia.UI
                     if (ok) Dispatcher.BeginInvoke(new Action(RefreshLoginLiveLists));
                 });
             }, false, false, true, 26, null)));
-            prow.Children.Add(WrapBtn(MellezoTheme.MakeButton("Media.pk2'den Algıla", () =>
+            serverActions.Children.Add(WrapBtn(MellezoTheme.MakeButton("Media.pk2'den Algıla", () =>
             {
                 // On success, the detected host, port, version and locale go to the proxy first,
                 // and then into the four text boxes so that they show what was applied.
@@ -88,38 +88,38 @@ namespace TorleTia.UI
                 if (info.LoadedFromPk2) { _bot.Proxy.ApplyClientServerInfo(info); hostBox.Text = info.PrimaryHost; portBox.Text = info.GatewayPort.ToString(); verBox.Text = info.ClientVersion.ToString(); locBox.Text = info.Locale.ToString(); _bot.AddLog("gold", string.Format("Media.pk2 algılandı: {0} ({1}:{2} · v{3} / Locale {4})", info.PrimaryDivision, info.PrimaryHost, info.GatewayPort, info.ClientVersion, info.Locale)); }
                 else _bot.AddLog("warn", "Media.pk2 bulunamadı: " + _clientDir);
             }, false, false, false, 26, null)));
-            sc.Children.Add(prow);
-            left.Children.Add(MellezoTheme.MakeCard("Evrensel Sunucu & Sürüm Seçimi (80–120 Cap)", sc));
+            serverBody.Children.Add(serverActions);
+            left.Children.Add(MellezoTheme.MakeCard("Evrensel Sunucu & Sürüm Seçimi (80–120 Cap)", serverBody));
 
-            var clst = new StackPanel();
+            var clientBody = new StackPanel();
             _ovClientlessState = new TextBlock { Text = "Mod: Normal İstemci (Client)", FontSize = 11.8, FontWeight = FontWeights.Bold, Foreground = MellezoTheme.BrJadeBright, Margin = new Thickness(0, 0, 0, 6) };
-            clst.Children.Add(_ovClientlessState);
-            var crow = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-            crow.Children.Add(WrapBtn(MellezoTheme.MakeButton("▶ Clientless Giriş Yap", () => ToggleClientlessClick(), true, false, false, 32, null)));
+            clientBody.Children.Add(_ovClientlessState);
+            var clientActions = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            clientActions.Children.Add(WrapBtn(MellezoTheme.MakeButton("▶ Clientless Giriş Yap", () => ToggleClientlessClick(), true, false, false, 32, null)));
             // The new client's process id is handed to the window watcher, which reports its
             // progress through the log at info level.
-            crow.Children.Add(WrapBtn(MellezoTheme.MakeButton("Oyunu Başlat (Proxy)", () => { string err; if (_bot.Proxy.LaunchClient(_clientDir, out err)) { ClientWindowHelper.WatchAndCenterNewClient(_bot.Proxy.LaunchedClientPid, m => _bot.AddLog("info", m)); } else { _bot.AddLog("warn", err ?? "Başlatılamadı"); } }, false, false, true, 32, null)));
-            crow.Children.Add(WrapBtn(MellezoTheme.MakeButton("Client'a Geç", () => { string err; if (!_bot.Proxy.GoClient(_clientDir, out err)) { _bot.AddLog("warn", err ?? "Hata"); } }, false, false, false, 32, null)));
+            clientActions.Children.Add(WrapBtn(MellezoTheme.MakeButton("Oyunu Başlat (Proxy)", () => { string err; if (_bot.Proxy.LaunchClient(_clientDir, out err)) { ClientWindowHelper.WatchAndCenterNewClient(_bot.Proxy.LaunchedClientPid, m => _bot.AddLog("info", m)); } else { _bot.AddLog("warn", err ?? "Başlatılamadı"); } }, false, false, true, 32, null)));
+            clientActions.Children.Add(WrapBtn(MellezoTheme.MakeButton("Client'a Geç", () => { string err; if (!_bot.Proxy.GoClient(_clientDir, out err)) { _bot.AddLog("warn", err ?? "Hata"); } }, false, false, false, 32, null)));
             // The starting label follows the current hidden state. The TextBlock found inside the
             // button is kept in a field so the label can be changed later without rebuilding the
             // button.
             var hideBtnLogin = MellezoTheme.MakeButton(ClientWindowHelper.IsClientHidden ? "Oyunu Göster [F8]" : "Oyunu Gizle [F8]", () => { ClientWindowHelper.ToggleClientVisibility(_bot.Proxy.LaunchedClientPid); UpdateClientHideButtonVisuals(); }, false, false, false, 32, null);
             _loginHideLbl = FindFirstTextBlock(hideBtnLogin);
-            crow.Children.Add(WrapBtn(hideBtnLogin));
-            crow.Children.Add(WrapBtn(MellezoTheme.MakeButton("İstemciyi Kapat", () => { _bot.Proxy.KillOwnClient(); }, false, true, false, 32, null)));
-            clst.Children.Add(crow);
+            clientActions.Children.Add(WrapBtn(hideBtnLogin));
+            clientActions.Children.Add(WrapBtn(MellezoTheme.MakeButton("İstemciyi Kapat", () => { _bot.Proxy.KillOwnClient(); }, false, true, false, 32, null)));
+            clientBody.Children.Add(clientActions);
 
             // These toggles only persist a config flag, except the streamer toggle, which also
             // applies the mask at once.
-            clst.Children.Add(MellezoTheme.MakeToggleRow("Clientless Modunda Başlat", _bot.Config.GetBool("StartClientlessMode", false),
+            clientBody.Children.Add(MellezoTheme.MakeToggleRow("Clientless Modunda Başlat", _bot.Config.GetBool("StartClientlessMode", false),
                 v => { _bot.Config.SetBool("StartClientlessMode", v); }));
-            clst.Children.Add(MellezoTheme.MakeToggleRow("Başlangıçta Oyun Penceresini Gizle", _bot.Config.GetBool("HideClientOnStart", false),
+            clientBody.Children.Add(MellezoTheme.MakeToggleRow("Başlangıçta Oyun Penceresini Gizle", _bot.Config.GetBool("HideClientOnStart", false),
                 v => { _bot.Config.SetBool("HideClientOnStart", v); }));
-            clst.Children.Add(MellezoTheme.MakeToggleRow("Bellek Azaltma (Reduce Memory · 60sn)", _bot.Config.GetBool("ReduceMemoryEnabled", false),
+            clientBody.Children.Add(MellezoTheme.MakeToggleRow("Bellek Azaltma (Reduce Memory · 60sn)", _bot.Config.GetBool("ReduceMemoryEnabled", false),
                 v => { _bot.Config.SetBool("ReduceMemoryEnabled", v); }));
-            clst.Children.Add(MellezoTheme.MakeToggleRow("Yayıncı Modu (ID & Karakter Adını Gizle)", _bot.Config.GetBool("StreamerHideLogin", false),
+            clientBody.Children.Add(MellezoTheme.MakeToggleRow("Yayıncı Modu (ID & Karakter Adını Gizle)", _bot.Config.GetBool("StreamerHideLogin", false),
                 v => { _bot.Config.SetBool("StreamerHideLogin", v); ApplyStreamerLoginMask(); }));
-            left.Children.Add(MellezoTheme.MakeCard("Client & Clientless Kontrolü", clst));
+            left.Children.Add(MellezoTheme.MakeCard("Client & Clientless Kontrolü", clientBody));
             Grid.SetColumn(left, 0);
             grid.Children.Add(left);
 
@@ -189,13 +189,13 @@ namespace TorleTia.UI
                 foreach (var ch in chars)
                 {
                     // Each row is a star-width name column plus an auto-width button column.
-                    var cap = ch; var crow = new Grid { Margin = new Thickness(0, 2.5, 0, 2.5) };
-                    crow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); crow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                    crow.Children.Add(new TextBlock { Text = cap.Label, FontSize = 11.4, FontWeight = FontWeights.SemiBold, Foreground = MellezoTheme.BrGoldBright, VerticalAlignment = VerticalAlignment.Center });
+                    var cap = ch; var charRow = new Grid { Margin = new Thickness(0, 2.5, 0, 2.5) };
+                    charRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); charRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                    charRow.Children.Add(new TextBlock { Text = cap.Label, FontSize = 11.4, FontWeight = FontWeights.SemiBold, Foreground = MellezoTheme.BrGoldBright, VerticalAlignment = VerticalAlignment.Center });
                     // The button saves the name and, unless streamer mode is masking the box,
                     // shows it there before asking the bot to enter with that character.
                     var b = MellezoTheme.MakeButton("Seç & Gir", () => { _bot.Config.AutoSelectCharName = cap.Name; if (_loginCharBox != null && !_bot.Config.GetBool("StreamerHideLogin", false)) { _loginCharBox.Text = cap.Name; } _bot.SelectLobbyCharacter(cap.Name); }, true, false, false, 24, null);
-                    Grid.SetColumn(b, 1); crow.Children.Add(b); _loginCharsPanel.Children.Add(crow);
+                    Grid.SetColumn(b, 1); charRow.Children.Add(b); _loginCharsPanel.Children.Add(charRow);
                 }
             }
         }
@@ -212,7 +212,7 @@ namespace TorleTia.UI
                 // Percent of level per hour is ExpPerHour × 100 / MaxExp; for example, 5,000 exp/h
                 // against 200,000 gives "+2.5%/saat". At 0.05% or less, the level ETA text is
                 // shown instead, or a dash if there is none. SP is appended only above 1 per hour.
-                double pct = st.MaxExp > 0 ? (s.ExpPerHour * 100.0) / (double)st.MaxExp : 0;
+                double pct = st.MaxExp > 0 ? (s.ExpPerHour * 100.0) / st.MaxExp : 0;
                 string spTxt = s.SpPerHour > 1.0 ? " · +" + FormatCompactRate(s.SpPerHour) + " SP/sa" : "";
                 _ovExpSub.Text = (pct > 0.05 ? string.Format("+{0:0.0}%/saat", pct) : "ETA: " + (s.LevelEtaText ?? "—")) + spTxt;
             }
@@ -299,12 +299,12 @@ namespace TorleTia.UI
         private UIElement MakeLogRow(string ts, string lvl, string msg)
         {
             // Unknown levels, including "info", fall back to the secondary text colour.
-            Brush lvlCt = lvl == "gold" ? MellezoTheme.BrGoldBright : lvl == "green" ? MellezoTheme.BrJadeBright : lvl == "warn" ? MellezoTheme.BrCrimson : MellezoTheme.TxSecondary;
+            Brush lvlColor = lvl == "gold" ? MellezoTheme.BrGoldBright : lvl == "green" ? MellezoTheme.BrJadeBright : lvl == "warn" ? MellezoTheme.BrCrimson : MellezoTheme.TxSecondary;
             var row = new Grid { Margin = new Thickness(0, 1.5, 0, 1.5) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(58) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.Children.Add(new TextBlock { Text = ts, FontFamily = MellezoTheme.FontMono, FontSize = 10, Foreground = MellezoTheme.TxMuted });
-            var msgTxt = new TextBlock { Text = msg, FontSize = 10.8, Foreground = lvlCt, TextWrapping = TextWrapping.Wrap };
+            var msgTxt = new TextBlock { Text = msg, FontSize = 10.8, Foreground = lvlColor, TextWrapping = TextWrapping.Wrap };
             Grid.SetColumn(msgTxt, 1); row.Children.Add(msgTxt);
             return row;
         }

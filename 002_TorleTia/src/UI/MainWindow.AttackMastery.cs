@@ -361,17 +361,17 @@ namespace TorleTia.UI
             grid.Children.Add(masteryCard);
 
             var statsPanel = new StackPanel();
-            var toggleGrid = new Grid { Margin = new Thickness(0, 0, 0, 5) };
-            toggleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            toggleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            var pointsGrid = new Grid { Margin = new Thickness(0, 0, 0, 5) };
+            pointsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            pointsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             _masterySpLbl = new TextBlock { Text = "SP: 0", FontSize = 12, FontWeight = System.Windows.FontWeights.Bold, Foreground = MellezoTheme.BrEmeraldBright };
             _masteryStatPtsLbl = new TextBlock { Text = "Stat Puanı: 0", FontSize = 12, FontWeight = System.Windows.FontWeights.Bold, Foreground = MellezoTheme.BrGoldBright, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
 
-            toggleGrid.Children.Add(_masterySpLbl);
+            pointsGrid.Children.Add(_masterySpLbl);
             Grid.SetColumn(_masteryStatPtsLbl, 1);
-            toggleGrid.Children.Add(_masteryStatPtsLbl);
-            statsPanel.Children.Add(toggleGrid);
+            pointsGrid.Children.Add(_masteryStatPtsLbl);
+            statsPanel.Children.Add(pointsGrid);
 
             // The toggle writes straight into Config; no rebuild is needed because nothing else on
             // this tab depends on it.
@@ -434,9 +434,9 @@ namespace TorleTia.UI
             statUpRow.Children.Add(WrapBtn(MellezoTheme.MakeButton("+1 INT Ver", () => _bot.SendStatPointUp(true), true, false, false, 28)));
             statsPanel.Children.Add(statUpRow);
 
-            var card2 = MellezoTheme.MakeCard("Otomatik Mastery, SP Gap & Statlar", statsPanel);
-            Grid.SetColumn(card2, 2);
-            grid.Children.Add(card2);
+            var statsCard = MellezoTheme.MakeCard("Otomatik Mastery, SP Gap & Statlar", statsPanel);
+            Grid.SetColumn(statsCard, 2);
+            grid.Children.Add(statsCard);
 
             // The new controls start empty, so the signature is cleared again just before the
             // first fill to keep RefreshMasteryPage from treating them as already rendered.

@@ -117,16 +117,16 @@ namespace TorleTia.Core
                     // Slots with type 0 are skipped before their link field is read, so they can
                     // never end or extend the chain.
                     if (type == 0) continue;
-                    int nl = 0;
-                    while (nl < 81 && dec[o + 1 + nl] != 0) nl++;
-                    var name = Encoding.ASCII.GetString(dec, o + 1, nl);
+                    int nameLen = 0;
+                    while (nameLen < 81 && dec[o + 1 + nameLen] != 0) nameLen++;
+                    var name = Encoding.ASCII.GetString(dec, o + 1, nameLen);
                     long pos = BitConverter.ToInt64(dec, o + 106);
                     uint size = BitConverter.ToUInt32(dec, o + 114);
-                    long nld = BitConverter.ToInt64(dec, o + 118);
+                    long link = BitConverter.ToInt64(dec, o + 118);
                     // A later entry's link replaces an earlier one, so when several slots carry a
                     // link the last one decides where the walk goes; if none do, next stays 0 and
                     // the loop ends.
-                    if (nld != 0) next = nld;
+                    if (link != 0) next = link;
                     // Self and parent entries are dropped, but their link fields have already been
                     // taken into account above.
                     if (name == "." || name == "..") continue;
@@ -326,11 +326,11 @@ namespace TorleTia.Core
                     var root = ListDir(fs, bf, 256);
                     var srvDep = root.FirstOrDefault(x => x.Type == 1 && x.Name.Equals("server_dep", StringComparison.OrdinalIgnoreCase));
                     if (srvDep.Position == 0) return false;
-                    var silkroad = ListDir(fs, bf, srvDep.Position);
-                    var srd = silkroad.FirstOrDefault(x => x.Type == 1 && x.Name.Equals("silkroad", StringComparison.OrdinalIgnoreCase));
-                    if (srd.Position == 0) return false;
-                    var td = ListDir(fs, bf, srd.Position);
-                    var textdata = td.FirstOrDefault(x => x.Type == 1 && x.Name.Equals("textdata", StringComparison.OrdinalIgnoreCase));
+                    var serverDepEntries = ListDir(fs, bf, srvDep.Position);
+                    var silkroadDir = serverDepEntries.FirstOrDefault(x => x.Type == 1 && x.Name.Equals("silkroad", StringComparison.OrdinalIgnoreCase));
+                    if (silkroadDir.Position == 0) return false;
+                    var silkroadEntries = ListDir(fs, bf, silkroadDir.Position);
+                    var textdata = silkroadEntries.FirstOrDefault(x => x.Type == 1 && x.Name.Equals("textdata", StringComparison.OrdinalIgnoreCase));
                     if (textdata.Position == 0) return false;
                     var files = ListDir(fs, bf, textdata.Position);
                     // The lookup is case-insensitive; if the same file name appears twice, the
@@ -599,8 +599,8 @@ namespace TorleTia.Core
                     !code.StartsWith("SKILL_MALL_", StringComparison.OrdinalIgnoreCase) &&
                     !code.StartsWith("SKILL_ETC_", StringComparison.OrdinalIgnoreCase)) continue;
 
-                int grp = ParseInt(c[2]);
-                var nameRaw = c[5];
+                int groupId = ParseInt(c[2]);
+                var groupCode = c[5];
                 int level = ParseInt(c[7]);
                 int basicActivity = ParseInt(c[8]);
                 int preparing = ParseInt(c[11]);
@@ -639,40 +639,40 @@ namespace TorleTia.Core
                 // The flag is true when the code contains _GIGONGTA_, or when column 57 is
                 // non-zero and the code contains GIGONGTA anywhere.
                 bool gigongta = (ParseInt(c[57]) != 0 && code.IndexOf("GIGONGTA", StringComparison.OrdinalIgnoreCase) >= 0) || code.IndexOf("_GIGONGTA_", StringComparison.OrdinalIgnoreCase) >= 0;
-                var apps = c[61] == "xxx" ? "" : c[61];
+                var icon = c[61] == "xxx" ? "" : c[61];
                 string display = "";
                 if (c.Length > 62) names.TryGetValue(c[62], out display);
 
-                int lskId = 0;
-                bool bcIsShield = false;
-                byte reqWpn1 = 0;
-                byte reqWpn2 = 0;
+                int durationMs = 0;
+                bool requiresShield = false;
+                byte reqShieldType4 = 0;
+                byte reqReqiWeaponType4 = 0;
                 // Scans the columns from 68 onward for two fixed marker values and reads the
                 // columns that follow each one. Only the first match of the first marker is used,
                 // while every match of the second marker is applied.
                 for (int bi = 68; bi < c.Length; bi++)
                 {
-                    if (c[bi] == "1685418593" && bi + 1 < c.Length && lskId == 0)
+                    if (c[bi] == "1685418593" && bi + 1 < c.Length && durationMs == 0)
                     {
-                        lskId = ParseInt(c[bi + 1]);
+                        durationMs = ParseInt(c[bi + 1]);
                     }
                     else if (c[bi] == "1919250793" && bi + 2 < c.Length)
                     {
                         // Following the second marker, the first value selects the slot and the
                         // second value is a weapon type. Slot 4 sets the shield flag and, for a
-                        // value from 1 to 255, reqWpn1; slot 6 sets reqWpn2 for a value from 1 to
+                        // value from 1 to 255, reqShieldType4; slot 6 sets reqReqiWeaponType4 for a value from 1 to
                         // 255.
                         int idxVal = ParseInt(c[bi + 1]);
                         int weaponVal = ParseInt(c[bi + 2]);
                         if (idxVal == 4)
                         {
-                            bcIsShield = true;
+                            requiresShield = true;
                             if (weaponVal > 0 && weaponVal <= 255)
-                                reqWpn1 = (byte)weaponVal;
+                                reqShieldType4 = (byte)weaponVal;
                         }
                         else if (idxVal == 6 && weaponVal > 0 && weaponVal <= 255)
                         {
-                            reqWpn2 = (byte)weaponVal;
+                            reqReqiWeaponType4 = (byte)weaponVal;
                         }
                     }
                 }
@@ -682,11 +682,11 @@ namespace TorleTia.Core
 
                 // The order of the arguments must match AddOrUpdateSkill's parameters.
                 // basicActivity is passed in two positions.
-                db.AddOrUpdateSkill(id, nameRaw, code, level, masteryId, reqMasteryLvl, reuse, totalCast,
-                    lskId, range, targetRequired, basicActivity, gigongta, targetSelf, display, apps, reqSP,
-                    reqSkill1, reqSkillLvl1, grp, basicActivity, preparing, casting, dur, reqMastery2,
+                db.AddOrUpdateSkill(id, groupCode, code, level, masteryId, reqMasteryLvl, reuse, totalCast,
+                    durationMs, range, targetRequired, basicActivity, gigongta, targetSelf, display, icon, reqSP,
+                    reqSkill1, reqSkillLvl1, groupId, basicActivity, preparing, casting, dur, reqMastery2,
                     reqMastery2Lvl, reqStr, reqInt, reqSkill2, reqSkillLvl2, reqSkill3, reqSkillLvl3,
-                    reqRace, reqWeapon1, reqWeapon2, consumeHp, consumeMp, bcIsShield, reqWpn1, reqWpn2);
+                    reqRace, reqWeapon1, reqWeapon2, consumeHp, consumeMp, requiresShield, reqShieldType4, reqReqiWeaponType4);
             }
         }
 
@@ -830,10 +830,10 @@ namespace TorleTia.Core
                         string code = br.ReadString();
                         byte t1 = br.ReadByte(), t2 = br.ReadByte(), t3 = br.ReadByte(), t4 = br.ReadByte();
                         byte cash = br.ReadByte(), rar = br.ReadByte();
-                        int rl = br.ReadInt32(), ic2 = br.ReadInt32(), ms = br.ReadInt32();
+                        int rl = br.ReadInt32(), itemClass = br.ReadInt32(), maxStack = br.ReadInt32();
                         uint md = br.ReadUInt32();
                         string dn = br.ReadString(), icon = br.ReadString();
-                        db.AddOrUpdateItem(iid, code, t1, t2, t3, t4, cash, rar, rl, ic2, ms, md, dn, icon);
+                        db.AddOrUpdateItem(iid, code, t1, t2, t3, t4, cash, rar, rl, itemClass, maxStack, md, dn, icon);
                     }
                     int sc = br.ReadInt32();
                     for (int i = 0; i < sc; i++)

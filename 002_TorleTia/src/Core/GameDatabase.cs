@@ -174,12 +174,12 @@ namespace TorleTia.Core
 
             // The archive reader is passed this instance, so anything it adds lands in the same
             // dictionaries the folder filled.
-            bool m = MediaPk2Reader.LoadUniversalDatabaseFromPk2(clientDir, this, pk2Key, cacheDir);
+            bool loadedFromPk2 = MediaPk2Reader.LoadUniversalDatabaseFromPk2(clientDir, this, pk2Key, cacheDir);
             // Runs after both sources so the detected cap reflects items from either one.
             DetectCapAndDegree();
             // Reports success if the archive reader returned true or if at least one item is
             // present from any source, so a folder-only load still counts.
-            return m || Items.Count > 0;
+            return loadedFromPk2 || Items.Count > 0;
         }
 
         /// <summary>
@@ -487,13 +487,13 @@ namespace TorleTia.Core
         {
             // A zero basicAct takes act when act is nonzero, and 2 otherwise.
             if (basicAct == 0) basicAct = (act != 0 ? act : 2);
-            SkillRole role; bool buf;
+            SkillRole role; bool isPartyBuff;
             // A null code is treated as empty.
             code = code ?? "";
-            ClassifySkill(code, act, isImbue, tgt, out role, out buf);
+            ClassifySkill(code, act, isImbue, tgt, out role, out isPartyBuff);
             // A nonblank raw name is trimmed and used. Otherwise the group code is prettified,
             // stripping SKILL_EU_ when the code starts with it and SKILL_CH_ otherwise.
-            var n0 = !string.IsNullOrWhiteSpace(rawName) ? rawName.Trim() : PrettyName(grp, (code.StartsWith("SKILL_EU_", StringComparison.OrdinalIgnoreCase) ? "SKILL_EU_" : "SKILL_CH_"));
+            var name = !string.IsNullOrWhiteSpace(rawName) ? rawName.Trim() : PrettyName(grp, (code.StartsWith("SKILL_EU_", StringComparison.OrdinalIgnoreCase) ? "SKILL_EU_" : "SKILL_CH_"));
             // AoE comes only from code markers. A code such as "SKILL_CH_SPEAR_ROUNDAREA" matches
             // through "_ROUND".
             bool aoe = code.IndexOf("_ROUND", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("_AREA", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("ROUNDAREA", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("FRONTAREA", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("_STORM_", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("_BINGHA_", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("_FIREBALL_", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("_METEOR", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("_BLIZZARD", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("_QUAKE", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -511,8 +511,8 @@ namespace TorleTia.Core
                 ReqLearnRace = reqRace, ReqCastWeapon1 = reqWep1, ReqCastWeapon2 = reqWep2, RequiresShield = reqShield, ReqShieldType4 = reqShieldT4, ReqReqiWeaponType4 = reqReqiWepT4,
                 BasicActivity = basicAct, PreparingTimeMs = prepMs, ActionCastingTimeMs = actCastMs, ActionDurationMs = actDurMs,
                 ReuseDelayMs = reuse, CastTimeMs = cast, DurationMs = durMs, ActionRange = actRange, ConsumeHp = consumeHp, ConsumeMp = consumeMp,
-                IsAoE = aoe, IsDownAttack = dwn, IsKnockdown = kwn, TargetSelf = tgtSelf, TargetRequired = tgt, IsActive = (act != 0), Role = role, IsPartyBuff = buf,
-                MasteryName = MasteryLabel(mId), RawName = n0, DisplayName = n0 + (lvl > 0 ? " Lv." + lvl : ""), IconPath = skIcon ?? ""
+                IsAoE = aoe, IsDownAttack = dwn, IsKnockdown = kwn, TargetSelf = tgtSelf, TargetRequired = tgt, IsActive = (act != 0), Role = role, IsPartyBuff = isPartyBuff,
+                MasteryName = MasteryLabel(mId), RawName = name, DisplayName = name + (lvl > 0 ? " Lv." + lvl : ""), IconPath = skIcon ?? ""
             };
         }
 
@@ -523,22 +523,22 @@ namespace TorleTia.Core
         public void AddOrUpdateItem(uint id, string code, byte t1, byte t2, byte t3, byte t4, byte cashItem, byte rarity, int reqLvl, int cls, int maxStk, uint maxDur, string rawName, string itIcon)
         {
             var k = ClassifyItemKind(code ?? "", t2, t3, t4, rarity, cls);
-            var n0 = !string.IsNullOrWhiteSpace(rawName) ? rawName.Trim() : PrettyName(code, "ITEM_");
+            var name = !string.IsNullOrWhiteSpace(rawName) ? rawName.Trim() : PrettyName(code, "ITEM_");
             // Seal suffixes are added only to SosSomSun items whose name does not already mention
             // "Seal of".
-            if (k == ItemKind.SosSomSun && n0.IndexOf("Seal of", StringComparison.OrdinalIgnoreCase) < 0)
+            if (k == ItemKind.SosSomSun && name.IndexOf("Seal of", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 // Item class 31 and above gets a different suffix per grade. For example, _A_RARE
                 // gives " (Seal of Nova)" at class 33 and " (Seal of Star)" at class 20. Codes
                 // without _A_, _B_ or _C_RARE get no suffix.
-                if (code.IndexOf("_C_RARE", StringComparison.OrdinalIgnoreCase) >= 0) n0 += (cls >= 31 ? " (Seal of Sun / Egypt)" : " (Seal of Sun)");
-                else if (code.IndexOf("_B_RARE", StringComparison.OrdinalIgnoreCase) >= 0) n0 += (cls >= 31 ? " (Seal of Moon / Nova)" : " (Seal of Moon)");
-                else if (code.IndexOf("_A_RARE", StringComparison.OrdinalIgnoreCase) >= 0) n0 += (cls >= 31 ? " (Seal of Nova)" : " (Seal of Star)");
+                if (code.IndexOf("_C_RARE", StringComparison.OrdinalIgnoreCase) >= 0) name += (cls >= 31 ? " (Seal of Sun / Egypt)" : " (Seal of Sun)");
+                else if (code.IndexOf("_B_RARE", StringComparison.OrdinalIgnoreCase) >= 0) name += (cls >= 31 ? " (Seal of Moon / Nova)" : " (Seal of Moon)");
+                else if (code.IndexOf("_A_RARE", StringComparison.OrdinalIgnoreCase) >= 0) name += (cls >= 31 ? " (Seal of Nova)" : " (Seal of Star)");
             }
             Items[id] = new ItemEntry
             {
                 Id = id, Code = code ?? "", Type1 = t1, Type2 = t2, Type3 = t3, Type4 = t4, CashItem = cashItem,
-                Rarity = rarity, ReqLevel = reqLvl, ItemClass = cls, MaxStack = maxStk, MaxDurability = maxDur, Kind = k, DisplayName = n0, IconPath = itIcon ?? ""
+                Rarity = rarity, ReqLevel = reqLvl, ItemClass = cls, MaxStack = maxStk, MaxDurability = maxDur, Kind = k, DisplayName = name, IconPath = itIcon ?? ""
             };
         }
 
@@ -548,8 +548,8 @@ namespace TorleTia.Core
         /// </summary>
         public void AddOrUpdateMob(uint id, string code, byte t2, byte t3, byte t4, byte rarity, int lvl, uint maxHp, string rawName)
         {
-            var n0 = !string.IsNullOrWhiteSpace(rawName) ? rawName.Trim() : PrettyName(code, "MOB_");
-            Mobs[id] = new MobEntry { Id = id, Code = code ?? "", Type2 = t2, Type3 = t3, Type4 = t4, Rarity = rarity, Level = lvl, MaxHp = maxHp, DisplayName = n0 };
+            var name = !string.IsNullOrWhiteSpace(rawName) ? rawName.Trim() : PrettyName(code, "MOB_");
+            Mobs[id] = new MobEntry { Id = id, Code = code ?? "", Type2 = t2, Type3 = t3, Type4 = t4, Rarity = rarity, Level = lvl, MaxHp = maxHp, DisplayName = name };
         }
 
         /// <summary>
@@ -578,8 +578,8 @@ namespace TorleTia.Core
                 int act = ParseInt(cols[11]);
                 bool isImbue = ParseInt(cols[12]) != 0;
                 var code = cols[2];
-                SkillRole sr; bool pb;
-                ClassifySkill(code, act, isImbue, tgt, out sr, out pb);
+                SkillRole role; bool isPartyBuff;
+                ClassifySkill(code, act, isImbue, tgt, out role, out isPartyBuff);
                 // Trailing columns from 14 on are read only when the line is long enough. Shorter
                 // lines get the derived defaults.
                 var niceName = (cols.Length >= 15 && !string.IsNullOrWhiteSpace(cols[14])) ? cols[14].Trim() : PrettyName(cols[1], "SKILL_CH_");
@@ -593,13 +593,13 @@ namespace TorleTia.Core
                 bool dwnF = cols.Length >= 20 ? (ParseInt(cols[19]) != 0) : (code.IndexOf("DOWNATTACK", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("SMASH_B", StringComparison.OrdinalIgnoreCase) >= 0);
                 bool kwnF = cols.Length >= 21 ? (ParseInt(cols[20]) != 0) : (code.IndexOf("KNOCKDOWN", StringComparison.OrdinalIgnoreCase) >= 0 || code.IndexOf("SWORD_SMASH_A", StringComparison.OrdinalIgnoreCase) >= 0);
                 // Target-self defaults to false when column 21 is missing.
-                bool tgSf = cols.Length >= 22 ? (ParseInt(cols[21]) != 0) : false;
+                bool targetSelf = cols.Length >= 22 ? (ParseInt(cols[21]) != 0) : false;
                 // Unlike AddOrUpdateSkill, this path does not set the requirement, timing,
                 // consumption or RawName fields.
                 Skills[id] = new SkillEntry
                 {
                     Id = id, Group = cols[1], Code = code, Level = lvl, MasteryId = mId, ReqMasteryLvl = reqLvl,
-                    ReuseDelayMs = reuse, CastTimeMs = cast, DurationMs = durMs, ActionRange = actRange, IsAoE = aoeF, IsDownAttack = dwnF, IsKnockdown = kwnF, TargetSelf = tgSf, TargetRequired = tgt, IsActive = (act != 0), Role = sr, IsPartyBuff = pb,
+                    ReuseDelayMs = reuse, CastTimeMs = cast, DurationMs = durMs, ActionRange = actRange, IsAoE = aoeF, IsDownAttack = dwnF, IsKnockdown = kwnF, TargetSelf = targetSelf, TargetRequired = tgt, IsActive = (act != 0), Role = role, IsPartyBuff = isPartyBuff,
                     MasteryName = MasteryLabel(mId), DisplayName = niceName + (lvl > 0 ? " Lv." + lvl : ""), IconPath = skIcon
                 };
             }
@@ -635,13 +635,13 @@ namespace TorleTia.Core
                     else if (code.IndexOf("_B_RARE", StringComparison.OrdinalIgnoreCase) >= 0) nameC += " (Seal of Moon)";
                     else if (code.IndexOf("_A_RARE", StringComparison.OrdinalIgnoreCase) >= 0) nameC += " (Seal of Star)";
                 }
-                var ic1 = (cols.Length >= 13 && !string.IsNullOrWhiteSpace(cols[12])) ? cols[12].Trim() : "";
+                var icon = (cols.Length >= 13 && !string.IsNullOrWhiteSpace(cols[12])) ? cols[12].Trim() : "";
                 // Column 13, when present, is the max durability. Otherwise it is 0.
-                uint muD = (cols.Length >= 14) ? ParseUInt(cols[13]) : 0;
+                uint maxDur = (cols.Length >= 14) ? ParseUInt(cols[13]) : 0;
                 Items[id] = new ItemEntry
                 {
                     Id = id, Code = code, Type1 = t1, Type2 = t2, Type3 = t3, Type4 = t4, CashItem = catCashMall,
-                    Rarity = ra, ReqLevel = reqLvl, ItemClass = cls, MaxStack = maxStk, MaxDurability = muD, Kind = k, DisplayName = nameC, IconPath = ic1
+                    Rarity = ra, ReqLevel = reqLvl, ItemClass = cls, MaxStack = maxStk, MaxDurability = maxDur, Kind = k, DisplayName = nameC, IconPath = icon
                 };
             }
         }

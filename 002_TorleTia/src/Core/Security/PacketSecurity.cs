@@ -31,7 +31,7 @@ namespace TorleTia.Core.Security
 
         private readonly bool _server;
         private readonly SilkroadBlowfish _bf = new SilkroadBlowfish();
-        private uint _countState, _crcSeed, _generator, _secret, _serverPublic, _clientPublic;
+        private uint _countState, _checksumSeed, _generator, _secret, _serverPublic, _clientPublic;
         private bool _keyed;
         private readonly List<SilkroadPacket> _pending = new List<SilkroadPacket>();
         private readonly Queue<SilkroadPacket> _incoming = new Queue<SilkroadPacket>();
@@ -50,14 +50,14 @@ namespace TorleTia.Core.Security
             _server = serverRole;
             if (!_server) return;
             _countState = RandomUInt();
-            _crcSeed = RandomUInt();
+            _checksumSeed = RandomUInt();
             _generator = RandomResidue();
             _secret = RandomResidue();
             _serverPublic = ModPow(_generator, _secret);
             var setup = new SilkroadPacket(HandshakeOpcode);
             setup.WriteByte(1);
             setup.WriteUInt(_countState);
-            setup.WriteUInt(_crcSeed);
+            setup.WriteUInt(_checksumSeed);
             setup.WriteUInt(_generator);
             setup.WriteUInt(_serverPublic);
             WritePacket(setup);
@@ -105,10 +105,10 @@ namespace TorleTia.Core.Security
                 }
                 if (_server)
                 {
-                    byte count2 = f[4], crc = f[5];
+                    byte frameCount = f[4], checksum = f[5];
                     f[5] = 0;
-                    if (count2 != NextCount()) throw new InvalidDataException("Paket sayacı hatalı.");
-                    if (crc != Checksum(f, 6 + len)) throw new InvalidDataException("Paket sağlama baytı hatalı.");
+                    if (frameCount != NextCount()) throw new InvalidDataException("Paket sayacı hatalı.");
+                    if (checksum != Checksum(f, 6 + len)) throw new InvalidDataException("Paket sağlama baytı hatalı.");
                 }
                 byte[] body = new byte[len];
                 Array.Copy(f, 6, body, 0, len);
@@ -156,7 +156,7 @@ namespace TorleTia.Core.Security
             if (step == 1 && !_server)
             {
                 _countState = p.ReadUInt();
-                _crcSeed = p.ReadUInt();
+                _checksumSeed = p.ReadUInt();
                 _generator = p.ReadUInt();
                 _serverPublic = p.ReadUInt();
                 _secret = RandomResidue();
@@ -244,7 +244,7 @@ namespace TorleTia.Core.Security
         /// <summary>A seeded FNV-1a hash of the frame (checksum byte zero), folded to one byte.</summary>
         private byte Checksum(byte[] f, int len)
         {
-            uint h = 2166136261 ^ _crcSeed;
+            uint h = 2166136261 ^ _checksumSeed;
             for (int i = 0; i < len; i++) h = (h ^ f[i]) * 16777619;
             return (byte)(h ^ (h >> 8) ^ (h >> 16) ^ (h >> 24));
         }

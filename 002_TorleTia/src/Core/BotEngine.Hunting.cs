@@ -50,7 +50,7 @@ namespace TorleTia.Core
             int eqMastery = DetectEquippedWeaponMasteryLocked();
             bool hasShield = IsShieldEquippedLocked();
 
-            // v28.98: Global filtre — silaha uymayan / kalkansız skill atmıyoruz (örn. Shield Strike)
+            // Global filtre — silaha uymayan / kalkansız skill atmıyoruz (örn. Shield Strike)
             Func<uint, SkillEntry, bool> isSkillEligible = delegate(uint sid, SkillEntry se)
             {
                 // Only learned skills pass, so a configured skill the character lacks is skipped
@@ -79,7 +79,7 @@ namespace TorleTia.Core
                 // skill goes through this check.
                 if (!isSkillEligible(sid, se)) return false;
 
-                // v28.95: MP Check
+                // MP Check
                 if (se != null && se.ConsumeMp > 0 && this.State.CurMp > 0 && this.State.CurMp < (uint)se.ConsumeMp) return false;
 
                 // The minimum gap since the last recorded cast is the reuse delay plus 40 ms,
@@ -254,7 +254,7 @@ namespace TorleTia.Core
         {
             DateTime now = DateTime.Now;
 
-            // v28.92: If a skill upgrade is pending, ANY manual skill cast drops everything
+            // If a skill upgrade is pending, ANY manual skill cast drops everything
             if (SkillUp.IsSkillUpgradeInFlight(now) || SkillUp.IsSkillIdLockedOutdated(skillId)) return;
 
             bool canCast = false;
@@ -268,8 +268,8 @@ namespace TorleTia.Core
                 {
                     // Within the devil range, only the id that ResolveDevilSkillLocked returns
                     // right now is accepted. Other ids in the range are still refused.
-                    uint resolvedDivineId = ResolveDevilSkillLocked();
-                    if (resolvedDivineId == skillId) canCast = true;
+                    uint devilSkillId = ResolveDevilSkillLocked();
+                    if (devilSkillId == skillId) canCast = true;
                 }
 
                 // Check equipped weapon socket skills
@@ -411,16 +411,16 @@ namespace TorleTia.Core
             {
                 // The mount packet carries the horse uid and the region-relative offsets that
                 // WorldToRegion computes.
-                WorldToRegion(useX, useY, out ushort qpRegion, out short qpXOff, out short qpZOff);
-                var pkt28869 = new SilkroadPacket(0x70C5, false, false);
-                pkt28869.WriteUInt(Horse.HorseUid);
-                pkt28869.WriteByte(1);
-                pkt28869.WriteByte(1);
-                pkt28869.WriteUShort(qpRegion); // use canonical region
-                pkt28869.WriteShort(qpXOff);    // Int16 xOffset
-                pkt28869.WriteShort(0);         // Int16 Y World coord
-                pkt28869.WriteShort(qpZOff);    // Int16 zOffset
-                Proxy.SendToAgentServer(pkt28869);
+                WorldToRegion(useX, useY, out ushort mountRegion, out short mountXOff, out short mountZOff);
+                var mountMovePkt = new SilkroadPacket(0x70C5, false, false);
+                mountMovePkt.WriteUInt(Horse.HorseUid);
+                mountMovePkt.WriteByte(1);
+                mountMovePkt.WriteByte(1);
+                mountMovePkt.WriteUShort(mountRegion); // use canonical region
+                mountMovePkt.WriteShort(mountXOff);    // Int16 xOffset
+                mountMovePkt.WriteShort(0);         // Int16 Y World coord
+                mountMovePkt.WriteShort(mountZOff);    // Int16 zOffset
+                Proxy.SendToAgentServer(mountMovePkt);
                 return;
             }
 
@@ -432,28 +432,28 @@ namespace TorleTia.Core
                 // 250 give (250 − 192) × 10 = 580.
                 int gx = State.RegionId & 0xFF;
                 int gz = (State.RegionId >> 8) & 0xFF;
-                int globalX = (int)Math.Round((useX - (gx - 135) * 192.0) * 10.0);
-                int globalZ = (int)Math.Round((useY - (gz - 92) * 192.0) * 10.0);
+                int dungeonXOff = (int)Math.Round((useX - (gx - 135) * 192.0) * 10.0);
+                int dungeonZOff = (int)Math.Round((useY - (gz - 92) * 192.0) * 10.0);
                 
                 var pkt = new SilkroadPacket(0x7021, false, false);
                 pkt.WriteByte(1);              // TO_POSITION
                 pkt.WriteUShort(State.RegionId);
-                pkt.WriteInt(globalX);
+                pkt.WriteInt(dungeonXOff);
                 pkt.WriteInt(0);
-                pkt.WriteInt(globalZ);
+                pkt.WriteInt(dungeonZOff);
                 Proxy.SendToAgentServer(pkt);
                 return;
             }
 
             // Normal world: 4-argument packet — offsets are Int16 (C# `short`).
             WorldToRegion(useX, useY, out ushort region, out short xOffset, out short zOffset);
-            var pkt0 = new SilkroadPacket(0x7021, false, false);
-            pkt0.WriteByte(1);              // TO_POSITION
-            pkt0.WriteUShort(region);
-            pkt0.WriteShort(xOffset);       // Int16
-            pkt0.WriteShort(0);             // Int16 Y World coord
-            pkt0.WriteShort(zOffset);       // Int16
-            Proxy.SendToAgentServer(pkt0);
+            var walkPkt = new SilkroadPacket(0x7021, false, false);
+            walkPkt.WriteByte(1);              // TO_POSITION
+            walkPkt.WriteUShort(region);
+            walkPkt.WriteShort(xOffset);       // Int16
+            walkPkt.WriteShort(0);             // Int16 Y World coord
+            walkPkt.WriteShort(zOffset);       // Int16
+            Proxy.SendToAgentServer(walkPkt);
         }
         
         /// <summary>

@@ -46,11 +46,11 @@ namespace TorleTia.Core {
                                          || Config.GetBool("StartClientlessMode", false);
 
                             if (wasCless) {
-                                string cRe;
-                                if (Proxy.ConnectClientlessDirectly(Config.AutoLoginUser, Config.AutoLoginPass, out cRe))
+                                string connectErr;
+                                if (Proxy.ConnectClientlessDirectly(Config.AutoLoginUser, Config.AutoLoginPass, out connectErr))
                                     AddLog("gold", "Otomatik Clientless yeniden bağlanma başlatıldı...");
                                 else
-                                    AddLog("warn", "Clientless yeniden bağlanma hatası: " + (cRe ?? ""));
+                                    AddLog("warn", "Clientless yeniden bağlanma hatası: " + (connectErr ?? ""));
                             }
                             else if (Config.AutoLoginEnabled && !string.IsNullOrEmpty(ClientDir)) {
                                 // Kills the bot's own client and waits 600 ms before launching a
@@ -131,7 +131,7 @@ namespace TorleTia.Core {
                     if (_pending3054LevelUpAt != DateTime.MinValue
                         && (now - _pending3054LevelUpAt).TotalMilliseconds >= 350)
                     {
-                        byte newLevel = 0; ushort newSp = 0; bool didHandle = false;
+                        byte newLevel = 0; ushort newStatPoints = 0; bool didHandle = false;
                         lock (StateLock) {
                             // The pending time is checked again under StateLock, so a level-up
                             // cleared meanwhile is not applied twice.
@@ -156,7 +156,7 @@ namespace TorleTia.Core {
                                 if (State.MaxMp > 0) State.CurMp = State.MaxMp;
 
                                 newLevel = State.Level;
-                                newSp = State.StatPoints;
+                                newStatPoints = State.StatPoints;
                                 didHandle = true;
                             }
                         }
@@ -165,7 +165,7 @@ namespace TorleTia.Core {
                         if (didHandle) {
                             SkillUp.OnLevelUp();
                             StatParty.OnLevelUp();
-                            AddLog("gold", $"★ SEVİYE ATLADI! Lv.{newLevel} (Kalan Stat: {newSp})");
+                            AddLog("gold", $"★ SEVİYE ATLADI! Lv.{newLevel} (Kalan Stat: {newStatPoints})");
                             NotifyUi();
                         }
                     }
@@ -188,20 +188,20 @@ namespace TorleTia.Core {
                     if (!BotRunning) continue;
 
                     if (State.IsDead) {
-                        DateTime now2 = DateTime.Now;
+                        DateTime reviveCheckAt = DateTime.Now;
                         int waitResSec = Math.Max(0, Config.GetInt("Death_WaitResSec", 15));
                         // A sent rebirth is treated as lost after 6 seconds, which clears the flag
                         // and allows another attempt.
                         if (_rebirthSent && _lastRebirthSentAt != DateTime.MinValue
-                            && (now2 - _lastRebirthSentAt).TotalSeconds >= 6)
+                            && (reviveCheckAt - _lastRebirthSentAt).TotalSeconds >= 6)
                             _rebirthSent = false;
 
                         // Revival waits Death_WaitResSec after death, 15 by default and never
                         // negative; with 15, a death at 12:00:00 allows the first try at 12:00:15.
                         if (!_rebirthSent && _diedAt != DateTime.MinValue &&
-                            (now2 - _diedAt).TotalSeconds >= waitResSec) {
+                            (reviveCheckAt - _diedAt).TotalSeconds >= waitResSec) {
                             // 1) ResScroll
-                            if (Config.GetBool("Scroll_ResScroll", false) && now2 >= _resScrollBackoffUntil) {
+                            if (Config.GetBool("Scroll_ResScroll", false) && reviveCheckAt >= _resScrollBackoffUntil) {
                                 // The scroll is tried first, unless its backoff time has not
                                 // passed or no scroll is found, in which case the town respawn
                                 // below is used.
@@ -209,10 +209,10 @@ namespace TorleTia.Core {
                                 if (res != null) {
                                     // Records this use as kind 6 with its time before the item is
                                     // used.
-                                    _lastTrackedUseKind = 6; _lastTrackedUseAt = now2;
+                                    _lastTrackedUseKind = 6; _lastTrackedUseAt = reviveCheckAt;
                                     UseInventoryItem(res);
                                     _rebirthSent = true;
-                                    _lastRebirthSentAt = now2;
+                                    _lastRebirthSentAt = reviveCheckAt;
                                     _pendingTownAfterRebirth = BotRunning;
                                     AddLog("gold", "✦ Resurrection Scroll ile otomatik dirilme gönderildi!");
                                     // Skips the town respawn, so only one revival request is sent
@@ -229,7 +229,7 @@ namespace TorleTia.Core {
                                 packet.WriteByte(1);
                                 Proxy.SendToAgentServer(packet);
                                 _rebirthSent = true;
-                                _lastRebirthSentAt = now2;
+                                _lastRebirthSentAt = reviveCheckAt;
                                 _pendingTownAfterRebirth = true;
                                 AddLog("gold", "Şehirde otomatik yeniden doğuluyor → Alışveriş sonrası slota dönülecek.");
                             }

@@ -74,8 +74,8 @@ namespace TorleTia.Core
                 }
                 // The callback is copied to a local before the null check so it cannot become null
                 // between check and call; its exceptions are swallowed.
-                var lr = OnLobbyCharsUpdated;
-                if (lr != null) { try { lr(); } catch { } }
+                var handler = OnLobbyCharsUpdated;
+                if (handler != null) { try { handler(); } catch { } }
             }
             catch { }
             return names;
@@ -151,9 +151,9 @@ namespace TorleTia.Core
             {
                 // The first body byte selects the operation; only the listed values count as
                 // manual NPC interaction.
-                byte wot = p.GetBytes()[0];
-                if (wot == 0x02 || wot == 0x03 || wot == 0x08 || wot == 0x09 || wot == 0x0B || wot == 0x0C
-                    || wot == 0x13 || wot == 0x14 || wot == 0x2B)
+                byte itemOpType = p.GetBytes()[0];
+                if (itemOpType == 0x02 || itemOpType == 0x03 || itemOpType == 0x08 || itemOpType == 0x09 || itemOpType == 0x0B || itemOpType == 0x0C
+                    || itemOpType == 0x13 || itemOpType == 0x14 || itemOpType == 0x2B)
                     TownLoop.NotifyManualClientNpcInteraction();
             }
             else if (p.Opcode == 0x705A)

@@ -487,10 +487,10 @@ namespace TorleTia.Core
             // The character's route is loaded whether or not its INI existed.
             LoadRecordedRouteFromFile(safeName);
 
-            var onProfileRouteSwitch = OnCharacterProfileLoaded;
-            if (onProfileRouteSwitch != null)
+            var handler = OnCharacterProfileLoaded;
+            if (handler != null)
             {
-                onProfileRouteSwitch(ActiveProfileName);
+                handler(ActiveProfileName);
             }
 
             return loaded;
@@ -503,8 +503,7 @@ namespace TorleTia.Core
             // callers check for.
             if (string.IsNullOrWhiteSpace(name)) return "";
             var sb = new StringBuilder();
-            string trim = name.Trim();
-            foreach (char c in trim)
+            foreach (char c in name.Trim())
             {
                 if (char.IsLetterOrDigit(c) || c == '_' || c == '-') sb.Append(c);
             }

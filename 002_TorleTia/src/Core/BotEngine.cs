@@ -331,11 +331,11 @@ namespace TorleTia.Core
                 {
                     // The explicit named profile is also written to GetActiveProfilePath, and the
                     // log names that file.
-                    string dir = GetActiveProfilePath();
-                    if (!string.IsNullOrWhiteSpace(dir))
-                        Config.Save(dir);
+                    string profilePath = GetActiveProfilePath();
+                    if (!string.IsNullOrWhiteSpace(profilePath))
+                        Config.Save(profilePath);
                     if (!string.IsNullOrWhiteSpace(label))
-                        AddLog("green", label + " ayarı kaydedildi: " + Path.GetFileName(dir));
+                        AddLog("green", label + " ayarı kaydedildi: " + Path.GetFileName(profilePath));
                 }
                 else if (State.InGame && !string.IsNullOrWhiteSpace(State.CharName) && State.CharName != "Bağlantı Bekleniyor")
                 {

@@ -410,11 +410,11 @@ namespace TorleTia.Core
                                 // delay of 1800000 + 50 ms. The buff window is the duration minus
                                 // 5 s, floored at 30 s, so 600 s becomes 595 s.
                                 double dDur = se != null && se.DurationMs > 0 ? se.DurationMs / 1000.0 : 600.0;
-                                bool isBuffNow = State.ActiveBuffs.TryGetValue(dsid, out DateTime bEnd) && (now - bEnd).TotalSeconds < Math.Max(30.0, dDur - 5);
+                                bool isBuffNow = State.ActiveBuffs.TryGetValue(dsid, out DateTime buffStartedAt) && (now - buffStartedAt).TotalSeconds < Math.Max(30.0, dDur - 5);
                                 // The reuse delay is ReuseDelayMs plus 50, floored at 5000. A
                                 // skill with 2000 ms gets 5000, and one with 10000 gets 10050.
                                 int reuseDelay = Math.Max(5000, (se != null ? se.ReuseDelayMs : 1800000) + 50);
-                                bool isCdNow = State.SkillCooldowns.TryGetValue(dsid, out DateTime cdEnd) && (now - cdEnd).TotalMilliseconds < reuseDelay;
+                                bool isCdNow = State.SkillCooldowns.TryGetValue(dsid, out DateTime lastCastAt) && (now - lastCastAt).TotalMilliseconds < reuseDelay;
 
                                 if (!isBuffNow && !isCdNow)
                                 {
@@ -444,7 +444,7 @@ namespace TorleTia.Core
                     // never used back to back.
                     if ((now - _lastAnyBuffScrollAt).TotalMilliseconds >= 1150)
                     {
-                        bool isGyoenggongActive = false;
+                        bool speedBuffActive = false;
                         lock (StateLock)
                         {
                             // ActiveBuffs values are read here as buff start times. A GYEONGGONG
@@ -457,7 +457,7 @@ namespace TorleTia.Core
                                     {
                                         if ((now - kv.Value).TotalSeconds < 240)
                                         {
-                                            isGyoenggongActive = true;
+                                            speedBuffActive = true;
                                             break;
                                         }
                                     }
@@ -468,14 +468,14 @@ namespace TorleTia.Core
                                         // is treated as 300 s, giving a 295 s window.
                                         if ((now - kv.Value).TotalSeconds < Math.Max(60, (se.DurationMs > 0 ? se.DurationMs / 1000.0 : 300) - 5))
                                         {
-                                            isGyoenggongActive = true;
+                                            speedBuffActive = true;
                                             break;
                                         }
                                     }
                                 }
                             }
                         }
-                        if (!isGyoenggongActive)
+                        if (!speedBuffActive)
                         {
                             var drug = FindItem(ItemKind.SpeedDrug);
                             if (drug != null)
@@ -691,14 +691,14 @@ namespace TorleTia.Core
             {
                 if (p == null || p.Length < 2) return;
                 byte slot = p.ReadByte();
-                byte flag = p.ReadByte();
+                byte flags = p.ReadByte();
                 lock (StateLock)
                 {
                     // An unknown slot leaves inv null. Fields are still read so the packet
                     // position stays in step, but nothing is stored.
                     State.Inventory.TryGetValue(slot, out var inv);
                     // itemId(uint) / plus / variance(ulong) / count(u16 or u32) / socketSlots + sockets / petState
-                    if ((flag & 0x01) != 0 && p.Remaining >= 4)
+                    if ((flags & 0x01) != 0 && p.Remaining >= 4)
                     {
                         // Bit 0x01 carries a 4-byte item id. The metadata is looked up again and
                         // set to null when the id is not in Db.Items.
@@ -710,17 +710,17 @@ namespace TorleTia.Core
                             inv.Meta = meta;
                         }
                     }
-                    if ((flag & 0x02) != 0 && p.Remaining >= 1)
+                    if ((flags & 0x02) != 0 && p.Remaining >= 1)
                     {
                         byte plus = p.ReadByte();
                         if (inv != null) inv.Plus = plus;
                     }
                     // Bit 0x04 carries 8 bytes that are read and discarded.
-                    if ((flag & 0x04) != 0 && p.Remaining >= 8) p.ReadULong();
+                    if ((flags & 0x04) != 0 && p.Remaining >= 8) p.ReadULong();
                     // Bit 0x08 carries a 16-bit count. The 32-bit count under 0x10 is read only
-                    // when 0x08 is absent. For example, flag 0x09 means an item id followed by a
+                    // when 0x08 is absent. For example, flags 0x09 means an item id followed by a
                     // 16-bit count.
-                    if ((flag & 0x08) != 0 && p.Remaining >= 2)
+                    if ((flags & 0x08) != 0 && p.Remaining >= 2)
                     {
                         ushort count = p.ReadUShort();
                         // Counts are stored only for items whose metadata is unknown or has a
@@ -731,7 +731,7 @@ namespace TorleTia.Core
                             if (count == 0) State.Inventory.Remove(slot);
                         }
                     }
-                    else if ((flag & 0x10) != 0 && p.Remaining >= 4)
+                    else if ((flags & 0x10) != 0 && p.Remaining >= 4)
                     {
                         uint count32 = p.ReadUInt();
                         // The 32-bit count is capped to fit Quantity, so 70000 becomes 65535; it is
@@ -743,8 +743,8 @@ namespace TorleTia.Core
                         }
                     }
                     // Bit 0x20 carries a socket count followed by 8 bytes per socket, all skipped.
-                    if ((flag & 0x20) != 0 && p.Remaining >= 1) { byte ss = p.ReadByte(); for (int i = 0; i < ss && p.Remaining >= 8; i++) p.ReadULong(); }
-                    if ((flag & 0x40) != 0 && p.Remaining >= 1) { byte pe = p.ReadByte(); if (inv != null) inv.PetState = pe; }
+                    if ((flags & 0x20) != 0 && p.Remaining >= 1) { byte socketCount = p.ReadByte(); for (int i = 0; i < socketCount && p.Remaining >= 8; i++) p.ReadULong(); }
+                    if ((flags & 0x40) != 0 && p.Remaining >= 1) { byte petState = p.ReadByte(); if (inv != null) inv.PetState = petState; }
                     // A changed slot is dropped from the dismantle and auto-drop skip sets, so
                     // those features will consider it again.
                     _spotDismantleSkipSlots.Remove(slot);

@@ -216,14 +216,14 @@ namespace TorleTia.Core
         {
             if (cur == null) return new ItemFilterRule();
             bool isSosSomSun = cur.Kind == ItemKind.SosSomSun;
-            bool focused = CategoryMatchesPickConfig(cur.Kind) || MatchesCustomLootFilter(cur.DisplayName);
+            bool pickByDefault = CategoryMatchesPickConfig(cur.Kind) || MatchesCustomLootFilter(cur.DisplayName);
 
             return new ItemFilterRule
             {
                 RefObjId = cur.Id,
                 DisplayName = cur.DisplayName,
-                Pick = focused,
-                PetPick = focused,
+                Pick = pickByDefault,
+                PetPick = pickByDefault,
                 Sell = false,
                 Store = isSosSomSun,
                 Dismantle = false,
@@ -380,15 +380,15 @@ namespace TorleTia.Core
             bool turnOn = !allOriginallyActive;
             // An unknown flagKey keeps ResetDefault, which removes the stored rules of all listed
             // items.
-            BulkFilterAction ba = BulkFilterAction.ResetDefault;
-            if (flagKey == "FLAG_PICK") ba = turnOn ? BulkFilterAction.PickOn : BulkFilterAction.PickOff;
-            else if (flagKey == "FLAG_PET") ba = turnOn ? BulkFilterAction.PetPickOn : BulkFilterAction.PetPickOff;
-            else if (flagKey == "FLAG_SELL") ba = turnOn ? BulkFilterAction.SellOn : BulkFilterAction.SellOff;
-            else if (flagKey == "FLAG_STORE") ba = turnOn ? BulkFilterAction.StoreOn : BulkFilterAction.StoreOff;
-            else if (flagKey == "FLAG_DIS") ba = turnOn ? BulkFilterAction.DismantleOn : BulkFilterAction.DismantleOff;
-            else if (flagKey == "FLAG_DROP") ba = turnOn ? BulkFilterAction.DropOn : BulkFilterAction.DropOff;
+            BulkFilterAction action = BulkFilterAction.ResetDefault;
+            if (flagKey == "FLAG_PICK") action = turnOn ? BulkFilterAction.PickOn : BulkFilterAction.PickOff;
+            else if (flagKey == "FLAG_PET") action = turnOn ? BulkFilterAction.PetPickOn : BulkFilterAction.PetPickOff;
+            else if (flagKey == "FLAG_SELL") action = turnOn ? BulkFilterAction.SellOn : BulkFilterAction.SellOff;
+            else if (flagKey == "FLAG_STORE") action = turnOn ? BulkFilterAction.StoreOn : BulkFilterAction.StoreOff;
+            else if (flagKey == "FLAG_DIS") action = turnOn ? BulkFilterAction.DismantleOn : BulkFilterAction.DismantleOff;
+            else if (flagKey == "FLAG_DROP") action = turnOn ? BulkFilterAction.DropOn : BulkFilterAction.DropOff;
 
-            affected = BulkApplyAction(items, ba);
+            affected = BulkApplyAction(items, action);
 
             return turnOn;
         }
@@ -598,7 +598,7 @@ namespace TorleTia.Core
                     uint id;
                     // Ids that fail to parse or are 0 are skipped.
                     if (!uint.TryParse(p.Substring(0, colon), out id) || id == 0) continue;
-                    var str = p.Substring(colon + 1);
+                    var flags = p.Substring(colon + 1);
                     // The name comes from the catalogue, or is "Item #id" if the id is unknown.
                     // Flag letters may appear in any order, other letters are ignored, and a
                     // repeated id keeps its last entry.
@@ -607,12 +607,12 @@ namespace TorleTia.Core
                     {
                         RefObjId = id,
                         DisplayName = cur != null ? cur.DisplayName : $"Item #{id}",
-                        Pick = str.IndexOf('P') >= 0,
-                        PetPick = str.IndexOf('E') >= 0,
-                        Sell = str.IndexOf('S') >= 0,
-                        Store = str.IndexOf('T') >= 0,
-                        Dismantle = str.IndexOf('D') >= 0,
-                        Drop = str.IndexOf('X') >= 0
+                        Pick = flags.IndexOf('P') >= 0,
+                        PetPick = flags.IndexOf('E') >= 0,
+                        Sell = flags.IndexOf('S') >= 0,
+                        Store = flags.IndexOf('T') >= 0,
+                        Dismantle = flags.IndexOf('D') >= 0,
+                        Drop = flags.IndexOf('X') >= 0
                     };
                 }
             }

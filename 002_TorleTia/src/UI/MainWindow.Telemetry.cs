@@ -78,14 +78,14 @@ namespace TorleTia.UI
 			// While running, opacity follows a sine over the 8 ticks within 0.48–1.0. Tick 0 gives
 			// sin 0 = 0, so 0.48+0.52·0.5 = 0.74. Tick 2 gives sin(π/2) = 1, so 1.0. Tick 6 gives
 			// -1, so 0.48. When idle the dot stays fully opaque.
-			double value = _bot.BotRunning ? (0.48 + 0.52 * (0.5 + 0.5 * Math.Sin((double)_pulseTick * Math.PI / 4.0))) : 1.0;
+			double pulseOpacity = _bot.BotRunning ? (0.48 + 0.52 * (0.5 + 0.5 * Math.Sin((double)_pulseTick * Math.PI / 4.0))) : 1.0;
 			if (_livePulseDot != null) {
 				_livePulseDot.Fill = pulseColor;
-				_livePulseDot.Opacity = value;
+				_livePulseDot.Opacity = pulseOpacity;
 			}
 			if (_compactPulseDot != null) {
 				_compactPulseDot.Fill = pulseColor;
-				_compactPulseDot.Opacity = value;
+				_compactPulseDot.Opacity = pulseOpacity;
 			}
 			if (_topLiveStatusTag != null) {
 				_topLiveStatusTag.Text = statusText;
@@ -98,10 +98,10 @@ namespace TorleTia.UI
 				_topLiveActionTxt.Text = " · " + liveActionPrefix + _bot.GetLiveActionLabel();
 			}
 			if (_topProfileTag != null) {
-				string text = string.IsNullOrWhiteSpace(_bot.Config.ActiveProfileName) ? "Varsayılan" : _bot.Config.ActiveProfileName;
+				string profileLabel = string.IsNullOrWhiteSpace(_bot.Config.ActiveProfileName) ? "Varsayılan" : _bot.Config.ActiveProfileName;
 				// Assigns only on change, which avoids re-setting identical text every tick.
-				if (_topProfileTag.Text != text) {
-					_topProfileTag.Text = text;
+				if (_topProfileTag.Text != profileLabel) {
+					_topProfileTag.Text = profileLabel;
 				}
 			}
 			if (_topPingText != null && _topPingPill != null) {
@@ -134,41 +134,41 @@ namespace TorleTia.UI
 			}
 			// Clamps the counter into 0..5 for display. A raw 7 shows as 5/5, and a negative value
 			// shows as 0/5.
-			int num = Math.Max(0, Math.Min(5, (int)state.BerserkCount));
+			int zerkCount = Math.Max(0, Math.Min(5, (int)state.BerserkCount));
 			bool isBerserkActive = state.IsBerserkActive;
 			if (_topZerkText != null) {
-				_topZerkText.Text = (isBerserkActive ? "⚡ ZERK!" : $"⚡ {num}/5");
-				_topZerkText.Foreground = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((num >= 5) ? MellezoTheme.BrGoldBright : MellezoTheme.TxSecondary));
+				_topZerkText.Text = (isBerserkActive ? "⚡ ZERK!" : $"⚡ {zerkCount}/5");
+				_topZerkText.Foreground = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((zerkCount >= 5) ? MellezoTheme.BrGoldBright : MellezoTheme.TxSecondary));
 				if (_topZerkPill != null) {
-					_topZerkPill.BorderBrush = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((num >= 5) ? MellezoTheme.BrGoldMid : MellezoTheme.BrBorderSubtle));
-					_topZerkPill.Background = (isBerserkActive ? MellezoTheme.Solid("#2B1118") : ((num >= 5) ? MellezoTheme.Solid("#241C10") : MellezoTheme.Solid("#131824")));
+					_topZerkPill.BorderBrush = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((zerkCount >= 5) ? MellezoTheme.BrGoldMid : MellezoTheme.BrBorderSubtle));
+					_topZerkPill.Background = (isBerserkActive ? MellezoTheme.Solid("#2B1118") : ((zerkCount >= 5) ? MellezoTheme.Solid("#241C10") : MellezoTheme.Solid("#131824")));
 				}
-				// Orb i is lit when i < num. With num = 3, orbs 0–2 are gold and 3–4 are dark.
+				// Orb i is lit when i < zerkCount. With zerkCount = 3, orbs 0–2 are gold and 3–4 are dark.
 				// While berserk is active, all five are lit and filled crimson.
 				for (int i = 0; i < 5; i++) {
 					if (_topZerkOrbs[i] != null) {
-						bool flag = isBerserkActive || i < num;
-						_topZerkOrbs[i].Fill = (isBerserkActive ? MellezoTheme.BrCrimsonBright : (flag ? MellezoTheme.BrGoldBright : MellezoTheme.Solid("#1E2636")));
-						_topZerkOrbs[i].Stroke = (flag ? MellezoTheme.BrGoldMid : MellezoTheme.Solid("#334155"));
+						bool isOrbLit = isBerserkActive || i < zerkCount;
+						_topZerkOrbs[i].Fill = (isBerserkActive ? MellezoTheme.BrCrimsonBright : (isOrbLit ? MellezoTheme.BrGoldBright : MellezoTheme.Solid("#1E2636")));
+						_topZerkOrbs[i].Stroke = (isOrbLit ? MellezoTheme.BrGoldMid : MellezoTheme.Solid("#334155"));
 					}
 				}
 			}
 			if (_compactZerkLbl != null && _compactZerkPill != null) {
-				_compactZerkLbl.Text = (isBerserkActive ? "⚡ ZERK!" : $"⚡ {num}/5");
-				_compactZerkLbl.Foreground = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((num >= 5) ? MellezoTheme.BrGoldBright : MellezoTheme.TxSecondary));
-				_compactZerkPill.BorderBrush = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((num >= 5) ? MellezoTheme.BrGoldMid : MellezoTheme.BrBorderSubtle));
+				_compactZerkLbl.Text = (isBerserkActive ? "⚡ ZERK!" : $"⚡ {zerkCount}/5");
+				_compactZerkLbl.Foreground = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((zerkCount >= 5) ? MellezoTheme.BrGoldBright : MellezoTheme.TxSecondary));
+				_compactZerkPill.BorderBrush = (isBerserkActive ? MellezoTheme.BrCrimsonBright : ((zerkCount >= 5) ? MellezoTheme.BrGoldMid : MellezoTheme.BrBorderSubtle));
 			}
 			// Looks up the configured hotkey names and falls back to the given defaults, so the
 			// labels always carry a key.
-			string hotkeyLabel = ResolveHotkeyLabel("Hotkey_StartBot", "F1");
-			string hotkeyLabel2 = ResolveHotkeyLabel("Hotkey_StopBot", "F2");
-			string hotkeyLabel3 = ResolveHotkeyLabel("Hotkey_ReturnTown", "F7");
+			string startHotkey = ResolveHotkeyLabel("Hotkey_StartBot", "F1");
+			string stopHotkey = ResolveHotkeyLabel("Hotkey_StopBot", "F2");
+			string townHotkey = ResolveHotkeyLabel("Hotkey_ReturnTown", "F7");
 			// This is the narrow full-size layout: not compact and under 1040 px wide.
 			// `ActualWidth` is trusted only above 100, because it is 0 before the first layout
 			// pass, in which case the requested `Width` is used.
-			bool flag2 = !_isCompactMode && (((ActualWidth > 100.0) ? ActualWidth : Width) < 1040.0);
+			bool isNarrowLayout = !_isCompactMode && (((ActualWidth > 100.0) ? ActualWidth : Width) < 1040.0);
 			if (_btnTownTopLbl != null) {
-				_btnTownTopLbl.Text = (flag2 ? "Şehir [" : "Şehre Dön [") + hotkeyLabel3 + "]";
+				_btnTownTopLbl.Text = (isNarrowLayout ? "Şehir [" : "Şehre Dön [") + townHotkey + "]";
 			}
 			if (_sbClientlessLbl != null) {
 				_sbClientlessLbl.Text = (_bot.Proxy.IsClientlessMode ? "Client'a Geç" : "⚡ Clientless");
@@ -182,7 +182,7 @@ namespace TorleTia.UI
 					_ctaBotBtn.Background = MellezoTheme.BtnCrimsonBg;
 					_ctaBotBtn.BorderBrush = MellezoTheme.BrCrimsonBright;
 					if (_ctaBotLbl != null) {
-						_ctaBotLbl.Text = "■ DURDUR [" + hotkeyLabel2 + "]";
+						_ctaBotLbl.Text = "■ DURDUR [" + stopHotkey + "]";
 						_ctaBotLbl.Foreground = Brushes.White;
 					}
 				}
@@ -190,7 +190,7 @@ namespace TorleTia.UI
 					_compactCtaBtn.Background = MellezoTheme.BtnCrimsonBg;
 					_compactCtaBtn.BorderBrush = MellezoTheme.BrCrimsonBright;
 					if (_compactCtaLbl != null) {
-						_compactCtaLbl.Text = "■ BOTU DURDUR [" + hotkeyLabel2 + "]";
+						_compactCtaLbl.Text = "■ BOTU DURDUR [" + stopHotkey + "]";
 						_compactCtaLbl.Foreground = Brushes.White;
 					}
 				}
@@ -201,7 +201,7 @@ namespace TorleTia.UI
 					if (_ctaBotLbl != null) {
 						// The narrow layout drops a word from the full-size start label to save
 						// space. The compact label below always uses the long form.
-						_ctaBotLbl.Text = (flag2 ? "▶ BAŞLAT [" : "▶ BOTU BAŞLAT [") + hotkeyLabel + "]";
+						_ctaBotLbl.Text = (isNarrowLayout ? "▶ BAŞLAT [" : "▶ BOTU BAŞLAT [") + startHotkey + "]";
 						_ctaBotLbl.Foreground = Brushes.White;
 					}
 				}
@@ -209,7 +209,7 @@ namespace TorleTia.UI
 					_compactCtaBtn.Background = MellezoTheme.BtnEmeraldBg;
 					_compactCtaBtn.BorderBrush = MellezoTheme.BrEmeraldBright;
 					if (_compactCtaLbl != null) {
-						_compactCtaLbl.Text = "▶ BOTU BAŞLAT [" + hotkeyLabel + "]";
+						_compactCtaLbl.Text = "▶ BOTU BAŞLAT [" + startHotkey + "]";
 						_compactCtaLbl.Foreground = Brushes.White;
 					}
 				}
@@ -217,14 +217,14 @@ namespace TorleTia.UI
 			// The compact strip and bars are refreshed only in compact mode. Their widgets are
 			// left untouched otherwise.
 			if (_isCompactMode) {
-				string arg = FormatCompactRate(snapshot.ExpPerHour) + " XP/sa";
-				string arg2 = FormatCompactRate(snapshot.GoldPerHour) + " G/sa";
+				string expRateText = FormatCompactRate(snapshot.ExpPerHour) + " XP/sa";
+				string goldRateText = FormatCompactRate(snapshot.GoldPerHour) + " G/sa";
 				string stripArea = string.IsNullOrWhiteSpace(state.AreaLabel) ? "Altay" : state.AreaLabel;
 				// A target name that is empty or equals the literal "Yok" counts as no target. The
 				// text then depends on whether the bot is running.
 				string stripTarget = (!string.IsNullOrEmpty(state.CurrentTargetName) && state.CurrentTargetName != "Yok") ? state.CurrentTargetName : (_bot.BotRunning ? "Hedef aranıyor" : "Beklemede");
 				if (_compactActionStripLbl != null) {
-					_compactActionStripLbl.Text = string.Format("{0} · {1} · {2} · {3}", stripArea, stripTarget, arg, arg2);
+					_compactActionStripLbl.Text = string.Format("{0} · {1} · {2} · {3}", stripArea, stripTarget, expRateText, goldRateText);
 				}
 				if (_compactHpUpdate != null) {
 					// A null text argument is passed, and the percentage is written to the
@@ -299,24 +299,24 @@ namespace TorleTia.UI
 		/// </summary>
 		private static string ClassifyConsoleTag(string lvl, string msg, out string category)
 		{
-			string text = (msg ?? "").ToLowerInvariant();
-			if (lvl == "error" || lvl == "err" || text.Contains("hata") || text.Contains("başarısız") ||
-			    text.Contains("çöktü") || text.Contains("koptu") || text.Contains("bağlanılamadı") ||
-			    text.Contains("bulunamadı") || text.Contains("reddedildi") || text.Contains("zaman aşım") ||
-			    text.Contains("kod: 0x") || text.Contains("sro_client.exe kapandı")) {
+			string lowerMsg = (msg ?? "").ToLowerInvariant();
+			if (lvl == "error" || lvl == "err" || lowerMsg.Contains("hata") || lowerMsg.Contains("başarısız") ||
+			    lowerMsg.Contains("çöktü") || lowerMsg.Contains("koptu") || lowerMsg.Contains("bağlanılamadı") ||
+			    lowerMsg.Contains("bulunamadı") || lowerMsg.Contains("reddedildi") || lowerMsg.Contains("zaman aşım") ||
+			    lowerMsg.Contains("kod: 0x") || lowerMsg.Contains("sro_client.exe kapandı")) {
 				category = "error";
 				return "[HATA]";
 			}
-			if (text.Contains("seal of") || text.Contains("elixir") || text.Contains("toplandı") ||
-			    text.Contains("drop") || text.Contains("sox") || text.Contains("ganimet")) {
+			if (lowerMsg.Contains("seal of") || lowerMsg.Contains("elixir") || lowerMsg.Contains("toplandı") ||
+			    lowerMsg.Contains("drop") || lowerMsg.Contains("sox") || lowerMsg.Contains("ganimet")) {
 				category = "drop";
 				return "[DROP]";
 			}
-			if (text.Contains("iksir") || text.Contains("pot") || text.Contains("hp ") || text.Contains("mp ") || text.Contains("pill")) {
+			if (lowerMsg.Contains("iksir") || lowerMsg.Contains("pot") || lowerMsg.Contains("hp ") || lowerMsg.Contains("mp ") || lowerMsg.Contains("pill")) {
 				category = "combat";
 				return "[İKSİR]";
 			}
-			if (text.Contains("hedef") || text.Contains("saldır") || text.Contains("skill") || text.Contains("öldür") || text.Contains("zerk")) {
+			if (lowerMsg.Contains("hedef") || lowerMsg.Contains("saldır") || lowerMsg.Contains("skill") || lowerMsg.Contains("öldür") || lowerMsg.Contains("zerk")) {
 				category = "combat";
 				return "[SAVAŞ]";
 			}
@@ -361,24 +361,24 @@ namespace TorleTia.UI
 				// The placeholder is shown only when no line was drawn. Under the error filter it
 				// is a green "no errors" message, and otherwise a muted ready message.
 				if (count == 0) {
-					bool emptyFiltered = string.Equals(_consoleFilter, "error", StringComparison.OrdinalIgnoreCase);
+					bool isErrorFilter = string.Equals(_consoleFilter, "error", StringComparison.OrdinalIgnoreCase);
 					_consoleLogPanel.Children.Add(new TextBlock {
-						Text = emptyFiltered
+						Text = isErrorFilter
 							? "[" + DateTime.Now.ToString("HH:mm:ss") + "] [SİSTEM] ✔ Aktif hata kaydı yok — sistem sorunsuz çalışıyor."
 							: "[" + DateTime.Now.ToString("HH:mm:ss") + "] [SİSTEM] TorleTia v8.0 hazır — olaylar burada anlık monospace akışla görünür.",
 						FontFamily = MellezoTheme.FontMono,
 						FontSize = 11.2,
-						Foreground = emptyFiltered ? MellezoTheme.BrEmeraldBright : MellezoTheme.TxMuted
+						Foreground = isErrorFilter ? MellezoTheme.BrEmeraldBright : MellezoTheme.TxMuted
 					});
 				}
 			}
 			if (_compactConsolePanel != null) {
 				_compactConsolePanel.Children.Clear();
 				// The compact console shows the newest 12 entries with no filter applied.
-				foreach (Tuple<string, string, string> logItem2 in _logItems.Take(12)) {
-					string category2;
-					string tag2 = ClassifyConsoleTag(logItem2.Item2, logItem2.Item3, out category2);
-					_compactConsolePanel.Children.Add(MakeConsoleLine(logItem2.Item1, logItem2.Item2, tag2, category2, logItem2.Item3, 10.4));
+				foreach (Tuple<string, string, string> logItem in _logItems.Take(12)) {
+					string category;
+					string tag = ClassifyConsoleTag(logItem.Item2, logItem.Item3, out category);
+					_compactConsolePanel.Children.Add(MakeConsoleLine(logItem.Item1, logItem.Item2, tag, category, logItem.Item3, 10.4));
 				}
 				if (_compactConsolePanel.Children.Count == 0) {
 					_compactConsolePanel.Children.Add(new TextBlock {
@@ -392,17 +392,17 @@ namespace TorleTia.UI
 		}
 
 		/// <summary>
-		/// `flag` marks real error lines, that is an error category with the error tag. The tag
+		/// `isErrorLine` marks real error lines, that is an error category with the error tag. The tag
 		/// color follows the tag, and the level "green" only affects the tag run, not the message
 		/// run. Error lines are wrapped in a tinted Border with a red left accent. Every other line
 		/// is returned as the bare TextBlock.
 		/// </summary>
 		private UIElement MakeConsoleLine(string ts, string lvl, string tag, string cat, string msg, double fontSize = 11.2)
 		{
-			bool flag = cat == "error" && tag == "[HATA]";
-			Brush foreground = (flag ? MellezoTheme.BrCrimsonBright : (tag == "[UYARI]" ? MellezoTheme.BrAmberBright : ((tag == "[DROP]") ? MellezoTheme.BrGoldBright :
+			bool isErrorLine = cat == "error" && tag == "[HATA]";
+			Brush tagBrush = (isErrorLine ? MellezoTheme.BrCrimsonBright : (tag == "[UYARI]" ? MellezoTheme.BrAmberBright : ((tag == "[DROP]") ? MellezoTheme.BrGoldBright :
 				((tag == "[İKSİR]" || lvl == "green") ? MellezoTheme.BrEmeraldBright : MellezoTheme.TxPrimary))));
-			Brush foreground2 = (flag ? MellezoTheme.BrCrimsonBright : (tag == "[UYARI]" ? MellezoTheme.BrAmberBright : ((tag == "[DROP]") ? MellezoTheme.BrGoldBright : ((tag == "[İKSİR]") ? MellezoTheme.BrEmeraldBright : MellezoTheme.Solid("#CBD5E1")))));
+			Brush messageBrush = (isErrorLine ? MellezoTheme.BrCrimsonBright : (tag == "[UYARI]" ? MellezoTheme.BrAmberBright : ((tag == "[DROP]") ? MellezoTheme.BrGoldBright : ((tag == "[İKSİR]") ? MellezoTheme.BrEmeraldBright : MellezoTheme.Solid("#CBD5E1")))));
 			TextBlock textBlock = new TextBlock {
 				FontFamily = MellezoTheme.FontMono,
 				FontSize = fontSize,
@@ -415,14 +415,14 @@ namespace TorleTia.UI
 			});
 			textBlock.Inlines.Add(new Run(tag + " ")
 			{
-				Foreground = foreground,
+				Foreground = tagBrush,
 				FontWeight = FontWeights.Bold
 			});
 			textBlock.Inlines.Add(new Run(msg ?? "")
 			{
-				Foreground = foreground2
+				Foreground = messageBrush
 			});
-			if (flag) {
+			if (isErrorLine) {
 				return new Border {
 					Background = MellezoTheme.Solid("#1B0D12"),
 					BorderBrush = MellezoTheme.BrCrimson,
@@ -578,8 +578,8 @@ namespace TorleTia.UI
 			// The user name must be non-blank, while the password only has to be non-empty.
 			// Without both, the user is sent to the login page to enter them.
 			if (!string.IsNullOrWhiteSpace(_bot.Config.AutoLoginUser) && !string.IsNullOrEmpty(_bot.Config.AutoLoginPass)) {
-				if (!_bot.Proxy.ConnectClientlessDirectly(_bot.Config.AutoLoginUser, _bot.Config.AutoLoginPass, out var err2)) {
-					_bot.AddLog("warn", err2 ?? "Clientless bağlanılamadı.");
+				if (!_bot.Proxy.ConnectClientlessDirectly(_bot.Config.AutoLoginUser, _bot.Config.AutoLoginPass, out var err)) {
+					_bot.AddLog("warn", err ?? "Clientless bağlanılamadı.");
 				}
 			} else {
 				_bot.AddLog("warn", "Clientless girişi için önce 'Giriş & Clientless' sayfasında Kullanıcı Adı & Şifre girin.");
@@ -602,9 +602,9 @@ namespace TorleTia.UI
 			}
 			int childrenCount = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
 			for (int i = 0; i < childrenCount; i++) {
-				TextBlock textBlock2 = FindFirstTextBlock(System.Windows.Media.VisualTreeHelper.GetChild(root, i));
-				if (textBlock2 != null) {
-					return textBlock2;
+				TextBlock found = FindFirstTextBlock(System.Windows.Media.VisualTreeHelper.GetChild(root, i));
+				if (found != null) {
+					return found;
 				}
 			}
 			if (root is Border border && border.Child != null) {
@@ -612,9 +612,9 @@ namespace TorleTia.UI
 			}
 			if (root is Panel panel) {
 				foreach (UIElement child in panel.Children) {
-					TextBlock textBlock3 = FindFirstTextBlock(child);
-					if (textBlock3 != null) {
-						return textBlock3;
+					TextBlock found = FindFirstTextBlock(child);
+					if (found != null) {
+						return found;
 					}
 				}
 			}

@@ -78,7 +78,7 @@ namespace TorleTia.UI
 			// While running, opacity follows a sine over the 8 ticks within 0.48–1.0. Tick 0 gives
 			// sin 0 = 0, so 0.48+0.52·0.5 = 0.74. Tick 2 gives sin(π/2) = 1, so 1.0. Tick 6 gives
 			// -1, so 0.48. When idle the dot stays fully opaque.
-			double pulseOpacity = _bot.BotRunning ? (0.48 + 0.52 * (0.5 + 0.5 * Math.Sin((double)_pulseTick * Math.PI / 4.0))) : 1.0;
+			double pulseOpacity = _bot.BotRunning ? (0.48 + 0.52 * (0.5 + 0.5 * Math.Sin(_pulseTick * Math.PI / 4.0))) : 1.0;
 			if (_livePulseDot != null) {
 				_livePulseDot.Fill = pulseColor;
 				_livePulseDot.Opacity = pulseOpacity;

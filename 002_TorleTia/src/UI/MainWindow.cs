@@ -437,8 +437,7 @@ namespace TorleTia.UI
             var page = AllPages.FirstOrDefault(p => string.Equals(p.Key, _activePageKey, StringComparison.OrdinalIgnoreCase)) ?? AllPages[0];
             if (_stageHeaderTitle != null)
             {
-                string safeTitle = (page.Key == "protection") ? "KORUMA AYARLARI" : page.Title.ToUpper(MellezoTheme.TrCulture);
-                _stageHeaderTitle.Text = safeTitle;
+                _stageHeaderTitle.Text = (page.Key == "protection") ? "KORUMA AYARLARI" : page.Title.ToUpper(MellezoTheme.TrCulture);
             }
             if (_stageHeaderSub != null)
             {
@@ -491,13 +490,13 @@ namespace TorleTia.UI
             }
 
             UpdateStageHeaderForActivePage();
-            FrameworkElement page2;
+            FrameworkElement pageElement;
             // A page is built the first time its key is visited and reused after that. Only
             // InvalidateAllCachedPages forces a rebuild, which is why the profile actions call it.
-            if (!_pageCache.TryGetValue(page.Key, out page2))
+            if (!_pageCache.TryGetValue(page.Key, out pageElement))
             {
-                page2 = BuildPageByKey(page.Key);
-                _pageCache[page.Key] = page2;
+                pageElement = BuildPageByKey(page.Key);
+                _pageCache[page.Key] = pageElement;
             }
 
             // In compact mode the overview shows the cockpit panel instead of a page, and every
@@ -511,13 +510,13 @@ namespace TorleTia.UI
                 if (_compactSubHostWrap != null) _compactSubHostWrap.Visibility = isCockpit ? Visibility.Collapsed : Visibility.Visible;
                 if (_compactSubTitle != null) _compactSubTitle.Text = page.Title;
                 _pageHost.Content = null;
-                _compactSubPageHost.Content = isCockpit ? null : page2;
+                _compactSubPageHost.Content = isCockpit ? null : pageElement;
             }
             else
             {
                 if (_compactSubHostWrap != null) _compactSubHostWrap.Visibility = Visibility.Collapsed;
                 _compactSubPageHost.Content = null;
-                _pageHost.Content = page2;
+                _pageHost.Content = pageElement;
             }
             // Live data is refreshed only after the page has been placed in its host.
             RefreshActivePageLiveData(page.Key);

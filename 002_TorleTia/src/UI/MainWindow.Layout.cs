@@ -61,7 +61,7 @@ namespace TorleTia.UI
                     Margin = new Thickness(0, 6, 0, 6)
                 };
 
-                Image nav = new Image
+                Image icon = new Image
                 {
                     Source = MellezoIcons.GetPageIcon(key),
                     Width = 22,
@@ -70,8 +70,8 @@ namespace TorleTia.UI
                 };
                 // High-quality scaling keeps the icon smoother when its source is resized to 22 by
                 // 22.
-                RenderOptions.SetBitmapScalingMode(nav, BitmapScalingMode.HighQuality);
-                content.Children.Add(nav);
+                RenderOptions.SetBitmapScalingMode(icon, BitmapScalingMode.HighQuality);
+                content.Children.Add(icon);
 
                 TextBlock lbl = new TextBlock
                 {

@@ -109,23 +109,23 @@ namespace TorleTia
             EnablePerMonitorDpiAwareness();
             LaunchOptions = CliLaunchOptions.Parse(args);
 
-            string app = AppDomain.CurrentDomain.BaseDirectory;
+            string appDir = AppDomain.CurrentDomain.BaseDirectory;
             // The client is looked for next to the executable, with a fixed folder as fallback;
             // game data likewise falls back to a tools folder.
-            string clientDir = File.Exists(Path.Combine(app, "sro_client.exe"))
-                ? app
+            string clientDir = File.Exists(Path.Combine(appDir, "sro_client.exe"))
+                ? appDir
                 : @"C:\80Silkroad-Client";
-            string dataDir = Directory.Exists(Path.Combine(app, "data"))
-                ? Path.Combine(app, "data")
-                : Path.Combine(app, "_tools", "mellezo_data");
+            string dataDir = Directory.Exists(Path.Combine(appDir, "data"))
+                ? Path.Combine(appDir, "data")
+                : Path.Combine(appDir, "_tools", "mellezo_data");
             // Normalizes the profile name: it is trimmed, a trailing ".ini" is removed, and
             // "default" is used when the result is empty. Example: "--profile Farm.INI" gives
             // "Farm" and profiles\Farm.ini, and ".ini" alone becomes "default".
             string profile = string.IsNullOrWhiteSpace(LaunchOptions.Profile) ? "default" : LaunchOptions.Profile.Trim();
             if (profile.EndsWith(".ini", StringComparison.OrdinalIgnoreCase)) profile = profile.Substring(0, profile.Length - 4);
             if (string.IsNullOrWhiteSpace(profile)) profile = "default";
-            string profilePath = Path.Combine(app, "profiles", profile + ".ini");
-            string profilesDir = Path.Combine(app, "profiles");
+            string profilePath = Path.Combine(appDir, "profiles", profile + ".ini");
+            string profilesDir = Path.Combine(appDir, "profiles");
             Directory.CreateDirectory(profilesDir);
 
             var clientServerInfo = MediaPk2Reader.ReadClientServerInfo(clientDir, "169841");
@@ -202,13 +202,13 @@ namespace TorleTia
             // Runs after all overrides so that the relay receives the final login settings.
             bot.SyncAutoLoginToProxy();
 
-            var app2 = new Application();
+            var wpfApp = new Application();
             var win = new MainWindow(bot, clientDir, profilePath);
             if (LaunchOptions.Minimize)
                 win.WindowState = WindowState.Minimized;
             // Engine state is synced back and the profile saved to the path chosen at startup;
             // disposal runs outside the try, so a failed save never skips it.
-            app2.Exit += (s, e) =>
+            wpfApp.Exit += (s, e) =>
             {
                 try
                 {
@@ -220,7 +220,7 @@ namespace TorleTia
                 bot.Dispose();
                 proxy.Dispose();
             };
-            app2.Run(win);
+            wpfApp.Run(win);
         }
     }
 }

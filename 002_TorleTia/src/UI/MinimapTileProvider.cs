@@ -142,8 +142,8 @@ namespace TorleTia.UI
                     while (nLen < 81 && data[o + 1 + nLen] != 0) nLen++;
                     string name = Encoding.ASCII.GetString(data, o + 1, nLen);
                     long pos = BitConverter.ToInt64(data, o + 106);
-                    long ne = BitConverter.ToInt64(data, o + 118);
-                    if (ne != 0) next = ne;
+                    long nextChain = BitConverter.ToInt64(data, o + 118);
+                    if (nextChain != 0) next = nextChain;
                     if (type == 1 && string.Equals(name, targetName, StringComparison.OrdinalIgnoreCase))
                         return pos;
                 }
@@ -174,8 +174,8 @@ namespace TorleTia.UI
                     string name = Encoding.ASCII.GetString(data, o + 1, nLen);
                     long pos = BitConverter.ToInt64(data, o + 106);
                     uint size = BitConverter.ToUInt32(data, o + 114);
-                    long ne = BitConverter.ToInt64(data, o + 118);
-                    if (ne != 0) next = ne;
+                    long nextChain = BitConverter.ToInt64(data, o + 118);
+                    if (nextChain != 0) next = nextChain;
                     if (type == 2 && name.EndsWith(".ddj", StringComparison.OrdinalIgnoreCase))
                     {
                         // "123x45.DDJ" becomes the key "123x45".
@@ -195,31 +195,31 @@ namespace TorleTia.UI
         {
             if (!IsReady) return null;
             // The key must match an indexed file name, so rx=123 and rz=45 look up "123x45".
-            string key2 = rx + "x" + rz;
+            string key = rx + "x" + rz;
 
             TileLoc loc;
             ImageSource cached;
             lock (_lock)
             {
-                if (_cache.TryGetValue(key2, out cached)) return cached;
-                if (_missing.Contains(key2)) return null;
-                if (!_index.TryGetValue(key2, out loc)) { _missing.Add(key2); return null; }
+                if (_cache.TryGetValue(key, out cached)) return cached;
+                if (_missing.Contains(key)) return null;
+                if (!_index.TryGetValue(key, out loc)) { _missing.Add(key); return null; }
             }
             // Decoding happens without the lock, so two threads can decode the same tile at once.
             ImageSource decoded = LoadAndDecodeDdj(loc);
             lock (_lock)
             {
-                if (decoded == null) { _missing.Add(key2); return null; }
+                if (decoded == null) { _missing.Add(key); return null; }
                 // If another thread cached this key first, its image is kept and returned, and
                 // this thread's copy is discarded.
-                if (!_cache.ContainsKey(key2))
+                if (!_cache.ContainsKey(key))
                 {
-                    _cache[key2] = decoded;
-                    _lru.AddLast(key2);
+                    _cache[key] = decoded;
+                    _lru.AddLast(key);
                     // Trims the cache back to 48 entries by dropping the earliest-added keys.
                     while (_lru.Count > MaxCachedTiles) { string lruKey = _lru.First.Value; _lru.RemoveFirst(); _cache.Remove(lruKey); }
                 }
-                return _cache[key2];
+                return _cache[key];
             }
         }
 
@@ -258,11 +258,11 @@ namespace TorleTia.UI
                 // gives lum=(200*30+100*59)/100=119 and the output B=55, G=80, R=117.
                 for (int i = 0; i < rgba.Length; i += 4)
                 {
-                    byte r = rgba[i], g = rgba[i + 1], b = rgba[i + 2];
-                    int lum = (b * 30 + g * 59 + r * 11) / 100;
-                    int nr = (int)((b * 0.55 + lum * 0.45) * 0.72);
-                    int ng = (int)((g * 0.55 + lum * 0.45) * 0.74);
-                    int nb = (int)((r * 0.5 + lum * 0.5) * 0.84 + 6);
+                    byte blue = rgba[i], green = rgba[i + 1], red = rgba[i + 2];
+                    int lum = (red * 30 + green * 59 + blue * 11) / 100;
+                    int nr = (int)((red * 0.55 + lum * 0.45) * 0.72);
+                    int ng = (int)((green * 0.55 + lum * 0.45) * 0.74);
+                    int nb = (int)((blue * 0.5 + lum * 0.5) * 0.84 + 6);
                     rgba[i] = (byte)(nb > 255 ? 255 : nb);
                     rgba[i + 1] = (byte)(ng > 255 ? 255 : ng);
                     rgba[i + 2] = (byte)(nr > 255 ? 255 : nr);

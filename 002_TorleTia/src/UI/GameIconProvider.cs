@@ -162,8 +162,8 @@ namespace TorleTia.UI
                     // zero-terminated name of up to 81 bytes at 1, position at 106, size at 114,
                     // and next-block link at 118.
                     int b = e * 128; byte type = block[b]; if (type == 0) continue;
-                    int nl = 0; while (nl < 81 && block[b + 1 + nl] != 0) nl++;
-                    string name = Encoding.ASCII.GetString(block, b + 1, nl);
+                    int nameLen = 0; while (nameLen < 81 && block[b + 1 + nameLen] != 0) nameLen++;
+                    string name = Encoding.ASCII.GetString(block, b + 1, nameLen);
                     long entryPos = BitConverter.ToInt64(block, b + 106);
                     long nextChain = BitConverter.ToInt64(block, b + 118);
                     // The next block's offset is taken from whichever entry in this block carries
@@ -189,8 +189,8 @@ namespace TorleTia.UI
                 for (int e = 0; e < 20; e++)
                 {
                     int b = e * 128; byte type = block[b]; if (type == 0) continue;
-                    int nl = 0; while (nl < 81 && block[b + 1 + nl] != 0) nl++;
-                    string name = Encoding.ASCII.GetString(block, b + 1, nl);
+                    int nameLen = 0; while (nameLen < 81 && block[b + 1 + nameLen] != 0) nameLen++;
+                    string name = Encoding.ASCII.GetString(block, b + 1, nameLen);
                     if (name == "." || name == "..") continue;
                     long entryPos = BitConverter.ToInt64(block, b + 106);
                     uint entrySize = BitConverter.ToUInt32(block, b + 114);
@@ -217,8 +217,8 @@ namespace TorleTia.UI
                 for (int e = 0; e < 20; e++)
                 {
                     int b = e * 128; byte type = block[b]; if (type == 0) continue;
-                    int nl = 0; while (nl < 81 && block[b + 1 + nl] != 0) nl++;
-                    string name = Encoding.ASCII.GetString(block, b + 1, nl);
+                    int nameLen = 0; while (nameLen < 81 && block[b + 1 + nameLen] != 0) nameLen++;
+                    string name = Encoding.ASCII.GetString(block, b + 1, nameLen);
                     // Skipping "." and ".." keeps the recursion from re-entering the same or the
                     // parent directory without end.
                     if (name == "." || name == "..") continue;
@@ -248,26 +248,26 @@ namespace TorleTia.UI
 
             if (!string.IsNullOrWhiteSpace(relPath))
             {
-                string n = relPath.Trim().Replace('\\', '/').ToLowerInvariant();
+                string normalized = relPath.Trim().Replace('\\', '/').ToLowerInvariant();
                 // An "_a" variant falls back to its "_b" sibling: "item/etc/foo_a.ddj" drops its
                 // last 6 characters and becomes "item/etc/foo_b.ddj".
-                if (n.EndsWith("_a.ddj", StringComparison.Ordinal))
+                if (normalized.EndsWith("_a.ddj", StringComparison.Ordinal))
                 {
-                    string bPath = n.Substring(0, n.Length - 6) + "_b.ddj";
+                    string bPath = normalized.Substring(0, normalized.Length - 6) + "_b.ddj";
                     var bSrc = GetExactIcon(bPath);
                     if (bSrc != null) return bSrc;
                 }
-                if (n.Contains("scroll"))
+                if (normalized.Contains("scroll"))
                 {
                     var scroll = GetExactIcon("item/etc/mall_reinforce_weapon_inc_scroll.ddj");
                     if (scroll != null) return scroll;
                 }
-                if (n.Contains("avatar"))
+                if (normalized.Contains("avatar"))
                 {
                     var avatar = GetExactIcon("item/avatar/e050526_m_black_eghead.ddj");
                     if (avatar != null) return avatar;
                 }
-                if (n.StartsWith("cos/", StringComparison.Ordinal))
+                if (normalized.StartsWith("cos/", StringComparison.Ordinal))
                 {
                     var cos = GetExactIcon("item/etc/cos_c_horse_01.ddj");
                     if (cos != null) return cos;
@@ -289,9 +289,9 @@ namespace TorleTia.UI
         public ImageSource GetMinimapSign(string fileName)
         {
             if (string.IsNullOrWhiteSpace(fileName)) return null;
-            string n = fileName.Trim().Replace('\\', '/').ToLowerInvariant();
-            if (!n.StartsWith("mm/", StringComparison.Ordinal) && !n.StartsWith("wmap/", StringComparison.Ordinal)) n = "mm/" + n;
-            return GetExactIcon(n);
+            string normalized = fileName.Trim().Replace('\\', '/').ToLowerInvariant();
+            if (!normalized.StartsWith("mm/", StringComparison.Ordinal) && !normalized.StartsWith("wmap/", StringComparison.Ordinal)) normalized = "mm/" + normalized;
+            return GetExactIcon(normalized);
         }
 
         /// <summary>
@@ -361,32 +361,32 @@ namespace TorleTia.UI
 
                 // The DDS image starts after a 20-byte prefix; the fields read below sit at the
                 // standard DDS header offsets measured from its "DDS " magic.
-                const int MieOffset = 20;
-                if (fileData[MieOffset] != (byte)'D' || fileData[MieOffset + 1] != (byte)'D' ||
-                    fileData[MieOffset + 2] != (byte)'S' || fileData[MieOffset + 3] != (byte)' ') return null;
+                const int DdsOffset = 20;
+                if (fileData[DdsOffset] != (byte)'D' || fileData[DdsOffset + 1] != (byte)'D' ||
+                    fileData[DdsOffset + 2] != (byte)'S' || fileData[DdsOffset + 3] != (byte)' ') return null;
 
-                int height = BitConverter.ToInt32(fileData, MieOffset + 12);
-                int width = BitConverter.ToInt32(fileData, MieOffset + 16);
+                int height = BitConverter.ToInt32(fileData, DdsOffset + 12);
+                int width = BitConverter.ToInt32(fileData, DdsOffset + 16);
                 if (width <= 0 || height <= 0 || width > 1024 || height > 1024) return null;
-                int sVer = BitConverter.ToInt32(fileData, MieOffset + 80);
-                string fourCC = Encoding.ASCII.GetString(fileData, MieOffset + 84, 4);
-                int dTtp = BitConverter.ToInt32(fileData, MieOffset + 88);
-                uint rMask = BitConverter.ToUInt32(fileData, MieOffset + 92);
-                uint gMask = BitConverter.ToUInt32(fileData, MieOffset + 96);
-                uint bMask = BitConverter.ToUInt32(fileData, MieOffset + 100);
-                uint aMask = BitConverter.ToUInt32(fileData, MieOffset + 104);
-                int dataStart = MieOffset + 128;
+                int pixelFormatFlags = BitConverter.ToInt32(fileData, DdsOffset + 80);
+                string fourCC = Encoding.ASCII.GetString(fileData, DdsOffset + 84, 4);
+                int rgbBitCount = BitConverter.ToInt32(fileData, DdsOffset + 88);
+                uint rMask = BitConverter.ToUInt32(fileData, DdsOffset + 92);
+                uint gMask = BitConverter.ToUInt32(fileData, DdsOffset + 96);
+                uint bMask = BitConverter.ToUInt32(fileData, DdsOffset + 100);
+                uint aMask = BitConverter.ToUInt32(fileData, DdsOffset + 104);
+                int dataStart = DdsOffset + 128;
 
                 byte[] rgbaData = null;
                 // Bit 0x04 of the pixel-format flags means a FourCC compressed format. Other
                 // FourCC values are left undecoded and the method returns null.
-                if ((sVer & 0x04) != 0)
+                if ((pixelFormatFlags & 0x04) != 0)
                 {
                     if (fourCC == "DXT1") rgbaData = DecodeDxt1(fileData, dataStart, width, height);
                     else if (fourCC == "DXT3") rgbaData = DecodeDxt3(fileData, dataStart, width, height);
                     else if (fourCC == "DXT5") rgbaData = DecodeDxt5(fileData, dataStart, width, height);
                 }
-                else if (dTtp == 32 && dataStart + width * height * 4 <= fileData.Length)
+                else if (rgbBitCount == 32 && dataStart + width * height * 4 <= fileData.Length)
                 {
                     rgbaData = new byte[width * height * 4];
                     // With these masks the little-endian pixels are already in B,G,R,A byte order,
@@ -410,7 +410,7 @@ namespace TorleTia.UI
                         }
                     }
                 }
-                else if (dTtp == 16 && dataStart + width * height * 2 <= fileData.Length)
+                else if (rgbBitCount == 16 && dataStart + width * height * 2 <= fileData.Length)
                 {
                     rgbaData = new byte[width * height * 4]; int p = dataStart;
                     for (int i = 0; i < rgbaData.Length; i += 4)
@@ -420,7 +420,7 @@ namespace TorleTia.UI
                         rgbaData[i + 2] = ExtractMask(px, rMask); rgbaData[i + 3] = aMask != 0 ? ExtractMask(px, aMask) : (byte)255;
                     }
                 }
-                else if (dTtp == 24 && dataStart + width * height * 3 <= fileData.Length)
+                else if (rgbBitCount == 24 && dataStart + width * height * 3 <= fileData.Length)
                 {
                     rgbaData = new byte[width * height * 4]; int p = dataStart;
                     // 24-bit pixels are copied in their stored byte order into the first three

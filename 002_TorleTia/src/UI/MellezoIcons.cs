@@ -31,7 +31,7 @@ namespace TorleTia.UI
         /// string makes the converter throw, and inside the static field initializers below that
         /// would surface as a TypeInitializationException on first use of the class.
         /// </summary>
-        private static System.Windows.Media.Brush Fz(string hex)
+        private static System.Windows.Media.Brush Solid(string hex)
         {
             var b = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
             b.Freeze();
@@ -40,7 +40,7 @@ namespace TorleTia.UI
         /// <summary>
         /// With the default coordinates, the gradient runs diagonally from the top-left to the
         /// bottom-right corner of whatever it fills. These are relative bounding-box units, so one
-        /// brush fits shapes of any size. The brush is frozen for the same sharing reason as in Fz.
+        /// brush fits shapes of any size. The brush is frozen for the same sharing reason as in Solid.
         /// </summary>
         private static System.Windows.Media.LinearGradientBrush Grad(string c1, string c2, double x1 = 0, double y1 = 0, double x2 = 1, double y2 = 1)
         {
@@ -92,16 +92,16 @@ namespace TorleTia.UI
         /// Flat brushes used for small accents. IvoryGold and GoldMid also colour the fallback text
         /// glyph in MakeFramedGameIcon, and JadeBright colours the ActiveSkill corner marks.
         /// </summary>
-        private static readonly System.Windows.Media.Brush IvoryGold   = Fz("#F5E3B3");
-        private static readonly System.Windows.Media.Brush GoldMid     = Fz("#D4A847");
-        private static readonly System.Windows.Media.Brush JadeBright  = Fz("#28E0CE");
+        private static readonly System.Windows.Media.Brush IvoryGold   = Solid("#F5E3B3");
+        private static readonly System.Windows.Media.Brush GoldMid     = Solid("#D4A847");
+        private static readonly System.Windows.Media.Brush JadeBright  = Solid("#28E0CE");
 
         /// <summary>
         /// Stroke widths range from 0.8 to 1.8 units in the 32-unit icon space. The outer octagon
         /// gets the heaviest stroke, and the faint inner octagon gets the thinnest.
         /// </summary>
         private static readonly System.Windows.Media.Pen PenGoldOuter   = MakePen(GoldGrad, 1.8);
-        private static readonly System.Windows.Media.Pen PenGoldInner   = MakePen(Fz("#6E5528"), 0.8);
+        private static readonly System.Windows.Media.Pen PenGoldInner   = MakePen(Solid("#6E5528"), 0.8);
         private static readonly System.Windows.Media.Pen PenGoldLine    = MakePen(GoldGrad, 1.5);
         private static readonly System.Windows.Media.Pen PenGoldThin    = MakePen(GoldMid, 1.15);
         private static readonly System.Windows.Media.Pen PenJadeLine    = MakePen(JadeGrad, 1.55);
@@ -356,8 +356,8 @@ namespace TorleTia.UI
                 // Any other tier value, including values not named here, gets flat brushes and
                 // keeps the default thickness of 1.6 with no corner marks.
                 default:
-                    borderClr = Fz("#4E3E26");
-                    bgClr = Fz("#111620");
+                    borderClr = Solid("#4E3E26");
+                    bgClr = Solid("#111620");
                     break;
             }
 

@@ -178,12 +178,12 @@ namespace TorleTia.UI
 
                 if (!string.IsNullOrEmpty(title))
                 {
-                    var lf = new StackPanel
+                    var titleStack = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
                         VerticalAlignment = VerticalAlignment.Center
                     };
-                    lf.Children.Add(new System.Windows.Shapes.Rectangle
+                    titleStack.Children.Add(new System.Windows.Shapes.Rectangle
                     {
                         Width = 3,
                         Height = 12,
@@ -194,7 +194,7 @@ namespace TorleTia.UI
                     });
                     // CharacterEllipsis trims a long title within the star column, so it cannot
                     // push headerRight out of the auto-sized column 1.
-                    lf.Children.Add(new TextBlock
+                    titleStack.Children.Add(new TextBlock
                     {
                         Text = title.ToUpper(TrCulture),
                         FontFamily = FontUi,
@@ -204,7 +204,7 @@ namespace TorleTia.UI
                         VerticalAlignment = VerticalAlignment.Center,
                         TextTrimming = TextTrimming.CharacterEllipsis
                     });
-                    hdr.Children.Add(lf);
+                    hdr.Children.Add(titleStack);
                 }
                 if (headerRight != null)
                 {
@@ -242,7 +242,7 @@ namespace TorleTia.UI
 
         private static UIElement MakeCornerFiligree(HorizontalAlignment ha, VerticalAlignment va, Brush fill)
         {
-            var gh = new Grid
+            var corner = new Grid
             {
                 Width = 10,
                 Height = 10,
@@ -251,7 +251,7 @@ namespace TorleTia.UI
                 IsHitTestVisible = false,
                 Margin = new Thickness(2)
             };
-            gh.Children.Add(new System.Windows.Shapes.Rectangle
+            corner.Children.Add(new System.Windows.Shapes.Rectangle
             {
                 Width = 8,
                 Height = 1.2,
@@ -259,7 +259,7 @@ namespace TorleTia.UI
                 HorizontalAlignment = ha,
                 VerticalAlignment = va
             });
-            gh.Children.Add(new System.Windows.Shapes.Rectangle
+            corner.Children.Add(new System.Windows.Shapes.Rectangle
             {
                 Width = 1.2,
                 Height = 8,
@@ -267,7 +267,7 @@ namespace TorleTia.UI
                 HorizontalAlignment = ha,
                 VerticalAlignment = va
             });
-            return gh;
+            return corner;
         }
 
         // ------------------------------------------------------------------
@@ -984,22 +984,22 @@ namespace TorleTia.UI
                 var clean = (tb.Text ?? "").Trim();
                 // int.TryParse here uses the current culture and accepts only whole numbers, so
                 // input such as "12.5" counts as invalid.
-                if (int.TryParse(clean, out int num) && num >= min && num <= max)
+                if (int.TryParse(clean, out int typed) && typed >= min && typed <= max)
                 {
-                    lastValid = num;
+                    lastValid = typed;
                     setGuardState(false, rangeText);
-                    if (onChanged != null) onChanged(num);
-                    string nf = !string.IsNullOrWhiteSpace(label)
-                        ? $"\"{label.Trim()}\" ({num}{(string.IsNullOrEmpty(suffix) ? "" : " " + suffix)})"
+                    if (onChanged != null) onChanged(typed);
+                    string detail = !string.IsNullOrWhiteSpace(label)
+                        ? $"\"{label.Trim()}\" ({typed}{(string.IsNullOrEmpty(suffix) ? "" : " " + suffix)})"
                         : null;
-                    NotifyAnySettingEdited(nf);
+                    NotifyAnySettingEdited(detail);
                 }
                 else
                 {
                     // The warning explains why the text was rejected: text starting with "-",
                     // including a lone "-", gets the negative-value message, and everything else,
                     // such as "abc" or an over-maximum number, gets the out-of-range message.
-                    string reason = (clean.StartsWith("-") || (int.TryParse(clean, out int n2) && n2 < 0))
+                    string reason = (clean.StartsWith("-") || (int.TryParse(clean, out int reparsed) && reparsed < 0))
                         ? " (negatif değer engellendi)"
                         : " (aralık dışı değer engellendi)";
                     setGuardState(true, $"⚠ Geçerli aralık: {min} – {max}{(string.IsNullOrEmpty(suffix) ? "" : " " + suffix)}{reason}");
@@ -1017,19 +1017,19 @@ namespace TorleTia.UI
                 // A parsable number is clamped, with a reason for the warning. For min 10 and max
                 // 50, "3" becomes 10 with the minimum message, "-4" becomes 10 with the negative
                 // message, and "80" becomes 50 with the maximum message.
-                if (int.TryParse(cleanFinal, out int num))
+                if (int.TryParse(cleanFinal, out int typed))
                 {
-                    if (num < min)
+                    if (typed < min)
                     {
                         warn = true;
-                        reason = num < 0 ? " (negatif değer engellendi)" : " (minimuma sabitlendi)";
+                        reason = typed < 0 ? " (negatif değer engellendi)" : " (minimuma sabitlendi)";
                     }
-                    else if (num > max)
+                    else if (typed > max)
                     {
                         warn = true;
                         reason = " (maksimuma sabitlendi)";
                     }
-                    lastValid = Math.Max(min, Math.Min(max, num));
+                    lastValid = Math.Max(min, Math.Min(max, typed));
                 }
                 else warn = true;
 
@@ -1043,10 +1043,10 @@ namespace TorleTia.UI
                 else setGuardState(false, rangeText);
 
                 if (onChanged != null) onChanged(lastValid);
-                string sel = !string.IsNullOrWhiteSpace(label)
+                string detail = !string.IsNullOrWhiteSpace(label)
                     ? $"\"{label.Trim()}\" ({lastValid}{(string.IsNullOrEmpty(suffix) ? "" : " " + suffix)})"
                     : null;
-                NotifyAnySettingEdited(sel);
+                NotifyAnySettingEdited(detail);
             };
 
             // Both LostFocus and the Return key lead to the same commit, so a value is settled
@@ -1233,10 +1233,10 @@ namespace TorleTia.UI
                 int val = (int)Math.Round(sl.Value);
                 valTb.Text = val + suffix;
                 if (onChanged != null) onChanged(val);
-                string sk = !string.IsNullOrWhiteSpace(label)
+                string detail = !string.IsNullOrWhiteSpace(label)
                     ? $"\"{label.Trim()}\" ({val}{suffix ?? ""})"
                     : null;
-                NotifyAnySettingEdited(sk);
+                NotifyAnySettingEdited(detail);
             };
             col.Children.Add(sl);
 
@@ -1345,10 +1345,10 @@ namespace TorleTia.UI
                 pill.BorderBrush = BrMutedBorder;
                 updating = false;
                 if (onChanged != null) onChanged(val);
-                string il = !string.IsNullOrWhiteSpace(label)
+                string detail = !string.IsNullOrWhiteSpace(label)
                     ? $"\"{label.Trim()}\" ({val}{suffix ?? ""})"
                     : null;
-                NotifyAnySettingEdited(il);
+                NotifyAnySettingEdited(detail);
             };
 
             // Typing moves the slider only for whole numbers inside the range. Other text turns
@@ -1359,17 +1359,17 @@ namespace TorleTia.UI
                 var clean = (tb.Text ?? "").Trim();
                 // Writing sl.Value under the guard keeps ValueChanged from rewriting the text the
                 // user is still typing.
-                if (int.TryParse(clean, out int num) && num >= min && num <= max)
+                if (int.TryParse(clean, out int typed) && typed >= min && typed <= max)
                 {
                     updating = true;
-                    sl.Value = num;
+                    sl.Value = typed;
                     pill.BorderBrush = BrMutedBorder;
                     updating = false;
-                    if (onChanged != null) onChanged(num);
-                    string ji = !string.IsNullOrWhiteSpace(label)
-                        ? $"\"{label.Trim()}\" ({num}{suffix ?? ""})"
+                    if (onChanged != null) onChanged(typed);
+                    string detail = !string.IsNullOrWhiteSpace(label)
+                        ? $"\"{label.Trim()}\" ({typed}{suffix ?? ""})"
                         : null;
-                    NotifyAnySettingEdited(ji);
+                    NotifyAnySettingEdited(detail);
                 }
                 else
                 {
@@ -1474,7 +1474,7 @@ namespace TorleTia.UI
                     Foreground = TxSecondary,
                     Margin = new Thickness(2, 0, 2, 0)
                 };
-                var gt = new Border
+                var tabBorder = new Border
                 {
                     Padding = new Thickness(12, 6, 12, 8),
                     BorderThickness = new Thickness(0, 0, 0, 2.2),
@@ -1487,17 +1487,17 @@ namespace TorleTia.UI
                 // The hover colour applies only while a tab's border is Brushes.Transparent, which
                 // selectTab assigns to every unselected tab, so the selected tab keeps its gold
                 // text.
-                gt.MouseEnter += (s, e) => { if (gt.BorderBrush == Brushes.Transparent) tb.Foreground = TxPrimary; };
-                gt.MouseLeave += (s, e) => { if (gt.BorderBrush == Brushes.Transparent) tb.Foreground = TxSecondary; };
-                gt.MouseLeftButtonDown += (s, e) => { e.Handled = true; };
-                gt.MouseLeftButtonUp += (s, e) =>
+                tabBorder.MouseEnter += (s, e) => { if (tabBorder.BorderBrush == Brushes.Transparent) tb.Foreground = TxPrimary; };
+                tabBorder.MouseLeave += (s, e) => { if (tabBorder.BorderBrush == Brushes.Transparent) tb.Foreground = TxSecondary; };
+                tabBorder.MouseLeftButtonDown += (s, e) => { e.Handled = true; };
+                tabBorder.MouseLeftButtonUp += (s, e) =>
                 {
                     e.Handled = true;
                     selectTab(captured);
                 };
-                tabBorders[i] = gt;
+                tabBorders[i] = tabBorder;
                 tabTexts[i] = tb;
-                tabPanel.Children.Add(gt);
+                tabPanel.Children.Add(tabBorder);
             }
 
             // The first tab is selected at once, so its builder runs during construction; with no

@@ -772,19 +772,19 @@ namespace TorleTia.Core
             // in the meantime.
             int designateSeq = ++_withdrawOpSeq;
             TouchBotNpcSession(8);
-            uint withdrawNpc = gateNpcUid;
+            uint gateUid = gateNpcUid;
             // The select, wait and designate sequence runs on a thread-pool thread so the sleeps
             // do not block Tick.
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
                 {
-                    SendSelectNpc(withdrawNpc);
+                    SendSelectNpc(gateUid);
                     // Gives the select time to take effect before the designate packet is sent.
                     Thread.Sleep(160);
                     TouchBotNpcSession(6);
                     var recallPkt = new SilkroadPacket(0x7059, encrypted: false);
-                    recallPkt.WriteUInt(withdrawNpc);
+                    recallPkt.WriteUInt(gateUid);
                     _bot.Proxy.SendToAgentServer(recallPkt);
                     Thread.Sleep(300);
                     // Clears dialog state only if no newer operation started and the loop is idle,
@@ -2135,8 +2135,8 @@ namespace TorleTia.Core
             if (_bot.AntiStuck.CheckWalkStuck(targetX, targetY, now)) { _lastStepSent = now; return false; }
             float moveX = targetX, moveY = targetY;
             const double navStep = 14;
-            const double bazaarNavStep = 20;
-            double stepCap = _bot.Db.IsSafeTownRegion(_bot.State.RegionId) ? navStep : bazaarNavStep;
+            const double fieldNavStep = 20;
+            double stepCap = _bot.Db.IsSafeTownRegion(_bot.State.RegionId) ? navStep : fieldNavStep;
             if (dist > stepCap + 2)
             {
                 double frac = stepCap / dist;
@@ -3095,20 +3095,20 @@ namespace TorleTia.Core
                     // ÖNCE: Depo içi birleştirme
                     if (_whPendingMerge != null)
                     {
-                        Tuple<byte, byte, ushort> mg = _whPendingMerge;
+                        Tuple<byte, byte, ushort> queuedMerge = _whPendingMerge;
                         _whPendingMerge = null;
                         TouchBotNpcSession(15);
                         var mergePkt = new SilkroadPacket(0x7034, encrypted: false);
                         mergePkt.WriteByte(1);
-                        mergePkt.WriteByte(mg.Item1);
-                        mergePkt.WriteByte(mg.Item2);
-                        mergePkt.WriteUShort(mg.Item3);
+                        mergePkt.WriteByte(queuedMerge.Item1);
+                        mergePkt.WriteByte(queuedMerge.Item2);
+                        mergePkt.WriteUShort(queuedMerge.Item3);
                         mergePkt.WriteUInt(npcUid);
                         _bot.Proxy.SendToAgentServer(mergePkt);
                         _lastShopOpSent = now;
                         _whPendingOp = 1;
-                        _whPendingSrc = mg.Item1;
-                        _whPendingDst = mg.Item2;
+                        _whPendingSrc = queuedMerge.Item1;
+                        _whPendingDst = queuedMerge.Item2;
                         _whPendingAt = now;
                         _whTotalOps++;
                         _lastStepSent = now;
@@ -3433,10 +3433,10 @@ namespace TorleTia.Core
                 _walkStuckCount++;
                 if (_walkStuckCount >= 2 && _navReroutes < 6)
                 {
-                    TimeSpan rerouteCooldown = now - _lastNavReroute;
+                    TimeSpan sinceLastReroute = now - _lastNavReroute;
                     // Stuck reroutes need 8 s since the last one, a configured area and a ready
                     // NavMesh. Without these, the walk goes on along the old path.
-                    if (rerouteCooldown.TotalSeconds >= 8.0
+                    if (sinceLastReroute.TotalSeconds >= 8.0
                         && _bot.Config.AreaConfigured
                         && _bot.NavMesh is not null
                         && _bot.NavMesh.IsReady)

@@ -899,7 +899,7 @@ namespace TorleTia.Core
                             if (mergeTarget != null)
                             {
                                 int room = mergeTarget.Meta!.MaxStack - mergeTarget.Quantity;
-                                ushort amt = (ushort)Math.Min((int)dep.Quantity, room);
+                                ushort amt = (ushort)Math.Min(dep.Quantity, room);
                                 if (amt > 0)
                                     _whPendingMerge = Tuple.Create(dst, mergeTarget.Slot, amt);
                             }
@@ -3567,7 +3567,7 @@ namespace TorleTia.Core
                     var target = entries[0];
                     var source = entries[entries.Count - 1];
                     int room = target.Meta!.MaxStack - target.Quantity;
-                    ushort amt = (ushort)Math.Min((int)source.Quantity, room);
+                    ushort amt = (ushort)Math.Min(source.Quantity, room);
                     if (amt > 0)
                         return Tuple.Create(source.Slot, target.Slot, amt);
                 }

@@ -331,7 +331,7 @@ namespace TorleTia.Core
         /// cleanup only if it is unchanged, so any later close, abort or new operation cancels that
         /// cleanup.
         /// </summary>
-        private volatile int _withdrawOpSeq;
+        private volatile int _npcWorkSeq;
 
         /// <summary>
         /// Set by the recall designate ack. RunWalkToSpot stops waiting for the bind as soon as it
@@ -770,7 +770,7 @@ namespace TorleTia.Core
             LastRecallBindSucceeded = false;
             // Captured so the background cleanup below is skipped if anything bumps the sequence
             // in the meantime.
-            int designateSeq = ++_withdrawOpSeq;
+            int designateSeq = ++_npcWorkSeq;
             TouchBotNpcSession(8);
             uint gateUid = gateNpcUid;
             // The select, wait and designate sequence runs on a thread-pool thread so the sleeps
@@ -789,7 +789,7 @@ namespace TorleTia.Core
                     Thread.Sleep(300);
                     // Clears dialog state only if no newer operation started and the loop is idle,
                     // so an active town phase keeps its own NPC state.
-                    if (designateSeq == _withdrawOpSeq && Phase == TownLoopPhase.Idle)
+                    if (designateSeq == _npcWorkSeq && Phase == TownLoopPhase.Idle)
                     {
                         _activeNpcUid = 0;
                         _npcDialogOpen = false;
@@ -1029,7 +1029,7 @@ namespace TorleTia.Core
         /// </summary>
         private void CloseActiveNpcIfOpen()
         {
-            _withdrawOpSeq++;
+            _npcWorkSeq++;
             if (_activeNpcUid != 0 || _npcDialogOpen)
             {
                 SendCloseNpc();
@@ -1045,7 +1045,7 @@ namespace TorleTia.Core
         /// </summary>
         public void Abort(string? reason = null)
         {
-            _withdrawOpSeq++;
+            _npcWorkSeq++;
             if (Phase == TownLoopPhase.Idle)
                 return;
             CloseActiveNpcIfOpen();
@@ -1440,7 +1440,7 @@ namespace TorleTia.Core
             // The storage open packet is sent only if storage has never been synced, since a
             // cached list is enough to name the slot.
             bool needLoad = !_storageLoaded && !_storageLoadedOnce;
-            int seq = ++_withdrawOpSeq;
+            int seq = ++_npcWorkSeq;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
@@ -1470,7 +1470,7 @@ namespace TorleTia.Core
                     Thread.Sleep(550);
                     // Closes the NPC only when no newer operation has started and the loop is
                     // idle, so a running town phase keeps its dialog.
-                    if (seq == _withdrawOpSeq && Phase == TownLoopPhase.Idle)
+                    if (seq == _npcWorkSeq && Phase == TownLoopPhase.Idle)
                     {
                         var closePkt = new SilkroadPacket(0x704B, encrypted: false);
                         closePkt.WriteUInt(targetNpc);

@@ -116,9 +116,9 @@ namespace TorleTia.Core
                 if (chatType == (byte)CoreChatType.Normal || chatType == (byte)CoreChatType.Gm)
                 {
                     if (p.Remaining < 6) return;
-                    uint unk = p.ReadUInt();
+                    uint senderUid = p.ReadUInt();
                     message = p.ReadAscii();
-                    if (unk == _bot.State.UniqueId)
+                    if (senderUid == _bot.State.UniqueId)
                     {
                         sender = _bot.State.CharName;
                     }
@@ -126,8 +126,8 @@ namespace TorleTia.Core
                     {
                         TrackedPlayer tp;
                         // Read under StateLock because NearbyPlayers is shared engine state.
-                        lock (_bot.StateLock) _bot.PartyPet.NearbyPlayers.TryGetValue(unk, out tp);
-                        sender = (tp != null && !string.IsNullOrEmpty(tp.Name)) ? tp.Name : "Oyuncu #" + unk;
+                        lock (_bot.StateLock) _bot.PartyPet.NearbyPlayers.TryGetValue(senderUid, out tp);
+                        sender = (tp != null && !string.IsNullOrEmpty(tp.Name)) ? tp.Name : "Oyuncu #" + senderUid;
                     }
                 }
                 else if (chatType == (byte)CoreChatType.Notice)
@@ -152,10 +152,10 @@ namespace TorleTia.Core
 
             // Holds the result of TriggerSoundEvent; when it is true, the system exclamation sound
             // below is not played as well.
-            bool gmOurSound = false;
+            bool soundHandled = false;
             if (chatType == (byte)CoreChatType.Gm && !fromMe)
             {
-                gmOurSound = _bot.Mellezo.TriggerSoundEvent("GmSpawned", sender, false);
+                soundHandled = _bot.Mellezo.TriggerSoundEvent("GmSpawned", sender, false);
 
                 // When Misc_DcOnGm is set, a Gm-type message from anyone else stops the bot,
                 // blocks the next automatic reconnect, ends the session and then closes the
@@ -173,7 +173,7 @@ namespace TorleTia.Core
             // For private messages, the PrivateMessage event result decides whether the fallback
             // sound plays.
             if (chatType == (byte)CoreChatType.Private && !fromMe)
-                gmOurSound = _bot.Mellezo.TriggerSoundEvent("PrivateMessage", sender, false);
+                soundHandled = _bot.Mellezo.TriggerSoundEvent("PrivateMessage", sender, false);
 
             if (chatType == (byte)CoreChatType.Private || chatType == (byte)CoreChatType.Gm || chatType == (byte)CoreChatType.Notice)
             {
@@ -184,7 +184,7 @@ namespace TorleTia.Core
                     string prefix = chatType == (byte)CoreChatType.Private ? "[PM] " : "[GM] ";
                     _bot.AddLog("warn", prefix + sender + ": " + message);
                     _bot.EmitDesktopAlert(chatType == (byte)CoreChatType.Private ? "Özel Mesaj (PM)" : "GM / Sunucu Mesajı", sender + ": " + message, chatType != (byte)CoreChatType.Private);
-                    if (!gmOurSound)
+                    if (!soundHandled)
                     {
                         try { SystemSounds.Exclamation.Play(); } catch { }
                     }
@@ -383,12 +383,12 @@ namespace TorleTia.Core
                         else
                         {
                             // Fallback: check if leader is in our party members list
-                            PartyMemberState lm = _bot.PartyPet.Members.Values
+                            PartyMemberState leaderMember = _bot.PartyPet.Members.Values
                                 .FirstOrDefault(m => string.Equals(m.Name, sender, StringComparison.OrdinalIgnoreCase));
-                            if (lm != null && (lm.WorldX != 0 || lm.WorldY != 0))
+                            if (leaderMember != null && (leaderMember.WorldX != 0 || leaderMember.WorldY != 0))
                             {
-                                bx = lm.WorldX;
-                                by = lm.WorldY;
+                                bx = leaderMember.WorldX;
+                                by = leaderMember.WorldY;
                                 found = true;
                             }
                         }

@@ -174,12 +174,12 @@ namespace TorleTia.Core
                     return _lastUniqueSpawnedName.IndexOf(r.Param.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
 
                 case ConditionTrigger.PartyMembersBelow:
-                    return int.TryParse(r.Param, out int pm) && _bot.State.PartyMemberCount < pm;
+                    return int.TryParse(r.Param, out int minMembers) && _bot.State.PartyMemberCount < minMembers;
 
                 case ConditionTrigger.RuntimeMinutes:
                     // This trigger counts only while the bot is running, and Param must be
                     // positive.
-                    return int.TryParse(r.Param, out int rm) && rm > 0 && _bot.BotRunning && (now - _bot.State.SessionStart).TotalMinutes >= rm;
+                    return int.TryParse(r.Param, out int minutes) && minutes > 0 && _bot.BotRunning && (now - _bot.State.SessionStart).TotalMinutes >= minutes;
 
                 default: return false;
             }

@@ -144,7 +144,7 @@ namespace TorleTia.Core
                 }
                 else if (subtype == 1 || subtype == 2)
                 {
-                    uint obj = 0;
+                    uint objectives = 0;
                     // The sharing byte defaults to 1 for kind 1 and 0 for kind 2, and flag bit 8
                     // replaces it.
                     byte isSharing = (byte)(subtype == 1 ? 1 : 0);
@@ -163,12 +163,12 @@ namespace TorleTia.Core
                                 p.ReadByte(); p.ReadByte(); p.ReadAscii();
                                 byte objCnt = p.ReadByte();
                                 for (int o = 0; o < objCnt && p.Remaining >= 4; o++)
-                                    obj += p.ReadUInt();
+                                    objectives += p.ReadUInt();
                             }
                         }
                         // When there are no objective counters, the low four bits of the sub byte
                         // are used, so 0x23 gives 3.
-                        if (obj == 0) obj = sub2 & 0x0Fu;
+                        if (objectives == 0) objectives = sub2 & 0x0Fu;
                     }
                     
                     // Retain sharing flag across progress updates if not provided
@@ -185,7 +185,7 @@ namespace TorleTia.Core
                     {
                         QuestId = id,
                         Name = name,
-                        ProgressCount = obj,
+                        ProgressCount = objectives,
                         Status = (isSharing == 7 ? "Tamamlandı (Teslim Bekliyor)" : (subtype == 1 ? "Alındı" : "Devam Ediyor")),
                         UpdatedAt = DateTime.Now
                     };

@@ -67,13 +67,13 @@ namespace TorleTia.Core
             {
                 lock (_bot.StateLock)
                 {
-                    foreach (var kv in _bot.State.LearnedSkills)
+                    foreach (var learnedId in _bot.State.LearnedSkills)
                     {
-                        if (kv == targetSkillId) continue;
-                        if (!_bot.Db.Skills.TryGetValue(kv, out var s)) continue;
+                        if (learnedId == targetSkillId) continue;
+                        if (!_bot.Db.Skills.TryGetValue(learnedId, out var s)) continue;
 
                         if (IsSameSkillGroup(s, target))
-                            prevIds.Add(kv);
+                            prevIds.Add(learnedId);
                     }
                 }
             }
@@ -369,27 +369,27 @@ namespace TorleTia.Core
             uint masteryAct = 0;
 
             int capLv = Math.Max(80, _bot.Db.DetectedCapLevel);
-            int dynamicMesCap = _bot.State.IsEuropean
+            int masteryTotalCap = _bot.State.IsEuropean
                 ? Math.Min(240, _bot.State.Level * 2)
                 : (capLv >= 120 ? 360 : capLv >= 110 ? 330 : 300);
 
             if (ObservedServerMasteryCap > 0)
-                dynamicMesCap = Math.Min(dynamicMesCap, ObservedServerMasteryCap);
+                masteryTotalCap = Math.Min(masteryTotalCap, ObservedServerMasteryCap);
 
             lock (_bot.StateLock)
             {
                 int totalM = _bot.State.Masteries.Values.Sum(v => (int)v);
                 int gapVal = Math.Max(0, Math.Min(9, _bot.Config.GetInt("Mastery_Gap", 0)));
-                int maxMesestLv = Math.Max(0, Math.Min(capLv, _bot.State.Level - gapVal));
+                int maxMasteryLevel = Math.Max(0, Math.Min(capLv, _bot.State.Level - gapVal));
 
-                if (totalM < dynamicMesCap)
+                if (totalM < masteryTotalCap)
                 {
                     int lowest = int.MaxValue;
                     foreach (uint mId in _bot.Config.AutoMasteryIds)
                     {
                         if (IsMasteryCoolingDown(mId, now)) continue;
                         _bot.State.Masteries.TryGetValue(mId, out byte lvl);
-                        if (lvl < maxMesestLv)
+                        if (lvl < maxMasteryLevel)
                         {
                             uint cost = _bot.Db.GetMasterySpCostForUpgrade(lvl);
                             if (curSp >= cost && (int)lvl < lowest)
@@ -458,7 +458,7 @@ namespace TorleTia.Core
                         {
                             if (topByGroupName.ContainsKey(grp)) continue;
 
-                            var g = _bot.Db.Skills.Values
+                            var firstSkill = _bot.Db.Skills.Values
                                 .Where(s => s.ReqLearnSp > 0 &&
                                             s.Level == 1 &&
                                             string.Equals(s.Group, grp, StringComparison.OrdinalIgnoreCase) &&
@@ -469,13 +469,13 @@ namespace TorleTia.Core
                                 .ThenBy(s => s.Id)
                                 .FirstOrDefault();
 
-                            if (g != null && !IsSkillCoolingDown(g.Id, now) &&
-                                _bot.State.Masteries.TryGetValue((uint)g.MasteryId, out var gLvl) &&
-                                gLvl >= g.ReqMasteryLvl &&
-                                curSp >= (uint)g.ReqLearnSp &&
-                                IsPrerequisiteMetLocked(g))
+                            if (firstSkill != null && !IsSkillCoolingDown(firstSkill.Id, now) &&
+                                _bot.State.Masteries.TryGetValue((uint)firstSkill.MasteryId, out var gLvl) &&
+                                gLvl >= firstSkill.ReqMasteryLvl &&
+                                curSp >= (uint)firstSkill.ReqLearnSp &&
+                                IsPrerequisiteMetLocked(firstSkill))
                             {
-                                skillAct = g.Id;
+                                skillAct = firstSkill.Id;
                                 break;
                             }
                         }

@@ -392,9 +392,9 @@ namespace TorleTia.Core
                         if (lvl < maxMasteryLevel)
                         {
                             uint cost = _bot.Db.GetMasterySpCostForUpgrade(lvl);
-                            if (curSp >= cost && (int)lvl < lowest)
+                            if (curSp >= cost && lvl < lowest)
                             {
-                                lowest = (int)lvl;
+                                lowest = lvl;
                                 masteryAct = mId;
                             }
                         }

@@ -135,7 +135,7 @@ namespace TorleTia.Core
                         // its slot would be removed.
                         int space = b.Meta.MaxStack - b.Quantity;
                         int toAdd = moveQty > 0
-                            ? Math.Min((int)moveQty, Math.Min(a.Quantity, space))
+                            ? Math.Min(moveQty, Math.Min(a.Quantity, space))
                             : Math.Min(a.Quantity, space);
                         b.Quantity = (ushort)(b.Quantity + toAdd);
                         if (a.Quantity <= toAdd)
@@ -277,7 +277,7 @@ namespace TorleTia.Core
             foreach (var g in groups)
             {
                 var stacks = g.OrderBy(i => i.Slot)
-                    .Select(i => new { Slot = i.Slot, Qty = (int)i.Quantity, Max = (int)i.Meta.MaxStack })
+                    .Select(i => new { Slot = i.Slot, Qty = (int)i.Quantity, Max = i.Meta.MaxStack })
                     .ToArray();
                 if (stacks.Length < 2) continue;
 

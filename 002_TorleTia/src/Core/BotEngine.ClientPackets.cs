@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Linq;
 namespace TorleTia.Core
 {

@@ -8,10 +8,8 @@
  * once per window.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace TorleTia.Core
 {

@@ -8,9 +8,7 @@
  * they read state that the handlers guard with StateLock.
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
 using System.Windows.Threading;
 
 namespace TorleTia.Core

@@ -10,10 +10,8 @@
  */
 using System;
 using System.IO;
-using TorleTia.UI;
 using System.Linq;
 using System.Threading;
-using System.Windows;
 
 namespace TorleTia.Core
 {

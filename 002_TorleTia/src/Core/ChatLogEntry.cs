@@ -1,7 +1,6 @@
 /*
  * Holds one logged chat line: time text, raw chat type byte, channel label, sender and message.
  */
-using System.Windows;
 using System.Windows.Threading;
 using System.Net.Sockets;
 

@@ -11,10 +11,8 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Linq;
 using System.Threading;
-using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.IO;

@@ -9,10 +9,8 @@
  * stamped with the archive's length and last-write time. On the next run TryLoadCache reads that
  * file back in exactly the same field order.
  */
-using TorleTia.Core.Security;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;

@@ -5,7 +5,6 @@
  * layout in invariant culture, so a saved list loads back with the same region and local values
  * and with world coordinates rounded to one decimal.
  */
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

@@ -7,7 +7,6 @@
  * instance methods then use that town's fields to turn a character level or an item reference id
  * into a tab and slot.
  */
-using System;
 using System.Windows.Controls;
 
 namespace TorleTia.Core

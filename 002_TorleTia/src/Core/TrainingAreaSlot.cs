@@ -2,7 +2,6 @@
  * Holds one named training area as a centre point and radius, plus a flag saying whether it was
  * set.
  */
-using System.Windows;
 using System.Windows.Threading;
 using System.Net.Sockets;
 

@@ -10,7 +10,6 @@
  */
 using System;
 using TorleTia.Core;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;

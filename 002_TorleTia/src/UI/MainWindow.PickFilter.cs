@@ -8,11 +8,9 @@
  * then calls RebuildPickFilterRows to redraw the list from _pfAllMatched and _pfCurrentList.
  */
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;

@@ -9,20 +9,16 @@
  * switching are handled here, along with the attack-pet settings tab.
  */
 using System;
-using System.IO;
 using System.Media;
 using System.Linq;
 
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
-using System.Windows.Threading;
 using System.Threading;
-using System.Runtime.InteropServices;
 using TorleTia.Core;
 
 namespace TorleTia.UI

@@ -8,7 +8,6 @@
  * every icon can reuse them.
  */
 using System;
-using System.Collections.Generic;
 using System.Media;
 using System.Security.Cryptography;
 using System.Windows;

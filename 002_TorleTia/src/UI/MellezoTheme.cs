@@ -121,11 +121,6 @@ namespace TorleTia.UI
                 typeof(MellezoTheme),
                 new PropertyMetadata(""));
 
-        private static MouseButtonEventHandler _dragStartH;
-        private static MouseButtonEventHandler _dragEndH;
-        private static MouseButtonEventHandler _onClickH;
-        private static MouseButtonEventHandler _onToggleH;
-
         /// <summary>
         /// Parses a colour string through ColorConverter and freezes the brush, which makes it
         /// immutable and usable from any thread; an unparsable string throws here.

@@ -120,11 +120,11 @@ namespace TorleTia.Core
                     var name = Encoding.ASCII.GetString(dec, o + 1, nameLen);
                     long pos = BitConverter.ToInt64(dec, o + 106);
                     uint size = BitConverter.ToUInt32(dec, o + 114);
-                    long link = BitConverter.ToInt64(dec, o + 118);
+                    long nextChain = BitConverter.ToInt64(dec, o + 118);
                     // A later entry's link replaces an earlier one, so when several slots carry a
                     // link the last one decides where the walk goes; if none do, next stays 0 and
                     // the loop ends.
-                    if (link != 0) next = link;
+                    if (nextChain != 0) next = nextChain;
                     // Self and parent entries are dropped, but their link fields have already been
                     // taken into account above.
                     if (name == "." || name == "..") continue;
